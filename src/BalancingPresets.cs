@@ -9,7 +9,7 @@ namespace LethalRPG
 {
     /// <summary>
     /// Rescales levels, level costs and skill parameters for the Generous and Strict presets;
-    /// Custom settings pass through untouched.
+    /// Standard settings pass through untouched.
     /// </summary>
     public static class BalancingPresets
     {
@@ -50,7 +50,7 @@ namespace LethalRPG
 
         public static void Apply(RpgSettings settings)
         {
-            if (settings.Balancing == Balancing.Custom)
+            if (settings.Balancing == Balancing.Standard)
                 return;
 
             // Leveled skills must be rescaled first, because unique skills read their factors to

@@ -63,7 +63,7 @@ namespace LethalRPG
         public readonly string Value;
         public readonly SkillTone Tone;
 
-        public ShipFact(string label, string value, SkillTone tone)
+        public ShipFact(string label, string value, SkillTone tone = SkillTone.Neutral)
         {
             Label = label;
             Value = value;

@@ -184,7 +184,7 @@ namespace LethalRPG
         /// <summary>
         /// Whether an instruction is a call to a static method that takes one float and returns one float.
         /// </summary>
-        public static bool IsFloatToFloatCall(CodeInstruction instruction)
+        public static bool IsFloatToFloatCall(this CodeInstruction instruction)
         {
             // Callvirt is accepted too, but the next test still requires a static method.
             if (instruction.opcode != OpCodes.Call && instruction.opcode != OpCodes.Callvirt)

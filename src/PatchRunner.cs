@@ -93,7 +93,7 @@ internal static class PatchRunner
             Result result = new() { Class = type };
             try
             {
-                ClassProcessor processor = harmony.CreateClassProcessor(type);
+                PatchClassProcessor processor = harmony.CreateClassProcessor(type);
                 List<MethodInfo> generated = processor.Patch();
                 // A class with nothing to patch gets no Result entry.
                 if (generated == null) continue; // nothing to patch in this class
@@ -173,7 +173,7 @@ internal static class PatchRunner
     /// <summary>Our patch methods of one class currently on the method.</summary>
     private static List<MethodInfo> PatchesOf(MethodBase original, string owner, Type type)
     {
-        Patches info = Harmony.GetPatchInfo(original);
+        HarmonyLib.Patches info = Harmony.GetPatchInfo(original);
         if (info == null) return [];
         return
         [

@@ -31,7 +31,7 @@ internal readonly struct PeerVersion(
     /// same minor version, so 0.10.0 and 0.10.7 play together and 0.9.0 and
     /// 0.10.0 do not.
     /// </summary>
-    public bool Compatible => CompatibleWith(PluginInfo.PLUGIN_VERSION);
+    public bool Compatible => CompatibleWith(Plugin.Version);
 
     /// <summary>The same rule for a version other than this mod's own.</summary>
     public bool CompatibleWith(string version) =>
@@ -39,10 +39,10 @@ internal readonly struct PeerVersion(
 
     /// <summary>Whether the player runs this version but a different build.</summary>
     public bool OtherBuild =>
-        Version == PluginInfo.PLUGIN_VERSION && Build != "" && Build != OwnBuild;
+        Version == Plugin.Version && Build != "" && Build != OwnBuild;
 
     /// <summary>Whether the player runs exactly the same build as this mod.</summary>
-    public bool Same => Compatible && Version == PluginInfo.PLUGIN_VERSION && !OtherBuild;
+    public bool Same => Compatible && Version == Plugin.Version && !OtherBuild;
 
     /// <summary>Version and build together, or the bare version when the build is unknown.</summary>
     public string Text => OtherBuild ? $"{Version}+{Build}" : Version;
@@ -67,6 +67,6 @@ internal readonly struct PeerVersion(
     /// can tell the two copies apart.
     /// </summary>
     public string OwnText => OtherBuild
-        ? $"{PluginInfo.PLUGIN_VERSION}+{OwnBuild}"
-        : PluginInfo.PLUGIN_VERSION;
+        ? $"{Plugin.Version}+{OwnBuild}"
+        : Plugin.Version;
 }

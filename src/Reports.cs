@@ -135,7 +135,7 @@ internal static class Reports
         report.AppendLine();
         report.AppendLine("VERSIONS");
         report.AppendLine($"LethalRPG {Plugin.Version}, protocol {RpgNetwork.Protocol}");
-        report.AppendLine($"Lethal Company {SessionLog.GameVersionText()} (LethalRPG needs v{Plugin.SupportedGameVersion}+, tested on v{Plugin.TestedGameVersion})");
+        report.AppendLine($"Lethal Company {SessionLog.GameVersionText()} (LethalRPG needs v{SessionLog.MinGameVersion}+, tested on v{SessionLog.TestedGameVersion})");
         report.AppendLine("BepInEx " + SessionLog.BepInExVersion());
         if (!host) report.AppendLine("Host: " + RpgNetwork.HostVersionText());
         report.AppendLine();
@@ -620,7 +620,7 @@ internal static class Reports
         var level = settings.LevelOf(progress, type);
         var cap = settings.For(type).MaxLevel;
         if (level <= cap) return null;
-        return settings.Balancing != Balancing.Balanced
+        return settings.Balancing != Balancing.Standard
             ? $"Level {level}, effect capped at {cap} by {settings.Balancing}"
             : $"Level {level}, effect capped at max level {cap}";
     }
@@ -629,7 +629,7 @@ internal static class Reports
     public static List<UpgradeDef> PageUpgrades(UpgradeCategory category) => Upgrades.OnPage(category, RpgState.Settings);
 
     /// <summary>The upgrade's price in the ship's currency: $40 or 90 XP.</summary>
-    public static string PriceText(UpgradeType type, int level) =>
+    public static string PriceText(UpgradeType type, int level = 0) =>
         RpgState.Settings.PaysWithXp(type)
             ? $"{RpgState.Settings.XpPrice(type)} XP" : "$" + RpgState.Price(type, level);
 
@@ -823,7 +823,7 @@ internal static class Reports
         var settings = RpgState.Settings;
         var parts = new List<string>();
         if (settings.Difficulty != Difficulty.Normal) parts.Add($"Difficulty: {settings.Difficulty}");
-        if (settings.Balancing != Balancing.Balanced) parts.Add($"Balancing: {settings.Balancing}");
+        if (settings.Balancing != Balancing.Standard) parts.Add($"Balancing: {settings.Balancing}");
         if (parts.Count > 0) { sb.AppendLine(); sb.AppendLine(string.Join("   ", parts)); }
     }
 
@@ -1307,7 +1307,7 @@ internal static class Reports
         settings.PricesSplit && settings.PriceShareCap != 1;
 
     /// <summary>Whose budget one quota's surplus share feeds, and how the host divides it. Guide and ship line say the same thing.</summary>
-    internal static string QuotaShareRule(RpgSettings settings, bool guide)
+    internal static string QuotaShareRule(RpgSettings settings, bool guide = false)
     {
         var percent = settings.SurplusSharePercent;
         if (guide)
@@ -1326,7 +1326,7 @@ internal static class Reports
     }
 
     /// <summary>Where that budget money comes from: a bonus, or the group's own credits. Guide and ship line say the same thing.</summary>
-    internal static string ShareSourceRule(RpgSettings settings, bool guide)
+    internal static string ShareSourceRule(RpgSettings settings, bool guide = false)
     {
         if (settings.TakeShareFromGroupCredits)
             return FullShares(settings)
@@ -1336,7 +1336,7 @@ internal static class Reports
     }
 
     /// <summary>Whether anyone pays less than the full price, and how the host divides it; null for team mode without split prices.</summary>
-    internal static string PriceRule(RpgSettings settings, bool guide)
+    internal static string PriceRule(RpgSettings settings, bool guide = false)
     {
         // The three cases are exclusive: split with cap 1 is full price, split otherwise is a part
         // of the price, and unsplit prices are full in personal mode and null in team mode.
@@ -1763,7 +1763,7 @@ internal static class Reports
             : new ShipFact("Crew", $"{crew} of {players} players have LethalRPG", SkillTone.Caution));
         var changed = new List<string>();
         if (settings.Difficulty != Difficulty.Normal) changed.Add($"{settings.Difficulty.ToString().ToLowerInvariant()} difficulty");
-        if (settings.Balancing != Balancing.Balanced) changed.Add($"{settings.Balancing.ToString().ToLowerInvariant()} balancing");
+        if (settings.Balancing != Balancing.Standard) changed.Add($"{settings.Balancing.ToString().ToLowerInvariant()} balancing");
         if (changed.Count > 0)
         {
             var toughest = settings.Difficulty == Difficulty.Hard || settings.Balancing == Balancing.Strict;
@@ -1838,7 +1838,7 @@ internal static class Reports
             notes.Add(profile ? "Upgrades, XP and skills kept when fired." : "Upgrades kept when fired.");
         if (settings.Currency == CurrencyMode.SurplusShare && percent > 0 && !settings.TakeShareFromGroupCredits)
             notes.Add("Budget is a bonus on top of the credits.");
-        if (settings.Balancing != Balancing.Balanced)
+        if (settings.Balancing != Balancing.Standard)
             notes.Add($"{settings.Balancing} levels.");
         var menu = MenuKeyName();
         // The menu key hint is used only when it fits after the first sentence; otherwise the

@@ -225,7 +225,7 @@ namespace LethalRPG
         private static void AutoRebuy(List<PlayerControllerB> players)
         {
             // Auto rebuy only works with personal or team budgets, not with group credits.
-            if (RpgState.Settings.Currency != CurrencyMode.OwnBudget)
+            if (RpgState.Settings.Currency != CurrencyMode.SurplusShare)
             {
                 return;
             }
@@ -1153,7 +1153,7 @@ namespace LethalRPG
             // Contributions are reset to zero only after the payout has used them.
             RunJournal.Quota(timeOfDay.profitQuota, timeOfDay.quotaFulfilled);
             CollectContributions();
-            if (RpgState.Settings.Currency == CurrencyMode.OwnBudget)
+            if (RpgState.Settings.Currency == CurrencyMode.SurplusShare)
             {
                 PaySurplus(timeOfDay.quotaFulfilled - timeOfDay.profitQuota, out _);
             }

@@ -118,7 +118,7 @@ namespace LethalRPG
             // reports a version difference against itself.
             var answer = new SelfTestAnswer
             {
-                Version = PluginInfo.PLUGIN_VERSION,
+                Version = Plugin.Version,
                 Protocol = 4,
                 Build = "9a70785"
             };
@@ -292,7 +292,7 @@ namespace LethalRPG
             // Starts from this PC's own version; for another player on the host, replaced by what its hello said.
             var values = new SelfTestAnswer
             {
-                Version = PluginInfo.PLUGIN_VERSION,
+                Version = Plugin.Version,
                 Protocol = 4,
                 Build = "9a70785"
             };
@@ -378,10 +378,10 @@ namespace LethalRPG
                     Add("version", SelfTestKind.Mismatch,
                         $"Version: hello said {VersionWords(values)}, answer says {VersionWords(answer)}",
                         $"version {VersionWords(answer)} vs hello {VersionWords(values)}");
-                else if (answer.Version != PluginInfo.PLUGIN_VERSION || (answer.Build != "" && answer.Build != "9a70785"))
+                else if (answer.Version != Plugin.Version || (answer.Build != "" && answer.Build != "9a70785"))
                 {
                     // The build is only shown alongside the same version as this PC's.
-                    var shown = answer.Version == PluginInfo.PLUGIN_VERSION
+                    var shown = answer.Version == Plugin.Version
                         ? answer.Version + "+" + answer.Build
                         : answer.Version;
                     Add("version", SelfTestKind.Info, $"LethalRPG {shown}, compatible", $"version {shown}");

@@ -54,9 +54,9 @@ namespace LethalRPG
         /// the differences.
         /// </summary>
         public SelfTestVerdict Verdict =>
-            SelfTest.VerdictOf(Diffs) != SelfTestVerdict.None
+            SelfTest.VerdictOf(Diffs) != SelfTestVerdict.Ok
                 ? SelfTest.VerdictOf(Diffs)
-                : Resynced ? SelfTestVerdict.Resynced : SelfTestVerdict.None;
+                : Resynced ? SelfTestVerdict.Resynced : SelfTestVerdict.Ok;
         /// <summary>
         /// Only finished statuses fall through to the verdict word.
         /// </summary>

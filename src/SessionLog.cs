@@ -92,7 +92,7 @@ namespace LethalRPG
             var detected = Compat.Detected();
             var rules = host ? $"rules {Reports.RulesSummary(RpgState.Settings)}" : "rules from the host with its first sync";
             var slot = SlotsText();
-            return $"LethalRPG {PluginInfo.PLUGIN_VERSION}+{Plugin.BuildCommit} " +
+            return $"LethalRPG {Plugin.Version}+{Plugin.Build} " +
                    $"{(host ? "host" : "client")}, {Network()}, {crew} player{(crew == 1 ? "" : "s")}, " +
                    (slot != null ? slot + ", " : "") +
                    $"protocol 4, {rules}, game {GameVersionText()}, " +

@@ -43,7 +43,7 @@ namespace LethalRPG
         private static View view;
 
         /// <summary>The box is in use: the configured position, and no Compatibility blocking it.</summary>
-        public static bool InUse => Plugin.Cfg.SkillBoxPosition.Value == SkillBoxPosition.Inline && !Guard.SkillBox.Disabled;
+        public static bool InUse => Plugin.Cfg.SkillBoxPosition.Value == SkillBoxPosition.TopRight && !Guard.SkillBox.Disabled;
 
         /// <summary>Clears the state gathered for the frame.</summary>
         public static void Begin() => Live = default;

@@ -422,7 +422,7 @@ namespace LethalRPG
             // and this line says when the change takes effect.
             if (ready && !settings.TeamMode && settings.Ownership == UpgradeOwnership.Team)
                 sb.AppendLine("Upgrades become shared by the crew when the ship is back in orbit.");
-            else if (ready && settings.TeamMode && settings.Ownership == UpgradeOwnership.Player)
+            else if (ready && settings.TeamMode && settings.Ownership == UpgradeOwnership.Individual)
                 sb.AppendLine("Upgrades become personal when the ship next lands.");
             string scopeNote = ready ? Reports.PendingScopeLine(settings, RpgState.Data) : null;
             if (scopeNote != null) sb.AppendLine(scopeNote);
@@ -464,7 +464,7 @@ namespace LethalRPG
                 if (!settings.TeamMode)
                     sb.AppendLine("Only employees in the lobby with LethalRPG get a share when the quota is met.");
             }
-            sb.AppendLine(settings.UniqueCurrency == UniqueSkillCurrency.XP ? "Unique skills cost XP." : "Unique skills cost money.");
+            sb.AppendLine(settings.UniqueCurrency == UniqueSkillCurrency.Xp ? "Unique skills cost XP." : "Unique skills cost money.");
             sb.AppendLine(XpSources(settings));
             if (settings.RequirePrerequisites)
                 sb.AppendLine("Unique skills need a level in a related upgrade first.");
@@ -473,7 +473,7 @@ namespace LethalRPG
             sb.AppendLine(Reports.RefundRule(settings, RpgState.Data));
             sb.AppendLine(Reports.FiredRule(settings, RpgState.Data));
             sb.AppendLine(Reports.ScopeRule(RpgState.Data, Reports.OnChallengeMoon()));
-            if (settings.Difficulty != RpgDifficulty.Standard)
+            if (settings.Difficulty != Difficulty.Normal)
                 sb.AppendLine($"Difficulty: {settings.Difficulty} ({Reports.DifficultyFactors(settings)}).");
             if (BalancingPresets.Describe(settings.Balancing) is { } preset)
                 sb.AppendLine(preset);

@@ -1,0 +1,49 @@
+// The start: BepInEx loads LethalRPG, the game hosts (or joins) a lobby, and each line read from
+// standard input is typed into the ship's terminal. `dotnet run --project example [-- join] [port]`.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+
+namespace LethalRPG.Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            bool join = args.Length > 0 && args[0] == "join";
+            int port = args.Length > (join ? 1 : 0) ? int.Parse(args[join ? 1 : 0]) : Lobby.DefaultPort;
+            Lobby.LoadPlugin(Path.Combine(Environment.CurrentDirectory, "example-data", join ? "client" : "host"));
+            if (join) Lobby.Join(port, "Crewmate");
+            else Lobby.Host(port, "Captain");
+
+            var lines = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null) lines.Add(line);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+
+            string tip = Lobby.Tip();
+            while (!lines.IsCompleted)
+            {
+                Engine.Frame(Lobby.FrameSeconds);
+                while (lines.TryTake(out var line))
+                {
+                    Console.WriteLine(Lobby.Type(line));
+                    Console.Write("> ");
+                }
+                if (Lobby.Tip() != tip)
+                {
+                    tip = Lobby.Tip();
+                    Console.WriteLine("[TIP] " + tip);
+                }
+                Thread.Sleep((int)(Lobby.FrameSeconds * 1000));
+            }
+            Lobby.End();
+            return 0;
+        }
+    }
+}
