@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's built-in components and assets the code touches, as plain data: Camera, Light, Animator, AudioSource, AudioClip, ParticleSystem, CanvasGroup, Material, Shader.
+// Stand-in for UnityEngine's built-in components and assets the code touches, as plain data: Camera, Light, Animator, AudioSource, ParticleSystem, CanvasGroup, Material, Shader.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -7,7 +7,6 @@ namespace UnityEngine
     public partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
 
         // The first enabled camera on an active object tagged "MainCamera".
@@ -18,38 +17,22 @@ namespace UnityEngine
     {
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public partial class Animator : Behaviour
     {
-        private readonly Dictionary<string, object> parameters = new();
+        private readonly Dictionary<string, bool> parameters = new();
 
         public void SetBool(string name, bool value) => parameters[name] = value;
-        public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v is true;
-        public void SetFloat(string name, float value) => parameters[name] = value;
-        public float GetFloat(string name) => parameters.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => parameters[name] = true;
-        public void ResetTrigger(string name) => parameters.Remove(name);
-    }
-
-    public partial class AudioClip : Object
-    {
+        public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v;
     }
 
     public partial class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
         public bool isPlaying { get; private set; }
-        // The clips handed to PlayOneShot, in order.
-        public List<AudioClip> oneShots { get; } = new();
 
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => oneShots.Add(clip);
     }
 
     public partial class ParticleSystem : Component
@@ -63,8 +46,6 @@ namespace UnityEngine
     public partial class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 
     public partial class Shader : Object
@@ -86,7 +67,6 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetFloat(string name, float value) => properties[name] = value;

@@ -30,12 +30,6 @@ namespace UnityEngine.AI
             System.Array.Copy(points, results, count);
             return count;
         }
-
-        public void ClearCorners()
-        {
-            points = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
-        }
     }
 
     public static partial class NavMesh

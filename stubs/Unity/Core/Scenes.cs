@@ -21,8 +21,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int id, string sceneName) { this.id = id; this.sceneName = sceneName; }
 
         public string name => sceneName;
-        public int handle => id;
-        public bool isLoaded => SceneManager.loaded.Contains(this);
         public bool IsValid() => id != 0;
 
         public static bool operator ==(Scene a, Scene b) => a.id == b.id;
@@ -53,13 +51,6 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => active;
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!loaded.Contains(scene)) return false;
-            active = scene;
-            return true;
-        }
-
         public static Scene CreateScene(string sceneName)
         {
             var scene = new Scene(++next, sceneName);
@@ -68,8 +59,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Engine.LoadScene(sceneName, mode);
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.transform.root.gameObject.sceneField = scene;
 
         internal static void RaiseLoaded(Scene scene, LoadSceneMode mode) => sceneLoaded?.Invoke(scene, mode);
         internal static void RaiseUnloaded(Scene scene) => sceneUnloaded?.Invoke(scene);

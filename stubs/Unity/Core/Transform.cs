@@ -19,7 +19,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => LocalPosition; set => LocalPosition = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -39,12 +38,6 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         public Vector3 TransformPoint(Vector3 point)
         {
             var local = LocalPosition + lr * Vector3.Scale(ls, point);
@@ -60,7 +53,6 @@ namespace UnityEngine
         private static float Divide(float a, float b) => b != 0f ? a / b : 0f;
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Transform parent { get => p; set => SetParent(value, true); }
         public Transform root => p == null ? this : p.root;
