@@ -21,15 +21,27 @@ namespace LethalRPG.Tests
         {
             var original = System.Console.Out;
             System.Console.SetOut(new Tee(original, console));
-            var data = Path.Combine(Path.GetTempPath(), "lethalrpg-tests-" + Environment.ProcessId);
+            data = Path.Combine(Path.GetTempPath(), "lethalrpg-tests-" + Environment.ProcessId);
             if (Directory.Exists(data)) Directory.Delete(data, true);
             Lobby.LoadPlugin(data);
         }
 
-        /// <summary>A new lobby hosted by this machine with no socket.</summary>
-        internal static void Host()
+        private static string data;
+
+        /// <summary>
+        /// A new lobby hosted by this machine with no socket. Fresh: as on a new machine, with no
+        /// saves and every setting at its default; otherwise the saves and settings stay.
+        /// </summary>
+        internal static void Host(bool fresh = true)
         {
             if (open) Lobby.End();
+            if (fresh)
+            {
+                foreach (var entry in Lobby.Plugin.Config)
+                    if (!Equals(entry.Value.BoxedValue, entry.Value.DefaultValue)) entry.Value.BoxedValue = entry.Value.DefaultValue;
+                var saves = Path.Combine(data, "saves");
+                if (Directory.Exists(saves)) Directory.Delete(saves, true);
+            }
             Lobby.Host(0, "Captain");
             open = true;
         }
