@@ -43,7 +43,7 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) => Same(a, b);
         public static bool operator !=(Object a, Object b) => !Same(a, b);
         public static implicit operator bool(Object exists) => !Same(exists, null);
-        public override bool Equals(object other) => (other is Object o || other is null) && Same(this, other as Object);
+        public override bool Equals(object other) => (other is null || other is Object) && Same(this, other as Object);
         public override int GetHashCode() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 

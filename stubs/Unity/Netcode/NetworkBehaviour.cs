@@ -17,9 +17,9 @@ namespace Unity.Netcode
 
     public partial class NetworkObject : MonoBehaviour
     {
-        public ulong NetworkObjectId { get; private set; }
-        public ulong OwnerClientId { get; private set; }
-        public bool IsSpawned { get; private set; }
+        [field: System.NonSerialized] public ulong NetworkObjectId { get; private set; }
+        [field: System.NonSerialized] public ulong OwnerClientId { get; private set; }
+        [field: System.NonSerialized] public bool IsSpawned { get; private set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
         public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
