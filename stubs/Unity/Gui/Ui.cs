@@ -1,20 +1,13 @@
 // Stand-in for UnityEngine.UI (Graphic, Image, Text): components that keep their values, nothing is drawn.
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class Graphic : MonoBehaviour
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
 
-        // The GameObject's RectTransform, added when it has a plain Transform.
-        public RectTransform rectTransform
-        {
-            get
-            {
-                var rect = GetComponent<RectTransform>();
-                return rect != null ? rect : gameObject.AddComponent<RectTransform>();
-            }
-        }
+        public RectTransform rectTransform => (RectTransform)transform;
     }
 
     public class Image : Graphic
