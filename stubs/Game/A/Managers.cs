@@ -124,7 +124,17 @@ public class GameNetworkManager : MonoBehaviour
 
     private static readonly string[] SavedValues = { "GroupCredits", "ProfitQuota", "QuotaFulfilled", "QuotaTimesFulfilled" };
 
-    private void Awake() => Instance = this;
+    // The game starts with its project-wide input actions: Interact on E.
+    private void Awake()
+    {
+        Instance = this;
+        if (UnityEngine.InputSystem.InputSystem.actions == null)
+        {
+            var actions = ScriptableObject.CreateInstance<UnityEngine.InputSystem.InputActionAsset>();
+            actions.AddActionMap("Movement").AddAction("Interact", UnityEngine.InputSystem.InputActionType.Button).AddBinding("<Keyboard>/e");
+            UnityEngine.InputSystem.InputSystem.actions = actions;
+        }
+    }
 
     public void SaveGame() => SaveGameValues();
 
