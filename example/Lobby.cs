@@ -28,19 +28,37 @@ namespace LethalRPG.Example
             Plugin = manager.AddComponent<Plugin>();
         }
 
-        /// <summary>As the game: a lobby hosted by this machine (port 0: no socket), the local player in slot 0.</summary>
-        public static void Host(int port, string username) => Open(port, username, true);
+        /// <summary>As the game: a lobby hosted by this machine (port 0: no socket), the local player in slot 0; false when the port is taken.</summary>
+        public static bool Host(int port, string username) => Open(port, username, true);
 
-        /// <summary>As the game: join the lobby hosted on this machine at the port.</summary>
-        public static void Join(int port, string username) => Open(port, username, false);
+        /// <summary>
+        /// As the game: join the lobby hosted on this machine at the port (port 0: a client with no
+        /// socket, connected at once); false when no host answered. Without a username the local player
+        /// keeps the name its slot has on the host: the stand-in does not carry the game's player values,
+        /// so the host would not know another name (and LAN records are kept by name).
+        /// </summary>
+        public static bool Join(int port, string username = null) => Open(port, username, false);
 
-        private static void Open(int port, string username, bool host)
+        private static bool Open(int port, string username, bool host)
         {
             NetworkManager.Port = port;
             var network = Make<NetworkManager>("NetworkManager");
-            if (host) network.StartHost();
-            else network.StartClient();
-            Make<GameNetworkManager>("GameNetworkManager");
+            bool started = host ? network.StartHost() : network.StartClient();
+            // As the game, a client loads the ship only once the host has let it in.
+            while (started && !host && network.IsListening && !network.IsConnectedClient)
+            {
+                Engine.Frame(FrameSeconds);
+                System.Threading.Thread.Sleep((int)(FrameSeconds * 1000));
+            }
+            if (!started || !network.IsConnectedClient)
+            {
+                End();
+                return false;
+            }
+            // A LAN lobby (127.0.0.1): players are known by their names, the host keeps the save.
+            var game = Make<GameNetworkManager>("GameNetworkManager");
+            game.isHostingGame = host;
+            game.disableSteam = true;
             Make<QuickMenuManager>("QuickMenu");
             Make<HUDManager>("HUDManager");
             Make<TimeOfDay>("TimeOfDay");
@@ -51,7 +69,8 @@ namespace LethalRPG.Example
             // The next frame runs StartOfRound.Start and Terminal.Start, as the scene's first frame does.
             Engine.Frame(FrameSeconds);
             var local = round.localPlayerController;
-            if (local != null) local.playerUsername = username;
+            if (local != null && username != null) local.playerUsername = username;
+            return true;
         }
 
         private static T Make<T>(string name) where T : Component

@@ -15,8 +15,11 @@ namespace LethalRPG.Example
             bool join = args.Length > 0 && args[0] == "join";
             int port = args.Length > (join ? 1 : 0) ? int.Parse(args[join ? 1 : 0]) : Lobby.DefaultPort;
             Lobby.LoadPlugin(Path.Combine(Environment.CurrentDirectory, "example-data", join ? "client" : "host"));
-            if (join) Lobby.Join(port, "Crewmate");
-            else Lobby.Host(port, "Captain");
+            if (join ? !Lobby.Join(port) : !Lobby.Host(port, "Captain"))
+            {
+                Console.Error.WriteLine(join ? $"No lobby answered on 127.0.0.1:{port}." : $"Cannot host on 127.0.0.1:{port}.");
+                return 1;
+            }
 
             var lines = new BlockingCollection<string>();
             new Thread(() =>
@@ -30,6 +33,11 @@ namespace LethalRPG.Example
             while (!lines.IsCompleted)
             {
                 Engine.Frame(Lobby.FrameSeconds);
+                if (join && !Unity.Netcode.NetworkManager.Singleton.IsListening)
+                {
+                    Console.WriteLine("The host closed the lobby.");
+                    break;
+                }
                 while (lines.TryTake(out var line))
                 {
                     Console.WriteLine(Lobby.Type(line));
