@@ -91,6 +91,13 @@ namespace LethalRPG.Example
             return terminal.screenText.text;
         }
 
+        /// <summary>The ship terminal's screen now (an answer from the host can change it after Type).</summary>
+        public static string Screen()
+        {
+            var terminal = Object.FindObjectOfType<Terminal>();
+            return terminal == null ? "" : terminal.screenText.text;
+        }
+
         /// <summary>The HUD's current tip, header and body.</summary>
         public static string Tip()
         {

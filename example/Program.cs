@@ -30,6 +30,7 @@ namespace LethalRPG.Example
             }) { IsBackground = true }.Start();
 
             string tip = Lobby.Tip();
+            string screen = Lobby.Screen();
             while (!lines.IsCompleted)
             {
                 Engine.Frame(Lobby.FrameSeconds);
@@ -40,7 +41,12 @@ namespace LethalRPG.Example
                 }
                 while (lines.TryTake(out var line))
                 {
-                    Console.WriteLine(Lobby.Type(line));
+                    Console.WriteLine(screen = Lobby.Type(line));
+                    Console.Write("> ");
+                }
+                if (Lobby.Screen() != screen)
+                {
+                    Console.WriteLine(screen = Lobby.Screen());
                     Console.Write("> ");
                 }
                 if (Lobby.Tip() != tip)
