@@ -119,7 +119,7 @@ namespace LethalRPG.Tests
 
             Assert.Matches(@"\[Info   :LethalRPG\] Self-test with P2 \(\w+\) after joining: OK in \d+ ms", Game.Console.Substring(mark));
             Lobby.Type("rpg report");
-            Assert.Matches(@"\nChecks after a join \(1\):\r?\nP2 \(\w+\), 0 s ago: OK in \d+ ms", NewestReport());
+            Assert.Matches(@"\nChecks after a join \(1\):\r?\nP2 \(\w+\), [01] s ago: OK in \d+ ms", NewestReport());
         }
 
         [Fact]

@@ -1,0 +1,435 @@
+// Issue 8, jobs E1-E5: buying, refunds, builds, the quota payout and XP from play, on the host,
+// driven through the terminal, the network messages and the game's own methods.
+using System.Linq;
+using GameNetcodeStuff;
+using LethalRPG.Example;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace LethalRPG.Tests
+{
+    public class EconomyTests
+    {
+        // ---- E1: buying ----
+
+        [Fact]
+        public void BuyingOneNOrMaxLevelsAtTheTerminalSpendsTheBudget()
+        {
+            var host = Host();
+            RpgServer.GiveBudget(host, 500);
+
+            Assert.Contains("Stamina upgraded to level 1 for $50.", Lobby.Type("rpg buy stamina"));
+            Assert.Contains("Stamina upgraded from level 1 to 3.", Lobby.Type("rpg buy stamina 2"));
+            // $169 for level 4 leaves $94, which does not pay the $253 of level 5.
+            Assert.Contains("Stamina upgraded from level 3 to 4. Stopped: Not enough budget. Stamina costs $253, you have $94.",
+                Lobby.Type("rpg buy stamina max"));
+            Assert.Equal(4, P(host).GetLevel(UpgradeType.Stamina));
+            Assert.Equal(94, P(host).Budget);
+            Assert.Equal(["stamina", "stamina", "stamina", "stamina"], P(host).BuildOrder);
+        }
+
+        [Fact]
+        public void GroupCreditsPayASplitPriceAndTakeTheRefund()
+        {
+            var host = Host();
+            Join(1);
+            Plugin.Cfg.Currency.Value = CurrencyMode.GroupCredits;
+            Plugin.Cfg.SplitUpgradePrices.Value = true;
+            Terminal.groupCredits = 100;
+
+            Assert.Contains("Stamina upgraded to level 1 for $25 (1/2 of $50).", Lobby.Type("rpg buy stamina"));
+            Assert.Equal(75, Terminal.groupCredits);
+            Assert.Equal(0, P(host).Budget);
+            // Half of the $25 paid goes back to the group credits, not into a budget.
+            Assert.Contains("All upgrades reset. Refunded $12 and 0 XP.", Lobby.Type("rpg refund confirm"));
+            Assert.Equal(87, Terminal.groupCredits);
+            Assert.Equal(0, P(host).Budget);
+        }
+
+        [Fact]
+        public void UniqueSkillsArePaidWithXpOrWithMoneyAsTheHostSays()
+        {
+            var host = Host();
+            Plugin.Cfg.RequirePrerequisites.Value = false;
+            RpgServer.AddXp(host, 20, XpSource.Debug);
+            RpgServer.GiveBudget(host, 200);
+
+            Assert.Contains("Wristwatch learned for 15 XP.", Lobby.Type("rpg buy wristwatch"));
+            Assert.Equal((5, 200), (P(host).Xp, P(host).Budget));
+
+            Plugin.Cfg.UniqueCurrency.Value = UniqueSkillCurrency.Money;
+            Assert.Contains("Compass learned for $150.", Lobby.Type("rpg buy compass"));
+            Assert.Equal((5, 50), (P(host).Xp, P(host).Budget));
+            Assert.Equal(1, P(host).GetLevel(UpgradeType.Compass));
+            // A skill paid with money is saved with the game at once.
+            Assert.Contains("compass", SaveFiles.Read(GameNetworkManager.Instance.currentSaveFileName, RpgServer.SaveKey));
+        }
+
+        [Fact]
+        public void BuyRefusesWhatTheShipDoesNotAllow()
+        {
+            var host = Host();
+            RpgServer.GiveBudget(host, 1000);
+            RpgServer.AddXp(host, 100, XpSource.Debug);
+            Setting("1. Body: Climber", "Enabled").BoxedValue = false;
+            Lobby.Type("rpg buy jump max");
+
+            Assert.Contains("!! Climber is disabled on this ship.", Lobby.Type("rpg buy climber"));
+            Assert.Contains("!! Jump is already at max level.", Lobby.Type("rpg buy jump"));
+            Assert.Contains("!! Wristwatch needs Electrician 1 first.", Lobby.Type("rpg buy wristwatch"));
+            Assert.Equal(0, P(host).GetLevel(UpgradeType.Climber));
+            Assert.Equal(0, P(host).GetLevel(UpgradeType.Wristwatch));
+            Assert.Equal((1000 - 40 - 60 - 90, 100), (P(host).Budget, P(host).Xp));
+        }
+
+        [Fact]
+        public void BuyRefusesWhatCannotBePaid()
+        {
+            var host = Host();
+            Plugin.Cfg.RequirePrerequisites.Value = false;
+            RpgServer.GiveBudget(host, 49);
+            RpgServer.AddXp(host, 14, XpSource.Debug);
+
+            Assert.Contains("!! Not enough budget. Stamina costs $50, you have $49.", Lobby.Type("rpg buy stamina"));
+            Assert.Contains("!! Not enough XP. Wristwatch costs 15 XP, you have 14 XP.", Lobby.Type("rpg buy wristwatch"));
+            Plugin.Cfg.Currency.Value = CurrencyMode.GroupCredits;
+            Terminal.groupCredits = 49;
+            Assert.Contains("!! Not enough credits. Stamina costs $50, the crew has $49.", Lobby.Type("rpg buy stamina"));
+            Assert.Equal((49, 14, 49), (P(host).Budget, P(host).Xp, Terminal.groupCredits));
+            Assert.Equal(0, P(host).GetLevel(UpgradeType.Stamina) + P(host).GetLevel(UpgradeType.Wristwatch));
+        }
+
+        [Fact]
+        public void BuyRefusesWhileTheTimeIsWrong()
+        {
+            var host = Host();
+            Plugin.Cfg.RequirePrerequisites.Value = false;
+
+            // A client whose profile has not arrived cannot learn a skill yet.
+            var client = Join(1, profile: false);
+            RpgServer.AddXp(client, 50, XpSource.Debug);
+            Deliver(RpgNetwork.MsgBuy, 1, "wristwatch");
+            Assert.Equal("0Your skills are still loading. Try again in a moment.", LastReply(1));
+            Assert.Equal(0, P(client).GetLevel(UpgradeType.Wristwatch));
+
+            // Someone else at the terminal: credits are not spent from the skill menu.
+            Plugin.Cfg.Currency.Value = CurrencyMode.GroupCredits;
+            Terminal.groupCredits = 500;
+            Terminal.placeableObject.inUse = true;
+            client.inSpecialInteractAnimation = true;
+            client.currentTriggerInAnimationWith = Terminal.GetComponent<InteractTrigger>();
+            RpgClient.Submit(host, "stamina", false, out var ok, out var message);
+            Assert.False(ok);
+            Assert.Equal("Someone is using the terminal. Buy there or wait a moment.", message);
+            Assert.Equal(500, Terminal.groupCredits);
+
+            // Skills paid with money are only sold in orbit.
+            Plugin.Cfg.UniqueCurrency.Value = UniqueSkillCurrency.Money;
+            StartOfRound.Instance.StartGame();
+            Assert.Contains("!! Skills paid with money can only be learned in orbit.", Lobby.Type("rpg buy compass"));
+            Assert.Equal((500, 0), (Terminal.groupCredits, P(host).GetLevel(UpgradeType.Compass)));
+        }
+
+        // ---- E2: refunds ----
+
+        [Fact]
+        public void RefundGivesBackTheRefundPercentOfWhatWasPaid()
+        {
+            var host = Host();
+            Plugin.Cfg.RequirePrerequisites.Value = false;
+            Plugin.Cfg.RefundPercent.Value = 80;
+            RpgServer.GiveBudget(host, 200);
+            RpgServer.AddXp(host, 20, XpSource.Debug);
+            Lobby.Type("rpg buy stamina 2");
+            Lobby.Type("rpg buy wristwatch");
+            Assert.Equal((75, 5), (P(host).Budget, P(host).Xp));
+
+            Assert.Contains("$100 and 12 XP.", Lobby.Type("rpg refund"));
+            Assert.Equal(2, P(host).GetLevel(UpgradeType.Stamina));
+            Assert.Contains("All upgrades reset. Refunded $100 and 12 XP.", Lobby.Type("rpg refund confirm"));
+            Assert.Equal((175, 17), (P(host).Budget, P(host).Xp));
+            Assert.Equal(0, P(host).GetLevel(UpgradeType.Stamina) + P(host).GetLevel(UpgradeType.Wristwatch));
+            Assert.Equal((0, 0), (P(host).SpentMoney, P(host).SpentXp));
+            Assert.Contains("!! You have no upgrades to refund.", Lobby.Type("rpg refund confirm"));
+        }
+
+        [Fact]
+        public void ATeamRefundGivesBackOnlyTheOwnSkills()
+        {
+            var host = Host();
+            Plugin.Cfg.RequirePrerequisites.Value = false;
+            Plugin.Cfg.Ownership.Value = UpgradeOwnership.Team;
+            RpgServer.GiveBudget(host, 100);
+            RpgServer.AddXp(host, 20, XpSource.Debug);
+            Assert.Contains("Stamina upgraded to level 1 for the whole crew for $50.", Lobby.Type("rpg buy stamina"));
+            Lobby.Type("rpg buy wristwatch");
+
+            Assert.Contains("Your skills were reset. Refunded 7 XP. Team upgrades stay.", Lobby.Type("rpg refund confirm"));
+            Assert.Equal((1, 50), (RpgState.Data.Team.GetLevel(UpgradeType.Stamina), RpgState.Data.Team.Budget));
+            Assert.Equal((0, 12), (P(host).GetLevel(UpgradeType.Wristwatch), P(host).Xp));
+        }
+
+        [Fact]
+        public void ASaveScopeRefundKeepsTheSkillsThatComeFromTheProfile()
+        {
+            Game.Host();
+            Plugin.Cfg.ProgressScope.Value = ProgressScope.Save;
+            Plugin.Cfg.SaveScopedSkills.Value = SaveScopedSkills.Unique;
+            Plugin.Cfg.RequirePrerequisites.Value = false;
+            Game.Host(fresh: false);
+            Engine.Run(2);
+            var client = Join(1, skills: "huntersense");
+            Assert.Equal(1, P(client).GetLevel(UpgradeType.HunterSense));
+            RpgServer.AddXp(client, 20, XpSource.Debug);
+            Deliver(RpgNetwork.MsgBuy, 1, "wristwatch");
+
+            Deliver(RpgNetwork.MsgBuy, 1, "*refund");
+            Assert.StartsWith("1All upgrades and the skills of this save reset. Refunded $0 and 7 XP.", LastReply(1));
+            Assert.Equal((0, 1, 12), (P(client).GetLevel(UpgradeType.Wristwatch), P(client).GetLevel(UpgradeType.HunterSense), P(client).Xp));
+        }
+
+        // ---- E3: builds ----
+
+        [Fact]
+        public void RebuyStopsAtTheFirstStepItCannotPay()
+        {
+            var host = Host();
+            Plugin.Cfg.RefundPercent.Value = 0;
+            RpgServer.GiveBudget(host, 140);
+            Lobby.Type("rpg buy stamina");
+            Lobby.Type("rpg buy agility");
+            Lobby.Type("rpg buy climber");
+            Assert.Contains("Build saved: Stamina 1, Agility 1, Climber 1.", Lobby.Type("rpg build save"));
+            Lobby.Type("rpg refund confirm");
+
+            RpgServer.GiveBudget(host, 85);
+            // Climber ($30) would fit the $35 left, but the build stops at Agility ($60).
+            Assert.Contains("Rebuilt: Stamina +1. Next: Not enough budget. Agility costs $60, you have $35.", Lobby.Type("rpg rebuy"));
+            Assert.Equal((1, 0, 0), (P(host).GetLevel(UpgradeType.Stamina), P(host).GetLevel(UpgradeType.Agility), P(host).GetLevel(UpgradeType.Climber)));
+            Assert.Equal(35, P(host).Budget);
+        }
+
+        [Fact]
+        public void AutoRebuyBuysTheSavedBuildWhenAPayoutArrives()
+        {
+            var host = Host();
+            Plugin.Cfg.RefundPercent.Value = 0;
+            RpgServer.GiveBudget(host, 125);
+            Lobby.Type("rpg buy stamina 2");
+            Lobby.Type("rpg build save");
+            Lobby.Type("rpg refund confirm");
+            Assert.Contains("Auto rebuy is on", Lobby.Type("rpg rebuy auto"));
+
+            // The last day of the quota ends with $300 above it.
+            Terminal.groupCredits = 1000;
+            StartOfRound.Instance.StartGame();
+            TimeOfDay.Instance.daysUntilDeadline = 0;
+            TimeOfDay.Instance.quotaFulfilled = TimeOfDay.Instance.profitQuota + 300;
+            StartOfRound.Instance.EndOfGame();
+            Assert.Equal(2, P(host).GetLevel(UpgradeType.Stamina));
+            Assert.Equal(150 - 125, P(host).Budget);
+            Assert.Equal(850, Terminal.groupCredits);
+            Engine.Run(110);
+            Assert.Contains("Rebuilt: Stamina +2.", Lobby.Tip());
+        }
+
+        // ---- E4: the quota payout ----
+
+        [Fact]
+        public void TheQuotaSurplusIsSplitByContribution()
+        {
+            var host = Host();
+            var client = Join(1);
+            Terminal.groupCredits = 1000;
+            StartOfRound.Instance.StartGame();
+            Sell(host, 300);
+            Sell(client, 100);
+
+            CompleteQuota(surplus: 800);
+            // Half of the $800 surplus, split 3:1, out of the group credits.
+            Assert.Equal((300, 100), (P(host).Budget, P(client).Budget));
+            Assert.Equal(600, Terminal.groupCredits);
+            // Scrap XP (2 per $100) and the quota's 10 XP.
+            Assert.Equal((6 + 10, 2 + 10), (P(host).Xp, P(client).Xp));
+            Assert.Equal((0, 0), (P(host).Contribution, P(client).Contribution));
+        }
+
+        [Theory]
+        [InlineData(ShareSplit.Even, UpgradeOwnership.Individual, true, 1000, 100, 100, 0, 800)]
+        [InlineData(ShareSplit.FullShareEach, UpgradeOwnership.Individual, true, 1000, 200, 200, 0, 800)]
+        [InlineData(ShareSplit.Even, UpgradeOwnership.Individual, true, 50, 25, 25, 0, 0)]
+        [InlineData(ShareSplit.Even, UpgradeOwnership.Individual, false, 50, 100, 100, 0, 50)]
+        [InlineData(ShareSplit.ByContribution, UpgradeOwnership.Team, true, 1000, 0, 0, 200, 800)]
+        public void TheSurplusGoesWhereTheSettingsSay(ShareSplit split, UpgradeOwnership ownership, bool fromCredits, int credits,
+            int hostShare, int clientShare, int team, int creditsLeft)
+        {
+            var host = Host();
+            var client = Join(1);
+            Plugin.Cfg.Split.Value = split;
+            Plugin.Cfg.Ownership.Value = ownership;
+            Plugin.Cfg.TakeShareFromGroupCredits.Value = fromCredits;
+            Terminal.groupCredits = credits;
+            StartOfRound.Instance.StartGame();
+            Sell(host, 300);
+            Sell(client, 100);
+
+            CompleteQuota(surplus: 400);
+            Assert.Equal((hostShare, clientShare, team), (P(host).Budget, P(client).Budget, RpgState.Data.Team.Budget));
+            Assert.Equal(creditsLeft, Terminal.groupCredits);
+        }
+
+        // ---- E5: XP from play ----
+
+        [Fact]
+        public void AKillGivesXpToTheLastHitterOnly()
+        {
+            var host = Host();
+            var client = Join(1);
+            StartOfRound.Instance.StartGame();
+            var enemy = Enemy(power: 3);
+
+            enemy.HitEnemy(1, client);
+            Engine.Run(20);
+            enemy.HitEnemy(2, host);
+            Assert.True(enemy.isEnemyDead);
+            Assert.Equal(0, P(host).Xp);
+            Engine.Run(25);
+            // XpPerKill 2 times the power level 3, once the kill has settled.
+            Assert.Equal((6, 0), (P(host).Xp, P(client).Xp));
+            Assert.Contains("+6 XP", StatusLine());
+        }
+
+        [Fact]
+        public void KillsAfterAStaleHitOrOfADaytimeEnemyGiveNoXp()
+        {
+            var host = Host();
+            StartOfRound.Instance.StartGame();
+            var stale = Enemy(power: 3);
+            stale.HitEnemy(1, host);
+            Engine.Run(205);
+            stale.KillEnemy();
+
+            var daytime = Enemy(power: 3);
+            daytime.enemyType.isDaytimeEnemy = true;
+            daytime.HitEnemy(3, host);
+
+            Engine.Run(25);
+            Assert.Equal(0, P(host).Xp);
+        }
+
+        [Fact]
+        public void ADayGivesScrapSurvivalAndRankXpTimesTheGainFactorAndReportsIt()
+        {
+            var host = Host();
+            var client = Join(1);
+            Plugin.Cfg.Difficulty.Value = Difficulty.Easy;
+            StartOfRound.Instance.StartGame();
+            Sell(host, 200);
+            Sell(client, 200);
+            client.isPlayerDead = true;
+
+            StartOfRound.Instance.EndOfGame();
+            // Easy: 1.5 times scrap 4, survival 2 and the game's rank 10.
+            Assert.Equal(6 + 3 + 15, P(host).Xp);
+            // The dead client gets only its scrap XP.
+            Assert.Equal(6, P(client).Xp);
+            Engine.Run(110);
+            Assert.Contains("+24 XP (rank 15, scrap 6, survived 3)", Lobby.Tip());
+        }
+
+        [Fact]
+        public void RankXpFromAClientCountsOncePerDayAndAtMostAHundred()
+        {
+            Host();
+            var client = Join(1);
+            Deliver(RpgNetwork.MsgXp, 1, "250");
+            Deliver(RpgNetwork.MsgXp, 1, "10");
+            Assert.Equal(100, P(client).Xp);
+        }
+
+        [Fact]
+        public void XpEarnedBeforeTheProfileArrivesIsAddedOnTopOfIt()
+        {
+            Host();
+            var client = Join(1, profile: false);
+            StartOfRound.Instance.StartGame();
+            Sell(client, 500);
+            StartOfRound.Instance.EndOfGame();
+            Assert.Equal((10, 10), (P(client).Xp, P(client).PendingXp));
+
+            Deliver(RpgNetwork.MsgProfile, 1, RpgJson.ToWire(new PlayerProfile { Xp = 40 }));
+            Assert.Equal((50, 0), (P(client).Xp, P(client).PendingXp));
+            Assert.True(P(client).ProfileLoaded);
+        }
+
+        // ---- helpers ----
+
+        private static Terminal Terminal => Object.FindObjectOfType<Terminal>();
+
+        private static PlayerProgress P(PlayerControllerB player) => RpgState.ProgressOf(player);
+
+        /// <summary>A fresh lobby whose host's profile has been applied.</summary>
+        private static PlayerControllerB Host()
+        {
+            Game.Host();
+            Engine.Run(2);
+            return StartOfRound.Instance.localPlayerController;
+        }
+
+        /// <summary>A client with LethalRPG joins: hello, then (unless not yet) its profile.</summary>
+        private static PlayerControllerB Join(ulong id, bool profile = true, string skills = null)
+        {
+            NetworkManager.Singleton.AddRemoteClient(id);
+            Deliver(RpgNetwork.MsgRequestSync, id, RpgNetwork.Hello);
+            if (profile)
+            {
+                var record = new PlayerProfile();
+                if (skills != null) record.UniqueSkills[skills] = 1;
+                Deliver(RpgNetwork.MsgProfile, id, RpgJson.ToWire(record));
+            }
+            return RpgState.PlayerForClient(id);
+        }
+
+        private static void Deliver(string message, ulong from, string text)
+        {
+            using var writer = new FastBufferWriter(256, Allocator.Temp, 1024 * 1024);
+            writer.WriteValueSafe(text);
+            Assert.True(NetworkManager.Singleton.CustomMessagingManager.Deliver(message, from, writer));
+        }
+
+        private static string LastReply(ulong client) => NetworkManager.Singleton.CustomMessagingManager.Sent
+            .Last(m => m.Name == RpgNetwork.MsgBuyResult && m.ClientId == client).ReadString();
+
+        private static BepInEx.Configuration.ConfigEntryBase Setting(string section, string key) =>
+            Lobby.Plugin.Config.First(e => e.Key.Section == section && e.Key.Key == key).Value;
+
+        /// <summary>Scrap the player sold today, as the game's end-of-round stats count it.</summary>
+        private static void Sell(PlayerControllerB player, int value)
+        {
+            var round = StartOfRound.Instance;
+            round.gameStats.allPlayerStats[System.Array.IndexOf(round.allPlayerScripts, player)].profitable += value;
+        }
+
+        /// <summary>The quota is met with a surplus and the game sets the next one.</summary>
+        private static void CompleteQuota(int surplus)
+        {
+            var time = TimeOfDay.Instance;
+            time.quotaFulfilled = time.profitQuota + surplus;
+            time.SetNewProfitQuota();
+        }
+
+        private static EnemyAI Enemy(float power)
+        {
+            var enemy = new GameObject("Enemy").AddComponent<EnemyAI>();
+            enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+            enemy.enemyType.enemyName = "Hoarding bug";
+            enemy.enemyType.PowerLevel = power;
+            return enemy;
+        }
+
+        private static string StatusLine() =>
+            Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Where(t => t.name == "LethalRPG Status").Select(t => t.text).FirstOrDefault() ?? "";
+    }
+}
