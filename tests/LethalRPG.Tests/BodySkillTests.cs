@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using LethalRPG.Example;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -29,9 +28,9 @@ namespace LethalRPG.Tests
         [Fact]
         public void StaminaEndsExhaustionAtALowerMeter()
         {
-            var player = Host();
+            var player = Game.Host();
             Assert.True(Exhausted(player, 0.175f));
-            Buy("stamina 5");
+            Game.Own("stamina 5");
             // Update reads 0.175 as 0.1 + 0.075 × 1.75, above the 0.2 the game waits for.
             Assert.False(Exhausted(player, 0.175f));
         }
@@ -39,21 +38,21 @@ namespace LethalRPG.Tests
         [Fact]
         public void RecoveryRefillsTheMeterFaster()
         {
-            var player = Host();
+            var player = Game.Host();
             Assert.Equal(0.5f + Dt / 15f, Rest(player), 4);
-            Buy("recovery 1");
+            Game.Own("recovery 1");
             Assert.Equal(0.5f + Dt / 15f * 1.2f, Rest(player), 4);
         }
 
         [Fact]
         public void AdrenalineLetsACriticallyInjuredPlayerSprintFreeWithoutALimp()
         {
-            var player = Host();
+            var player = Game.Host();
             var (moved, meter) = SprintHurt(player);
             Assert.Equal(4.6f * 2.25f * 0.6f * Dt, moved, 3);
             Assert.True(meter < 1f);
 
-            Buy("recovery 2", "adrenaline");
+            Game.Own("recovery 2", "adrenaline");
             (moved, meter) = SprintHurt(player);
             // No limp, +20% speed, and no stamina cost.
             Assert.Equal(4.6f * 1.2f * 2.25f * Dt, moved, 3);
@@ -65,10 +64,10 @@ namespace LethalRPG.Tests
         [Fact]
         public void StrengthLightensTheLoad()
         {
-            var player = Host();
+            var player = Game.Host();
             player.carryWeight = 2f;
             Assert.Equal(4.6f / 2f * Dt, Walk(player), 4);
-            Buy("strength 1");
+            Game.Own("strength 1");
             Assert.Equal(4.6f / 1.88f * Dt, Walk(player), 4);
             Assert.Equal(2f, player.carryWeight);
         }
@@ -78,12 +77,12 @@ namespace LethalRPG.Tests
         [Fact]
         public void VitalityRaisesTheHealthCapAndKeepsItThroughAHit()
         {
-            var player = Host();
+            var player = Game.Host();
             StartOfRound.Instance.StartGame();
             player.DamagePlayer(10);
             Assert.Equal(90, player.health);
 
-            Buy("vitality 1");
+            Game.Own("vitality 1");
             // The cap went from 100 to 120 and the health moved up with it.
             Assert.Equal(110, player.health);
             // The game clamps the 105 left to its own 100; Vitality gives back what its cap allows.
@@ -94,13 +93,13 @@ namespace LethalRPG.Tests
         [Fact]
         public void SecondWindLeavesHealthAfterALethalHit()
         {
-            var player = Host();
+            var player = Game.Host();
             StartOfRound.Instance.StartGame();
             player.DamagePlayer(200, true, true, CauseOfDeath.Mauling);
             Assert.True(player.isPlayerDead);
 
             StartOfRound.Instance.ReviveDeadPlayers();
-            Buy("vitality 3", "second wind");
+            Game.Own("vitality 3", "second wind");
             player.DamagePlayer(300, true, true, CauseOfDeath.Mauling);
             Assert.False(player.isPlayerDead);
             Assert.Equal(1, player.health);
@@ -109,8 +108,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void SecondWindTurnsListedKillsIntoHitsOncePerDay()
         {
-            var player = Host();
-            Buy("vitality 3", "second wind");
+            var player = Game.Host();
+            Game.Own("vitality 3", "second wind");
             StartOfRound.Instance.StartGame();
 
             player.KillPlayer(Vector3.zero, true, CauseOfDeath.Kicking);
@@ -133,13 +132,13 @@ namespace LethalRPG.Tests
         [Fact]
         public void BlastShieldTurnsABlastIntoDamage()
         {
-            var player = Host();
+            var player = Game.Host();
             StartOfRound.Instance.StartGame();
             player.KillPlayer(Vector3.zero, true, CauseOfDeath.Blast);
             Assert.True(player.isPlayerDead);
 
             StartOfRound.Instance.ReviveDeadPlayers();
-            Buy("vitality 5", "second wind", "blast shield");
+            Game.Own("vitality 5", "second wind", "blast shield");
             Assert.Equal(200, player.health);
             player.KillPlayer(Vector3.zero, true, CauseOfDeath.Blast);
             Assert.False(player.isPlayerDead);
@@ -151,12 +150,12 @@ namespace LethalRPG.Tests
         [Fact]
         public void InventoryAddsSlotsTheHudShowsAndThePlayerCanScrollTo()
         {
-            var player = Host();
+            var player = Game.Host();
             var hud = HUDManager.Instance;
             Assert.Equal(4, player.ItemSlots.Length);
             Assert.Equal(0, Scroll(player, 3));
 
-            Buy("inventory 2");
+            Game.Own("inventory 2");
             Assert.Equal(6, player.ItemSlots.Length);
             Assert.Equal(6, hud.itemSlotIconFrames.Length);
             Assert.Equal(6, hud.itemSlotIcons.Length);
@@ -174,7 +173,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void SwitchingPastTheLastSlotGrowsTheSlotsFirst()
         {
-            var player = Host();
+            var player = Game.Host();
             NetworkManager.Singleton.AddRemoteClient(1);
             var other = StartOfRound.Instance.allPlayerScripts[1];
             // The host hears that P2 selected slot 6 before it knows P2's slot count.
@@ -190,9 +189,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void ALateJoinerMakesRoomForItemsHeldInExtraSlots()
         {
-            Host();
-            Lobby.End();
-            Lobby.Join(0, "Joiner");
+            Game.JoinAsClient("Joiner");
             var round = StartOfRound.Instance;
             var item = Item("Bell");
             item.NetworkObject.Spawn();
@@ -206,9 +203,9 @@ namespace LethalRPG.Tests
         [Fact]
         public void ALeaversSlotGoesBackToFour()
         {
-            Host();
-            var other = Crewmate();
-            BuyFor("2", "inventory 2");
+            Game.Host();
+            var other = Game.Join(1);
+            Game.OwnFor("2", "inventory 2");
             Assert.Equal(6, other.ItemSlots.Length);
 
             NetworkManager.Singleton.RemoveRemoteClient(1);
@@ -218,8 +215,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void AnInventoryModInTheLobbyBlocksTheUpgrade()
         {
-            var player = Host();
-            Crewmate("HotbarPlus");
+            var player = Game.Host();
+            Game.Join(1, hello: RpgNetwork.Hello + " inventory=HotbarPlus");
             Plugin.Cfg.DebugCommands.Value = true;
             Lobby.Type("rpg debug budget 100000");
             Assert.StartsWith("!! ", Lobby.Type("rpg buy inventory"));
@@ -236,9 +233,9 @@ namespace LethalRPG.Tests
         [Fact]
         public void AgilityRaisesMovementSpeed()
         {
-            var player = Host();
+            var player = Game.Host();
             Assert.Equal(4.6f * Dt, Walk(player), 4);
-            Buy("agility 1");
+            Game.Own("agility 1");
             Assert.Equal(4.6f * 1.05f, player.movementSpeed, 4);
             Assert.Equal(4.6f * 1.05f * Dt, Walk(player), 4);
         }
@@ -246,8 +243,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void CrouchWalkSpeedsUpOnlyWhileCrouching()
         {
-            var player = Host();
-            Buy("crouch walk 1");
+            var player = Game.Host();
+            Game.Own("crouch walk 1");
             Assert.Equal(4.6f * Dt, Walk(player), 4);
             player.isCrouching = true;
             Assert.Equal(4.6f * 1.1f * Dt, Walk(player), 4);
@@ -258,30 +255,30 @@ namespace LethalRPG.Tests
         [Fact]
         public void JumpRaisesJumpForce()
         {
-            var player = Host();
+            var player = Game.Host();
             Assert.Equal(13f, player.jumpForce);
-            Buy("jump 1");
+            Game.Own("jump 1");
             Assert.Equal(13f * 1.06f, player.jumpForce, 4);
         }
 
         [Fact]
         public void ClimberRaisesClimbSpeed()
         {
-            var player = Host();
+            var player = Game.Host();
             Assert.Equal(4f, player.climbSpeed);
-            Buy("climber 1");
+            Game.Own("climber 1");
             Assert.Equal(4f * 1.2f, player.climbSpeed, 4);
         }
 
         [Fact]
         public void LongReachGrabsAnItemBeyondTheGamesReach()
         {
-            var player = Host();
+            var player = Game.Host();
             Item("Bottle", new Vector3(0f, 1.6f, 3.3f));
             player.BeginGrabObject();
             Assert.False(player.isGrabbingObjectAnimation);
 
-            Buy("long reach 1");
+            Game.Own("long reach 1");
             Assert.Equal(3f * 1.15f, player.grabDistance, 4);
             player.BeginGrabObject();
             Assert.True(player.isGrabbingObjectAnimation);
@@ -290,10 +287,10 @@ namespace LethalRPG.Tests
         [Fact]
         public void NightOwlBrightensNightVision()
         {
-            var player = Host();
-            Buy("nerves 2");
+            var player = Game.Host();
+            Game.Own("nerves 2");
             Assert.Equal(1f, player.nightVision.intensity);
-            Buy("night owl");
+            Game.Own("night owl");
             Assert.Equal(4f, player.nightVision.intensity, 4);
             Assert.Equal(17.5f, player.nightVision.range, 4);
         }
@@ -303,13 +300,13 @@ namespace LethalRPG.Tests
         [Fact]
         public void PackmuleLetsAPlayerScrollAwayFromATwoHandedItem()
         {
-            var player = Host();
+            var player = Game.Host();
             var crate = Item("Crate", twoHanded: true);
             player.SwitchToItemSlot(0, crate);
             Engine.Run(10, Dt);
             Assert.Equal(0, Scroll(player, 0));
 
-            Buy("strength 3", "packmule");
+            Game.Own("strength 3", "packmule");
             Assert.Equal(1, Scroll(player, 0));
         }
 
@@ -318,13 +315,13 @@ namespace LethalRPG.Tests
         [Fact]
         public void SneakShortensHowFarFootstepsAreHeard()
         {
-            var player = Host();
+            var player = Game.Host();
             var ear = Ear(16f);
             player.PlayFootstepLocal();
             player.PlayFootstepServer();
             Assert.Equal(2, ear.Heard);
 
-            Buy("sneak 1");
+            Game.Own("sneak 1");
             // 17 m × 0.88 is under 16 m.
             player.PlayFootstepLocal();
             player.PlayFootstepServer();
@@ -334,13 +331,13 @@ namespace LethalRPG.Tests
         [Fact]
         public void GhostStepSilencesCrouchedFootsteps()
         {
-            var player = Host();
+            var player = Game.Host();
             var ear = Ear(1f);
             player.isCrouching = true;
             player.PlayFootstepLocal();
             Assert.Equal(1, ear.Heard);
 
-            Buy("crouch walk 2", "ghost step");
+            Game.Own("crouch walk 2", "ghost step");
             player.PlayFootstepLocal();
             player.PlayFootstepServer();
             Assert.Equal(1, ear.Heard);
@@ -354,12 +351,12 @@ namespace LethalRPG.Tests
         [Fact]
         public void LungsMakeTheBreathLastLonger()
         {
-            var player = Host();
+            var player = Game.Host();
             player.isUnderwater = true;
             Engine.Frame(Dt);
             Assert.Equal(1f - Dt / 12f, player.drowningTimer, 5);
 
-            Buy("lungs 1");
+            Game.Own("lungs 1");
             player.drowningTimer = 1f;
             Engine.Frame(Dt);
             Assert.Equal(1f - Dt / 15f, player.drowningTimer, 5);
@@ -370,12 +367,12 @@ namespace LethalRPG.Tests
         [Fact]
         public void NervesSlowTheRiseOfFear()
         {
-            var player = Host();
+            var player = Game.Host();
             player.isInsideFactory = true;
             Engine.Frame(Dt);
             Assert.Equal(Dt * 0.2f, player.insanityLevel, 5);
 
-            Buy("nerves 1");
+            Game.Own("nerves 1");
             player.insanityLevel = 0f;
             Engine.Frame(Dt);
             Assert.Equal(Dt * 0.2f * 0.85f, player.insanityLevel, 5);
@@ -384,13 +381,13 @@ namespace LethalRPG.Tests
         [Fact]
         public void ARallyingTeammateNearbyCalmsFearAndRefillsStamina()
         {
-            var player = Host();
-            Crewmate();
+            var player = Game.Host();
+            Game.Join(1);
             player.JumpToFearLevel(0.9f);
             Assert.Equal(0.9f, StartOfRound.Instance.fearLevel);
             Assert.Equal(0.5f + Dt / 15f, Rest(player), 4);
 
-            BuyFor("2", "recovery 2", "adrenaline", "nerves 4", "rallying presence");
+            Game.OwnFor("2", "recovery 2", "adrenaline", "nerves 4", "rallying presence");
             StartOfRound.Instance.fearLevel = 0f;
             player.JumpToFearLevel(0.9f);
             Assert.Equal(0.9f * 0.6f, StartOfRound.Instance.fearLevel, 4);
@@ -402,7 +399,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void SurefootedEasesHindranceAndSinking()
         {
-            var player = Host();
+            var player = Game.Host();
             player.isMovementHindered = 1;
             player.hinderedMultiplier = 2.5f;
             player.isSinking = true;
@@ -410,7 +407,7 @@ namespace LethalRPG.Tests
             Assert.Equal(4.6f / 5f * Dt, Walk(player), 4);
             Assert.Equal(Dt, player.sinkingValue, 5);
 
-            Buy("surefooted 1");
+            Game.Own("surefooted 1");
             player.sinkingValue = 0f;
             // 2.5 eased by 15%: (1 + 4 × 0.85) / 2 = 2.2.
             Assert.Equal(4.6f / 4.4f * Dt, Walk(player), 4);
@@ -423,14 +420,14 @@ namespace LethalRPG.Tests
         [Fact]
         public void MedicHealsAfterTheDelay()
         {
-            var player = Host();
+            var player = Game.Host();
             StartOfRound.Instance.StartGame();
             Engine.Frame(Dt);
             player.DamagePlayer(50);
             Engine.Run(200, Dt);
             Assert.Equal(50, player.health);
 
-            Buy("medic 5");
+            Game.Own("medic 5");
             player.DamagePlayer(10);
             Engine.Run(110, Dt); // 5.5 s: still inside the 6 s delay
             Assert.Equal(40, player.health);
@@ -443,14 +440,14 @@ namespace LethalRPG.Tests
         [Fact]
         public void SoftLandingLowersFallDamage()
         {
-            var player = Host();
+            var player = Game.Host();
             StartOfRound.Instance.StartGame();
             player.takingFallDamage = true;
             player.fallValue = -39f;
             player.PlayerHitGroundEffects();
             Assert.Equal(70, player.health);
 
-            Buy("jump 2", "soft landing");
+            Game.Own("jump 2", "soft landing");
             player.health = 100;
             player.PlayerHitGroundEffects();
             Assert.Equal(78, player.health); // 30 × 0.75, rounded down
@@ -461,14 +458,14 @@ namespace LethalRPG.Tests
         [Fact]
         public void FastHandsShortenTheGrabAndTheSlotSwitch()
         {
-            var player = Host();
+            var player = Game.Host();
             Item("Cup", new Vector3(0f, 1.6f, 1.5f));
             Assert.Equal(8, Grab(player));
             Assert.Equal(0.4f, player.grabObjectAnimationTime);
             // 0.15 s after the grab put the cup in hand: too soon to scroll on.
             Assert.Equal(0, Scroll(player, 0));
 
-            Buy("inventory 1", "fast hands");
+            Game.Own("inventory 1", "fast hands");
             Item("Plate", new Vector3(0f, 1.6f, 1f));
             Assert.Equal(4, Grab(player));
             Assert.Equal(0.2f, player.grabObjectAnimationTime, 4);
@@ -476,50 +473,6 @@ namespace LethalRPG.Tests
         }
 
         // ---- helpers ----
-
-        private static PlayerControllerB Host()
-        {
-            Game.Host();
-            return StartOfRound.Instance.localPlayerController;
-        }
-
-        /// <summary>
-        /// As the host at the ship's terminal: money and XP through the debug commands, then each
-        /// "name [levels]" bought, "rpg debug as 2 buy ..." for P2 when a slot is given; then the
-        /// terminal is left.
-        /// </summary>
-        private static void Buy(params string[] buys) => BuyFor(null, buys);
-
-        private static void BuyFor(string slot, params string[] buys)
-        {
-            Plugin.Cfg.DebugCommands.Value = true;
-            // The unique skills wait for the profile, which the first frames load.
-            Engine.Run(2, Dt);
-            Lobby.Type("rpg debug budget 100000" + (slot != null ? " " + slot : ""));
-            Lobby.Type("rpg debug xp 10000" + (slot != null ? " " + slot : ""));
-            foreach (var buy in buys)
-            {
-                var screen = Lobby.Type((slot != null ? "rpg debug as " + slot + " buy " : "rpg buy ") + buy);
-                Assert.True(screen.StartsWith(slot != null ? "DEBUG as P" + slot + ": " : ">> ") && !screen.Contains("refused"), screen);
-            }
-            Object.FindObjectOfType<Terminal>().QuitTerminal();
-        }
-
-        /// <summary>A second player joins the lobby (client 1, P2): its hello, then its profile.</summary>
-        private static PlayerControllerB Crewmate(string inventoryMod = null)
-        {
-            NetworkManager.Singleton.AddRemoteClient(1);
-            Send(RpgNetwork.MsgRequestSync, RpgNetwork.Hello + (inventoryMod != null ? " inventory=" + inventoryMod : ""));
-            Send(RpgNetwork.MsgProfile, RpgJson.ToWire(new PlayerProfile()));
-            return StartOfRound.Instance.allPlayerScripts[1];
-        }
-
-        private static void Send(string message, string text)
-        {
-            var writer = new FastBufferWriter(1024, Allocator.Temp, 65536);
-            writer.WriteValueSafe(text);
-            NetworkManager.Singleton.CustomMessagingManager.Deliver(message, 1, writer);
-        }
 
         /// <summary>One frame standing, exhausted at the meter given; whether still exhausted.</summary>
         private static bool Exhausted(PlayerControllerB player, float meter)

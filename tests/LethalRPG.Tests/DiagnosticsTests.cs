@@ -9,8 +9,6 @@ using HarmonyLib;
 using LethalRPG.Example;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using Unity.Collections;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -19,7 +17,6 @@ namespace LethalRPG.Tests
     public class DiagnosticsTests
     {
         private const ulong Client = 1;
-        private const string Hello = "0.10.0 protocol=4 build=9a70785";
 
         private static string JournalFolder => Path.Combine(Paths.BepInExRootPath, "LethalRPG");
         private static string Journal => Path.Combine(JournalFolder, "journal-LCSaveFile1.jsonl");
@@ -128,25 +125,25 @@ namespace LethalRPG.Tests
             HostWithClient();
 
             Answer(RunSelfTest(), answer => answer.Xp = 7);
-            Assert.Equal([RpgNetwork.MsgPing, RpgNetwork.MsgState, RpgNetwork.MsgPing], Sent().Select(m => m.Name));
+            Assert.Equal([RpgNetwork.MsgPing, RpgNetwork.MsgState, RpgNetwork.MsgPing], Game.Sent.Select(m => m.Name));
             Answer(Pings().Last(), _ => { });
-            Assert.Contains("P2 Player #1          RESYNCED", Screen());
-            Assert.Contains("  Data: differed, fine after a resync", Screen());
+            Assert.Contains("P2 Player #1          RESYNCED", Lobby.Screen());
+            Assert.Contains("  Data: differed, fine after a resync", Lobby.Screen());
 
             Answer(RunSelfTest(), answer => answer.CrewSize = 1);
             Engine.Run(19);
             Assert.Single(Pings());
             Engine.Run(2);
             Answer(Pings().Last(), _ => { });
-            Assert.Contains("2 players: 2 OK", Screen());
+            Assert.Contains("2 players: 2 OK", Lobby.Screen());
 
             Answer(RunSelfTest(), answer => answer.LobbySlots = 8);
-            Assert.Contains("P2 Player #1          MISMATCH", Screen());
-            Assert.Contains("  Player slots: host 4, P2 8", Screen());
+            Assert.Contains("P2 Player #1          MISMATCH", Lobby.Screen());
+            Assert.Contains("  Player slots: host 4, P2 8", Lobby.Screen());
 
             Answer(RunSelfTest(), answer => answer.GuardOff = ["Skill menu"]);
-            Assert.Contains("P2 Player #1          WARNING", Screen());
-            Assert.Contains("  Switched off there after errors: Skill menu", Screen());
+            Assert.Contains("P2 Player #1          WARNING", Lobby.Screen());
+            Assert.Contains("  Switched off there after errors: Skill menu", Lobby.Screen());
         }
 
         [Fact]
@@ -224,8 +221,8 @@ namespace LethalRPG.Tests
         public void OtherPluginsAreRecognisedAndListedInTheReport()
         {
             var lgu = new GameObject("LateGameUpgrades").AddComponent<LateGameUpgradesPlugin>();
-            Install("FlipMods.ReservedItemSlotCore", "ReservedItemSlotCore", "2.0.38");
-            Install("me.swipez.melonloader.morecompany", "MoreCompany", "1.11.0");
+            Game.Install("FlipMods.ReservedItemSlotCore", "ReservedItemSlotCore", "2.0.38");
+            Game.Install("me.swipez.melonloader.morecompany", "MoreCompany", "1.11.0");
             try
             {
                 var mark = Game.Console.Length;
@@ -253,7 +250,7 @@ namespace LethalRPG.Tests
                 Chainloader.PluginInfos.Remove(LateGameUpgradesPlugin.Guid);
                 Object.Destroy(lgu.gameObject);
                 File.Delete(lgu.Config.ConfigFilePath);
-                ForgetDetectedPlugins();
+                Game.ForgetDetectedPlugins();
                 Game.Host();
             }
         }
@@ -271,20 +268,6 @@ namespace LethalRPG.Tests
             }
         }
 
-        private static void Install(string guid, string name, string version)
-        {
-            Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
-            ForgetDetectedPlugins();
-        }
-
-        // LethalRPG looks at the plugin list once per game start; here the list changes within one process.
-        private static void ForgetDetectedPlugins()
-        {
-            Compat.checkedInventory = false;
-            Compat.inventoryConflict = null;
-            Compat.hasLethalThings = Compat.hasLateGameUpgrades = Compat.hasMoreCompany = null;
-        }
-
         private static void HostRecording()
         {
             Game.Host();
@@ -299,10 +282,9 @@ namespace LethalRPG.Tests
         {
             Game.Host();
             Engine.Run(20);
-            NetworkManager.Singleton.AddRemoteClient(Client);
-            Deliver(RpgNetwork.MsgRequestSync, Client, Hello);
-            Deliver(RpgNetwork.MsgStateAck, Client, "1 ok");
-            Sent().Clear();
+            Game.Connect(Client, Game.PlainHello);
+            Game.Deliver(RpgNetwork.MsgStateAck, Client, "1 ok");
+            Game.Sent.Clear();
         }
 
         // The client's answer to a ping: the values its copy shows, with the given differences.
@@ -311,34 +293,22 @@ namespace LethalRPG.Tests
             var answer = SelfTest.Expect(RpgState.PlayerForClient(Client)).Values;
             answer.Id = int.Parse(ping.Split(' ')[0]);
             differ(answer);
-            Deliver(RpgNetwork.MsgPong, Client, RpgJson.ToWire(answer));
+            Game.Deliver(RpgNetwork.MsgPong, Client, RpgJson.ToWire(answer));
         }
 
         // 'rpg selftest' at the terminal; returns the ping the client got.
         private static string RunSelfTest()
         {
-            Sent().Clear();
+            Game.Sent.Clear();
             Assert.Contains("Asking 1 player, up to 5 s...", Lobby.Type("rpg selftest"));
             return Pings().Single();
         }
 
-        private static List<CustomMessagingManager.SentMessage> Sent() => NetworkManager.Singleton.CustomMessagingManager.Sent;
-
-        private static List<string> Pings() =>
-            Sent().Where(m => m.Name == RpgNetwork.MsgPing && m.ClientId == Client).Select(m => m.ReadString()).ToList();
+        private static List<string> Pings() => Game.TextsTo(Client, RpgNetwork.MsgPing);
 
         private static string NewestReport() =>
             File.ReadAllText(Directory.GetFiles(Paths.BepInExRootPath, "LethalRPG-report-*.txt").Max()).Replace("\r", "");
 
-        private static string Screen() => Object.FindObjectOfType<Terminal>().screenText.text;
-
         private static string Text(GameObject label) => label.GetComponentInChildren<TMP_Text>(true).text;
-
-        private static void Deliver(string name, ulong from, string payload)
-        {
-            var writer = new FastBufferWriter(256, Allocator.Temp, 1 << 20);
-            writer.WriteValueSafe(payload, RpgNetwork.OneByteChars(name));
-            Assert.True(NetworkManager.Singleton.CustomMessagingManager.Deliver(name, from, writer));
-        }
     }
 }

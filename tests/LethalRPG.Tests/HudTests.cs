@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GameNetcodeStuff;
 using LethalRPG.Example;
 using TMPro;
 using Unity.Netcode;
@@ -17,7 +16,6 @@ namespace LethalRPG.Tests
     public class HudTests : IDisposable
     {
         private const ulong Client = 1;
-        private const string Hello = "0.10.0 protocol=4 build=9a70785";
         private readonly List<GameObject> made = new List<GameObject>();
 
         [Fact]
@@ -31,12 +29,12 @@ namespace LethalRPG.Tests
             TimeOfDay.Instance.currentLevelWeather = LevelWeatherType.Stormy;
             Enemy("Bracken", new Vector3(0, 0, 10));
             Infection();
-            Me.ItemSlots[0] = Scrap(60, ship: true, metal: true);
+            Game.Local.ItemSlots[0] = Scrap(60, ship: true, metal: true);
             Scrap(40, inside: true);
-            Me.isInHangarShipRoom = true;
+            Game.Local.isInHangarShipRoom = true;
             Engine.Run(5);
-            Me.health = 9;
-            Me.criticallyInjured = true;
+            Game.Local.health = 9;
+            Game.Local.criticallyInjured = true;
             Engine.Run(5);
 
             Assert.Equal(new[]
@@ -45,10 +43,10 @@ namespace LethalRPG.Tests
                 "QUOTA: $130 LEFT, $70 SHORT", "2ND WIND: 1/1", "ADRENALINE: ACTIVE", "LIGHTNING ROD: ACTIVE", "RALLY: 1 IN RANGE",
             }, Box());
             // With the box in use the status line keeps health and notices; the skills went into the box.
-            Assert.Equal("HP 9/160  SKILL READY - NIGHT OWL, WRISTWATCH AND 2 MORE [K]", Line("LethalRPG Status"));
+            Assert.Equal("HP 9/160  SKILL READY - NIGHT OWL, WRISTWATCH AND 2 MORE [K]", Game.Line("LethalRPG Status"));
 
-            Me.isInHangarShipRoom = false;
-            Me.isInsideFactory = true;
+            Game.Local.isInHangarShipRoom = false;
+            Game.Local.isInsideFactory = true;
             Exit(0, new Vector3(0, 0, 30));
             Engine.Run(25);
             Assert.Equal(new[]
@@ -69,7 +67,7 @@ namespace LethalRPG.Tests
             infection.infected = true;
             infection.infectionMeter = 0.6f;
             infection.healing = 5f;
-            Me.isInsideFactory = true;
+            Game.Local.isInsideFactory = true;
             Exit(0, new Vector3(0, 0, 30));
             Scrap(40, inside: true);
             Engine.Run(5);
@@ -77,11 +75,11 @@ namespace LethalRPG.Tests
             Assert.Empty(Box());
             var lines = new[] { "LethalRPG Danger", "LethalRPG Infection", "LethalRPG Compass", "LethalRPG Prospector" };
             Assert.Equal(new[] { "!! HUNTED BY BRACKEN !!", "INFECTED 60% [######----] HEALING", "^ EXIT MAIN 30m ^", "SCRAP IN 1 $40  OUT 0 $0" },
-                lines.Select(Line));
+                lines.Select(Game.Line));
             var weight = HUDManager.Instance.weightCounter;
             var pitch = weight.fontSize * 1.35f;
             Assert.Equal(new[] { 1f, 2f, 3f, 4f }, lines.Select(name =>
-                (weight.rectTransform.anchoredPosition.y - Text(name).rectTransform.anchoredPosition.y) / pitch));
+                (weight.rectTransform.anchoredPosition.y - Game.HudText(name).rectTransform.anchoredPosition.y) / pitch));
         }
 
         [Fact]
@@ -91,14 +89,14 @@ namespace LethalRPG.Tests
             Plugin.Cfg.SkillBoxPosition.Value = SkillBoxPosition.BelowWeight;
             StartOfRound.Instance.StartGame();
             Engine.Run(5);
-            Assert.Equal("HP 160/160  2ND WIND 1/1", Line("LethalRPG Status"));
+            Assert.Equal("HP 160/160  2ND WIND 1/1", Game.Line("LethalRPG Status"));
 
-            Me.DamagePlayer(200);
+            Game.Local.DamagePlayer(200);
             var bracken = Enemy("Bracken", new Vector3(0, 0, 10));
-            bracken.HitEnemy(1, Me);
+            bracken.HitEnemy(1, Game.Local);
             bracken.KillEnemy();
             Engine.Run(25);
-            Assert.Equal("HP 1/160  2ND WIND 0/1  SECOND WIND - SAVED FROM LETHAL DAMAGE  +2 XP (Bracken)", Line("LethalRPG Status"));
+            Assert.Equal("HP 1/160  2ND WIND 0/1  SECOND WIND - SAVED FROM LETHAL DAMAGE  +2 XP (Bracken)", Game.Line("LethalRPG Status"));
         }
 
         [Fact]
@@ -123,17 +121,14 @@ namespace LethalRPG.Tests
         {
             Game.Host();
             Plugin.Cfg.DebugCommands.Value = true;
-            NetworkManager.Singleton.AddRemoteClient(Client);
-            Deliver(RpgNetwork.MsgRequestSync, Client, Hello);
-            Deliver(RpgNetwork.MsgProfile, Client, RpgJson.ToWire(new PlayerProfile()));
-            foreach (var line in new[] { "rpg debug budget 1000 2", "rpg debug xp 1000 2", "rpg debug as 2 buy nerves 3", "rpg debug as 2 buy dangersense" })
-                Lobby.Type(line);
+            Game.Join(Client, hello: Game.PlainHello);
+            Game.OwnFor("2", "nerves 3", "dangersense");
             Assert.True(RpgState.Has(StartOfRound.Instance.allPlayerScripts[1], UpgradeType.DangerSense));
             StartOfRound.Instance.StartGame();
             var bracken = Enemy("Bracken", new Vector3(0, 0, 10));
             bracken.targetPlayer = StartOfRound.Instance.allPlayerScripts[1];
             Engine.Run(12);
-            var sent = SentTo(Client);
+            var sent = Game.SentTo(Client);
             Assert.Contains((RpgNetwork.MsgDanger, "Bracken"), sent);
 
             try
@@ -141,7 +136,7 @@ namespace LethalRPG.Tests
                 Lobby.End();
                 Assert.True(Lobby.Join(0));
                 StartOfRound.Instance.StartGame();
-                foreach (var (name, text) in sent) Deliver(name, NetworkManager.ServerClientId, text);
+                foreach (var (name, text) in sent) Game.Deliver(name, NetworkManager.ServerClientId, text);
                 Engine.Run(2);
                 Assert.Equal(new[] { "DANGER: HUNTED BY BRACKEN" }, Box());
                 Engine.Run(24);
@@ -179,7 +174,7 @@ namespace LethalRPG.Tests
         {
             Learn("analyst", "compass");
             StartOfRound.Instance.StartGame();
-            Me.isInsideFactory = true;
+            Game.Local.isInsideFactory = true;
             Exit(0, new Vector3(0, 0, 30));
             Exit(1, new Vector3(-12, 0, 0));
             var stray = new GameObject("Exit with no door outside");
@@ -189,7 +184,7 @@ namespace LethalRPG.Tests
             Engine.Run(2);
             Assert.Equal(new[] { "EXIT: FIRE 12m LEFT" }, Box());
 
-            Me.transform.rotation = Quaternion.Euler(0, 180, 0);
+            Game.Local.transform.rotation = Quaternion.Euler(0, 180, 0);
             Engine.Run(2);
             Assert.Equal(new[] { "EXIT: FIRE 12m RIGHT" }, Box());
         }
@@ -234,8 +229,7 @@ namespace LethalRPG.Tests
         {
             Game.Host();
             Plugin.Cfg.DebugCommands.Value = true;
-            NetworkManager.Singleton.AddRemoteClient(Client);
-            Deliver(RpgNetwork.MsgRequestSync, Client, Hello);
+            Game.Connect(Client, Game.PlainHello);
             var frames = HUDManager.Instance.itemSlotIconFrames;
             var home = frames.Select(frame => frame.rectTransform.anchoredPosition).ToArray();
             Lobby.Type("rpg debug budget 10000 2");
@@ -257,7 +251,7 @@ namespace LethalRPG.Tests
             Engine.Run(5);
             StartOfRound.Instance.StartGame();
             var bracken = Enemy("Bracken", new Vector3(0, 0, 10));
-            bracken.HitEnemy(1, Me);
+            bracken.HitEnemy(1, Game.Local);
             bracken.KillEnemy();
             Engine.Run(25);
             StartOfRound.Instance.EndOfGame();
@@ -281,10 +275,10 @@ namespace LethalRPG.Tests
             Lobby.Type("rpg debug xp 100");
             Lobby.Type("rpg buy analyst");
             Engine.Run(20);
-            Assert.Equal("", Line("LethalRPG Status"));
-            Object.FindObjectOfType<Terminal>().QuitTerminal();
+            Assert.Equal("", Game.Line("LethalRPG Status"));
+            Game.Terminal.QuitTerminal();
             Engine.Run(20);
-            Assert.Equal("SKILL READY - COMPASS [K]", Line("LethalRPG Status"));
+            Assert.Equal("SKILL READY - COMPASS [K]", Game.Line("LethalRPG Status"));
         }
 
         [Fact]
@@ -292,11 +286,9 @@ namespace LethalRPG.Tests
         {
             try
             {
-                Game.Host();
-                Lobby.End();
-                Assert.True(Lobby.Join(0));
-                Deliver(RpgNetwork.MsgNotice, NetworkManager.ServerClientId, "Team upgrades\nThe crew's upgrades are back.");
-                Deliver(RpgNetwork.MsgNotice, NetworkManager.ServerClientId, "Second notice.");
+                Game.JoinAsClient();
+                Game.Deliver(RpgNetwork.MsgNotice, NetworkManager.ServerClientId, "Team upgrades\nThe crew's upgrades are back.");
+                Game.Deliver(RpgNetwork.MsgNotice, NetworkManager.ServerClientId, "Second notice.");
                 Engine.Run(150);
                 Assert.Equal(": ", Lobby.Tip());
                 Engine.Run(20);
@@ -325,28 +317,22 @@ namespace LethalRPG.Tests
             Engine.Frame();
             Engine.Run(9);
             Assert.False(Guard.SkillBox.Disabled);
-            Assert.Equal("", Line("LethalRPG Danger"));
+            Assert.Equal("", Game.Line("LethalRPG Danger"));
             Engine.Frame();
             Assert.True(Guard.SkillBox.Disabled);
             Assert.Equal("LethalRPG error: Skill box was switched off after errors, the rest keeps working. See the BepInEx log; 'rpg info' lists it.", Lobby.Tip());
             Engine.Run(1);
-            Assert.Equal("!! HUNTED BY BRACKEN !!", Line("LethalRPG Danger"));
+            Assert.Equal("!! HUNTED BY BRACKEN !!", Game.Line("LethalRPG Danger"));
         }
 
         // ---------------------------------------------------------------- helpers
 
-        private static PlayerControllerB Me => StartOfRound.Instance.localPlayerController;
-
-        /// <summary>A fresh lobby in which the local player bought these at the terminal (debug money and XP), then left it.</summary>
+        /// <summary>A fresh lobby, five frames on, in which the local player owns these (Game.Own).</summary>
         private static void Learn(params string[] buys)
         {
             Game.Host();
-            Plugin.Cfg.DebugCommands.Value = true;
             Engine.Run(5);
-            Lobby.Type("rpg debug budget 100000");
-            Lobby.Type("rpg debug xp 100000");
-            foreach (var buy in buys) Assert.StartsWith(">>", Lobby.Type("rpg buy " + buy));
-            Object.FindObjectOfType<Terminal>().QuitTerminal();
+            Game.Own(buys);
         }
 
         /// <summary>The skill box's shown rows, "LABEL: VALUE".</summary>
@@ -363,30 +349,13 @@ namespace LethalRPG.Tests
             }
         }
 
-        /// <summary>The text of one of the plugin's HUD lines, empty when it is not there.</summary>
-        private static string Line(string name) => Text(name)?.text ?? "";
-
-        private static TextMeshProUGUI Text(string name) =>
-            Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.name == name);
-
         /// <summary>A cadaver growth in the scene; the local player's infection in it.</summary>
         private PlayerInfection Infection()
         {
             var go = new GameObject("Cadaver growth");
             made.Add(go);
-            return go.AddComponent<CadaverGrowthAI>().playerInfections[Me.playerClientId];
+            return go.AddComponent<CadaverGrowthAI>().playerInfections[Game.Local.playerClientId];
         }
-
-        private static void Deliver(string name, ulong from, string payload)
-        {
-            var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 1 << 20);
-            writer.WriteValueSafe(payload, RpgNetwork.OneByteChars(name));
-            Assert.True(NetworkManager.Singleton.CustomMessagingManager.Deliver(name, from, writer));
-        }
-
-        private static List<(string Name, string Text)> SentTo(ulong clientId) =>
-            NetworkManager.Singleton.CustomMessagingManager.Sent.Where(m => m.ClientId == clientId)
-                .Select(m => (m.Name, m.ReadString(RpgNetwork.OneByteChars(m.Name)))).ToList();
 
         private EnemyAI Enemy(string name, Vector3 at)
         {
@@ -397,7 +366,7 @@ namespace LethalRPG.Tests
             enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
             enemy.enemyType.enemyName = name;
             enemy.NetworkObject.Spawn();
-            enemy.targetPlayer = Me;
+            enemy.targetPlayer = Game.Local;
             enemy.movingTowardsTargetPlayer = true;
             RoundManager.Instance.SpawnedEnemies.Add(enemy);
             return enemy;

@@ -3,18 +3,13 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Bootstrap;
-using GameNetcodeStuff;
 using LethalConfig;
 using LethalConfig.ConfigItems;
 using LethalRPG.Example;
-using Unity.Collections;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace LethalRPG.Tests
 {
@@ -28,7 +23,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void TheKeyOpensANewcomerOnTheGuideAndTheKeyEscOrTheTerminalCloseIt()
         {
-            var local = Host();
+            var local = Game.HostReady();
 
             Press(Key.K);
             Assert.True(SkillMenu.IsOpen);
@@ -50,7 +45,7 @@ namespace LethalRPG.Tests
             Assert.False(SkillMenu.IsOpen);
 
             Press(Key.K);
-            Terminal.BeginUsingTerminal();
+            Game.Terminal.BeginUsingTerminal();
             Engine.Frame();
             Assert.False(SkillMenu.IsOpen);
             Press(Key.K);
@@ -60,7 +55,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void WhileOpenTheItemKeysAreSkippedAndTheQuickMenuFlagIsHeld()
         {
-            var local = Host();
+            var local = Game.HostReady();
             var item = new GameObject("Flashlight").AddComponent<GrabbableObject>();
             item.itemProperties = ScriptableObject.CreateInstance<Item>();
             item.isHeld = true;
@@ -85,19 +80,19 @@ namespace LethalRPG.Tests
         [Fact]
         public void BuyAndMaxClicksBuyLevelsWithTheBudgetOnlyOnTheShip()
         {
-            var local = Host();
-            Payout(400);
+            var local = Game.HostReady();
+            Game.MeetQuota(400);
             Press(Key.K);
             Press(Key.Digit1);
 
             // The first row is Stamina.
             Click("BUY");
-            Assert.Equal(1, P(local).GetLevel(UpgradeType.Stamina));
-            Assert.Equal(150, P(local).Budget);
+            Assert.Equal(1, Game.P(local).GetLevel(UpgradeType.Stamina));
+            Assert.Equal(150, Game.P(local).Budget);
             Assert.True(Shown(">> Stamina upgraded to level 1 for $50."));
             Click("MAX");
-            Assert.Equal(2, P(local).GetLevel(UpgradeType.Stamina));
-            Assert.Equal(75, P(local).Budget);
+            Assert.Equal(2, Game.P(local).GetLevel(UpgradeType.Stamina));
+            Assert.Equal(75, Game.P(local).Budget);
             Assert.True(Shown("BUDGET $75    XP 10"));
 
             StartOfRound.Instance.StartGame();
@@ -109,9 +104,9 @@ namespace LethalRPG.Tests
         [Fact]
         public void TheTreeSelectsASkillShowsWhatItNeedsAndBuysFromItsBox()
         {
-            var local = Host();
-            Payout(200);
-            Payout(200);
+            var local = Game.HostReady();
+            Game.MeetQuota(200);
+            Game.MeetQuota(200);
             Press(Key.K);
             Press(Key.Digit3);
             Click("TREE");
@@ -123,11 +118,11 @@ namespace LethalRPG.Tests
 
             Click(Node("ELECTRICIAN"));
             Click("BUY");
-            Assert.Equal(1, P(local).GetLevel(UpgradeType.Electrician));
+            Assert.Equal(1, Game.P(local).GetLevel(UpgradeType.Electrician));
             Click(Node("WRISTWATCH"));
             Click("LEARN");
-            Assert.Equal(1, P(local).GetLevel(UpgradeType.Wristwatch));
-            Assert.Equal(5, P(local).Xp);
+            Assert.Equal(1, Game.P(local).GetLevel(UpgradeType.Wristwatch));
+            Assert.Equal(5, Game.P(local).Xp);
 
             // A second click on the selected node clears the selection.
             Click(Node("WRISTWATCH"));
@@ -139,10 +134,10 @@ namespace LethalRPG.Tests
         [Fact]
         public void RespecIsArmedByItsButtonAndRunsOnlyFromTheDelayedConfirm()
         {
-            var local = Host();
-            Payout(400);
+            var local = Game.HostReady();
+            Game.MeetQuota(400);
             Lobby.Type("rpg buy stamina 2");
-            Terminal.QuitTerminal();
+            Game.Terminal.QuitTerminal();
             Press(Key.K);
             Press(Key.Digit5);
 
@@ -150,32 +145,32 @@ namespace LethalRPG.Tests
             // The click that armed it must not also confirm it.
             Assert.False(Imgui.LastFrame.First(r => r.Text == "CONFIRM RESPEC").Enabled);
             Click("CONFIRM RESPEC");
-            Assert.Equal(2, P(local).GetLevel(UpgradeType.Stamina));
+            Assert.Equal(2, Game.P(local).GetLevel(UpgradeType.Stamina));
 
             Engine.Run(10);
             Click("CONFIRM RESPEC");
-            Assert.Equal(0, P(local).GetLevel(UpgradeType.Stamina));
-            Assert.Equal(75 + 62, P(local).Budget);
+            Assert.Equal(0, Game.P(local).GetLevel(UpgradeType.Stamina));
+            Assert.Equal(75 + 62, Game.P(local).Budget);
             Assert.True(Shown("RESPEC"));
         }
 
         [Fact]
         public void DebugButtonsActForThePlayerPickedInTheRulesTab()
         {
-            var local = Host();
+            var local = Game.HostReady();
             Plugin.Cfg.DebugCommands.Value = true;
-            var client = Join(1);
+            var client = Game.Join(1);
             Press(Key.K);
             Press(Key.Digit7);
 
             Click("P2");
             Click("+$500 BUDGET");
-            Assert.Equal((0, 500), (P(local).Budget, P(client).Budget));
+            Assert.Equal((0, 500), (Game.P(local).Budget, Game.P(client).Budget));
             Assert.True(Shown("DEBUG: ACTING AS P2 (RULES TAB)"));
 
             Click("ALL");
             Click("+100 XP");
-            Assert.Equal((100, 100), (P(local).Xp, P(client).Xp));
+            Assert.Equal((100, 100), (Game.P(local).Xp, Game.P(client).Xp));
         }
 
         // ---- L4: LethalConfig ----
@@ -183,8 +178,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void LethalConfigGetsEverySettingWithItsLockAndTheModDescription()
         {
-            Host();
-            Install(LethalConfigGuid, "LethalConfig", "1.4.1");
+            Game.HostReady();
+            Game.Install(LethalConfigGuid, "LethalConfig", "1.4.1");
             Register("RegisterLethalConfig");
 
             var items = LethalConfigManager.Items;
@@ -209,8 +204,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void AnOlderLethalConfigOnlyGetsAWarning()
         {
-            Host();
-            Install(LethalConfigGuid, "LethalConfig", "1.3.0");
+            Game.HostReady();
+            Game.Install(LethalConfigGuid, "LethalConfig", "1.3.0");
             Register("RegisterLethalConfig");
 
             Assert.Contains("[Warning:LethalRPG] LethalConfig 1.3.0 is older than 1.4.1", Game.Console);
@@ -222,8 +217,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void TheInputUtilsActionOpensTheMenuAndLocksTheMenuKeySetting()
         {
-            Host();
-            Install(InputUtilsGuid, "LethalCompany InputUtils", "0.7.7");
+            Game.HostReady();
+            Game.Install(InputUtilsGuid, "LethalCompany InputUtils", "0.7.7");
             Register("RegisterInputUtils");
             Assert.Contains("Skill menu key: InputUtils (LethalRPG > Skill menu, default <Keyboard>/k)", Game.Console);
             Assert.Equal((true, RpgConfig.InputUtilsReason), Plugin.Cfg.Lock(Plugin.Cfg.MenuKey));
@@ -240,7 +235,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void AThrowingInputUtilsHookFallsBackToTheMenuKeyInTheSameFrame()
         {
-            Host();
+            Game.HostReady();
             MenuInput.InputUtilsPressed = () => throw new InvalidOperationException("bind lost");
             MenuInput.InputUtilsKeyName = () => "K";
 
@@ -262,43 +257,6 @@ namespace LethalRPG.Tests
             MenuInput.InputUtilsKeyName = null;
         }
 
-        private static Terminal Terminal => Object.FindObjectOfType<Terminal>();
-
-        private static PlayerProgress P(PlayerControllerB player) => RpgState.ProgressOf(player);
-
-        /// <summary>A fresh lobby, one frame on so the host's record is ready.</summary>
-        private static PlayerControllerB Host()
-        {
-            Game.Host();
-            Engine.Frame();
-            return StartOfRound.Instance.localPlayerController;
-        }
-
-        /// <summary>A client with LethalRPG joins: hello, then its profile.</summary>
-        private static PlayerControllerB Join(ulong id)
-        {
-            NetworkManager.Singleton.AddRemoteClient(id);
-            Deliver(RpgNetwork.MsgRequestSync, id, RpgNetwork.Hello);
-            Deliver(RpgNetwork.MsgProfile, id, RpgJson.ToWire(new PlayerProfile()));
-            return RpgState.PlayerForClient(id);
-        }
-
-        private static void Deliver(string message, ulong from, string text)
-        {
-            using var writer = new FastBufferWriter(256, Allocator.Temp, 1024 * 1024);
-            writer.WriteValueSafe(text);
-            Assert.True(NetworkManager.Singleton.CustomMessagingManager.Deliver(message, from, writer));
-        }
-
-        /// <summary>A quota met with this surplus, sold into the group credits; half of it becomes budget.</summary>
-        private static void Payout(int surplus)
-        {
-            var time = TimeOfDay.Instance;
-            Terminal.groupCredits += surplus;
-            time.quotaFulfilled = time.profitQuota + surplus;
-            time.SetNewProfitQuota();
-        }
-
         /// <summary>The key is down for one frame.</summary>
         private static void Press(Key key)
         {
@@ -317,9 +275,6 @@ namespace LethalRPG.Tests
 
         /// <summary>A tree node's button: its title, then its caption.</summary>
         private static string Node(string title) => Imgui.LastFrame.First(r => r.Kind == "Button" && r.Text.StartsWith(title + "\n")).Text;
-
-        private static void Install(string guid, string name, string version) =>
-            Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
 
         /// <summary>A companion registration, as Plugin.Awake runs it when the companion is installed.</summary>
         private static void Register(string method) =>

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LethalRPG.Example;
 using Newtonsoft.Json;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -15,7 +14,6 @@ namespace LethalRPG.Tests
     public class SaveTests
     {
         private const string SaveFile = "LCSaveFile1";
-        private const string Hello = "0.10.0 protocol=4 build=9a70785";
 
         // N1
         [Fact]
@@ -29,13 +27,13 @@ namespace LethalRPG.Tests
             Assert.NotNull(round.GetComponent<SkillMenu>());
             var messaging = NetworkManager.Singleton.CustomMessagingManager;
             NetworkManager.Singleton.AddRemoteClient(1);
-            Assert.True(messaging.Deliver(RpgNetwork.MsgRequestSync, 1, Wire(RpgNetwork.MsgRequestSync, Hello)));
+            Assert.True(messaging.Deliver(RpgNetwork.MsgRequestSync, 1, Game.Wire(RpgNetwork.MsgRequestSync, Game.PlainHello)));
             Assert.Contains(messaging.Sent, m => m.ClientId == 1 && m.Name == RpgNetwork.MsgSync);
             Engine.Run(5);
             Assert.NotEmpty(RpgState.Data.Players);
 
             Lobby.End();
-            Assert.False(messaging.Deliver(RpgNetwork.MsgRequestSync, 1, Wire(RpgNetwork.MsgRequestSync, Hello)));
+            Assert.False(messaging.Deliver(RpgNetwork.MsgRequestSync, 1, Game.Wire(RpgNetwork.MsgRequestSync, Game.PlainHello)));
             Assert.Empty(RpgState.Data.Players);
         }
 
@@ -189,15 +187,14 @@ namespace LethalRPG.Tests
         public void AClientSubmitsItsProfileUntilTheHostHasLoadedIt()
         {
             Game.Host();
-            NetworkManager.Singleton.AddRemoteClient(1);
-            Deliver(RpgNetwork.MsgRequestSync, 1, Hello);
-            var before = SentTo(1);
+            Game.Connect(1, Game.PlainHello);
+            var before = Game.SentTo(1);
             var log = Logged(() =>
             {
-                Deliver(RpgNetwork.MsgProfile, 1, RpgJson.ToWire(new PlayerProfile { Xp = 300, Schema = PlayerProfile.CurrentSchema }));
+                Game.Deliver(RpgNetwork.MsgProfile, 1, RpgJson.ToWire(new PlayerProfile { Xp = 300, Schema = PlayerProfile.CurrentSchema }));
                 Engine.Run(5);
             });
-            var after = SentTo(1).Skip(before.Count).ToList();
+            var after = Game.SentTo(1).Skip(before.Count).ToList();
             Assert.Contains("Loaded profile of P2 (8f3399): 300 XP, 0 unique skills", log);
 
             try
@@ -206,15 +203,15 @@ namespace LethalRPG.Tests
                 Lobby.End();
                 ES3.Save(LocalProfile.Key, "{\"Xp\":300,\"SpentXp\":0,\"UniqueSkills\":{},\"Schema\":1}", LocalProfile.DefaultFile);
                 Assert.True(Lobby.Join(0));
-                foreach (var (name, text) in before) Deliver(name, NetworkManager.ServerClientId, text);
+                foreach (var (name, text) in before) Game.Deliver(name, NetworkManager.ServerClientId, text);
                 Engine.Run(45); // 2.25 s: sent at once and again after 2 s
-                var profiles = ClientSent(RpgNetwork.MsgProfile);
+                var profiles = Game.ToHost(RpgNetwork.MsgProfile);
                 Assert.Equal(2, profiles.Count);
                 Assert.Equal(300, RpgJson.FromWire<PlayerProfile>(profiles[0]).Xp);
 
-                foreach (var (name, text) in after) Deliver(name, NetworkManager.ServerClientId, text);
+                foreach (var (name, text) in after) Game.Deliver(name, NetworkManager.ServerClientId, text);
                 Engine.Run(100);
-                Assert.Equal(2, ClientSent(RpgNetwork.MsgProfile).Count);
+                Assert.Equal(2, Game.ToHost(RpgNetwork.MsgProfile).Count);
                 Assert.Contains("XP 300 (spent 0)", Lobby.Type("rpg me"));
             }
             finally
@@ -251,9 +248,8 @@ namespace LethalRPG.Tests
         public void OwnershipSwitchesToTeamBackInOrbitAndToPersonalAtTheNextStart()
         {
             HostWithDebug();
-            NetworkManager.Singleton.AddRemoteClient(1);
-            Deliver(RpgNetwork.MsgRequestSync, 1, Hello);
-            Deliver(RpgNetwork.MsgProfile, 1, "null");
+            Game.Connect(1, Game.PlainHello);
+            Game.Deliver(RpgNetwork.MsgProfile, 1, "null");
             Lobby.Type("rpg debug budget 500 all");
             Lobby.Type("rpg buy stamina");
             Lobby.Type("rpg debug as 2 buy stamina 2");
@@ -414,22 +410,5 @@ namespace LethalRPG.Tests
             }
             return seen;
         }
-
-        private static FastBufferWriter Wire(string name, string payload)
-        {
-            var writer = new FastBufferWriter(256, Allocator.Temp, 1 << 20);
-            writer.WriteValueSafe(payload, RpgNetwork.OneByteChars(name));
-            return writer;
-        }
-
-        private static void Deliver(string name, ulong from, string payload) =>
-            Assert.True(NetworkManager.Singleton.CustomMessagingManager.Deliver(name, from, Wire(name, payload)));
-
-        private static List<(string Name, string Text)> SentTo(ulong clientId) =>
-            NetworkManager.Singleton.CustomMessagingManager.Sent.Where(m => m.ClientId == clientId)
-                .Select(m => (m.Name, m.ReadString(RpgNetwork.OneByteChars(m.Name)))).ToList();
-
-        private static List<string> ClientSent(string name) =>
-            SentTo(NetworkManager.ServerClientId).Where(m => m.Name == name).Select(m => m.Text).ToList();
     }
 }

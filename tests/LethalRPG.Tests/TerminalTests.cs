@@ -22,8 +22,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void TheOtherPagesAndSkillsShowTheirUpgradesAndTheMoneyLine()
         {
-            Join();
-            MeetQuota(400);
+            Game.HostReady();
+            Game.MeetQuota(400);
             var tools = Lobby.Type("rpg tools");
             Assert.StartsWith("UPGRADES - TOOLS (2/4)\nBudget $200   XP: 10\n", tools);
             Assert.Contains("* Inventory       Lv 0/4  $150  -", tools);
@@ -40,7 +40,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void AnUpgradeNameShowsItsDetails()
         {
-            Join();
+            Game.HostReady();
             var details = Lobby.Type("rpg stamina");
             Assert.StartsWith("STAMINA\n\nSprint longer before getting exhausted.\n\nLevel 0/5, now: -\nNext level: +15% for $50\nYou need $50 more.\n", details);
             Assert.Contains("Buy: rpg buy stamina   (several: rpg buy stamina 3 / max)", details);
@@ -52,7 +52,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void ATypoGetsDidYouMeanAndAnAmbiguousPrefixListsTheCandidates()
         {
-            Join();
+            Game.HostReady();
             Assert.StartsWith("Unknown upgrade or command 'stamnia'.\nDid you mean: rpg stamina?\n\nUPGRADES - BODY (1/4)", Lobby.Type("rpg stamnia"));
             Assert.StartsWith("'sur' could be: Second Wind, Surefooted. Type a bit more of the name.\n\nUPGRADES - BODY", Lobby.Type("rpg sur"));
         }
@@ -60,11 +60,11 @@ namespace LethalRPG.Tests
         [Fact]
         public void BuyPaysFromTheQuotaShareBudgetAndRaisesTheLevel()
         {
-            Join();
+            Game.HostReady();
             Assert.Contains("Nothing you can buy right now.", Lobby.Type("rpg buy"));
-            MeetQuota(400);
+            Game.MeetQuota(400);
             // Half the $400 surplus left the group credits for the budget (default rules).
-            Assert.Equal(60 + 530 - 200, Terminal.groupCredits);
+            Assert.Equal(60 + 530 - 200, Game.Terminal.groupCredits);
             Assert.Contains("* Climber 1 ($30)", Lobby.Type("rpg buy"));
 
             var screen = Lobby.Type("rpg buy stamina");
@@ -76,15 +76,15 @@ namespace LethalRPG.Tests
             Assert.StartsWith(">> Stamina upgraded from level 1 to 2. Stopped: Not enough budget. Stamina costs $112, you have $75.", screen);
             Assert.Equal(2, Me.GetLevel(UpgradeType.Stamina));
             Assert.Equal(75, Me.Budget);
-            Assert.Equal(390, Terminal.groupCredits);
+            Assert.Equal(390, Game.Terminal.groupCredits);
         }
 
         [Fact]
         public void BuyRefusalsSayWhyAndChangeNothing()
         {
-            Join();
+            Game.HostReady();
             Assert.StartsWith("!! Not enough budget. Stamina costs $50, you have $0.\n\nUPGRADES - BODY", Lobby.Type("rpg buy stamina"));
-            MeetQuota(400);
+            Game.MeetQuota(400);
             Assert.StartsWith("!! Packmule needs Strength 3 first.\n\nUPGRADES - UNIQUE SKILLS", Lobby.Type("rpg buy packmule"));
             Assert.StartsWith("Unknown upgrade or command 'flashlight'.", Lobby.Type("rpg buy flashlight"));
             Assert.Equal(0, Me.GetLevel(UpgradeType.Stamina));
@@ -96,8 +96,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void StatsShowTheUpgradesAndMoney()
         {
-            Join();
-            MeetQuota(400);
+            Game.HostReady();
+            Game.MeetQuota(400);
             Lobby.Type("rpg buy stamina 2");
             var stats = Lobby.Type("rpg stats");
             Assert.StartsWith("YOUR STATS\n\nHealth 100/100   Slots 4\n", stats);
@@ -107,8 +107,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void RefundExplainsFirstAndGivesBackHalfOnConfirm()
         {
-            Join();
-            MeetQuota(400);
+            Game.HostReady();
+            Game.MeetQuota(400);
             Lobby.Type("rpg buy stamina");
             Assert.Contains("gives back 50% of what you paid:\n$25 and 0 XP.\n\nType 'rpg refund confirm' to do it.", Lobby.Type("rpg refund"));
             Assert.Equal(1, Me.GetLevel(UpgradeType.Stamina));
@@ -120,7 +120,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void ProfileRestoreBringsABackupBackInTheNextLobby()
         {
-            Join();
+            Game.HostReady();
             Plugin.Cfg.DebugCommands.Value = true;
             Lobby.Type("rpg debug xp 100");
             Lobby.Type("rpg debug wipe");
@@ -130,7 +130,7 @@ namespace LethalRPG.Tests
             Assert.StartsWith(">> Backup 1 restored: 100 XP (0 spent), 0 skills.", Lobby.Type("rpg profile restore 1"));
             Assert.Equal(0, Me.Xp);
 
-            Join(fresh: false);
+            Game.HostReady(fresh: false);
             Assert.Equal(100, Me.Xp);
             Assert.Contains("Saved: 100 XP (0 spent), 0 skills", Lobby.Type("rpg profile"));
         }
@@ -138,8 +138,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void CrewListsThePlayersAndExplainsASlot()
         {
-            Join();
-            MeetQuota(400);
+            Game.HostReady();
+            Game.MeetQuota(400);
             Unity.Netcode.NetworkManager.Singleton.AddRemoteClient(1);
             Engine.Frame();
             var crew = Lobby.Type("rpg crew");
@@ -154,8 +154,8 @@ namespace LethalRPG.Tests
         [Fact]
         public void BuildSaveAndRebuyBuyTheSavedLevelsAgain()
         {
-            Join();
-            MeetQuota(400);
+            Game.HostReady();
+            Game.MeetQuota(400);
             Assert.StartsWith("!! You have no money upgrades to save.\n\nSAVED BUILD", Lobby.Type("rpg build save"));
             Lobby.Type("rpg buy stamina");
             Assert.StartsWith(">> Build saved: Stamina 1.\n\nSAVED BUILD\n\nStamina 1\nYou have all of it.", Lobby.Type("rpg build save"));
@@ -173,7 +173,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void InfoShowsTheRulesAndTheWarnings()
         {
-            Join();
+            Game.HostReady();
             var info = Lobby.Type("rpg info");
             Assert.StartsWith("HOW UPGRADES WORK\n\nRules preset: Classic.\nWhen a quota is met, 50% of the surplus becomes upgrade budget", info);
             Assert.Contains("Example: a $400 surplus gives the crew $200 to split.\nThat money is taken from the group credits.", info);
@@ -186,20 +186,20 @@ namespace LethalRPG.Tests
         [Fact]
         public void GuideShowsThisShipAndTheNextStep()
         {
-            Join();
+            Game.HostReady();
             var guide = Lobby.Type("rpg guide");
             Assert.StartsWith("GUIDE - HOW LETHALRPG WORKS ON THIS SHIP\nFrom your settings (you are the host).\nBudget $0   XP: 0\n\nNEXT STEP: Bring scrap to the ship.", guide);
             Assert.Contains("Money     50% of each quota's surplus, by scrap", guide);
             Assert.Equal(guide, Lobby.Type("rpg help"));
-            MeetQuota(400);
+            Game.MeetQuota(400);
             Assert.Contains("NEXT STEP: Buy Climber 1 ($30) on the BODY tab", Lobby.Type("rpg guide"));
         }
 
         [Fact]
         public void TreeShowsTheLevelsAndWhatTheyOpen()
         {
-            Join();
-            MeetQuota(400);
+            Game.HostReady();
+            Game.MeetQuota(400);
             Lobby.Type("rpg buy strength");
             var tree = Lobby.Type("rpg tree");
             Assert.StartsWith("SKILL TREE\nBudget $140   XP: 10\n", tree);
@@ -209,7 +209,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void ReportIsWrittenAnonymisedAndCopiedToTheClipboard()
         {
-            Join();
+            Game.HostReady();
             GUIUtility.systemCopyBuffer = "";
             var page = Lobby.Type("rpg report");
             var name = Regex.Match(page, @">> Bug report saved as BepInEx/(LethalRPG-report-[0-9_-]+\.txt) and copied to the clipboard\.").Groups[1].Value;
@@ -225,7 +225,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void SelftestOnTheHostAloneEndsAtOnce()
         {
-            Join();
+            Game.HostReady();
             var page = Lobby.Type("rpg selftest");
             Assert.Matches(@"^SELF-TEST \(host\)  run \d+, 0\.0 s\n1 player: 1 OK\n\nP1 Captain \(host\) +OK\n", page);
             Assert.Contains("Nobody else to compare with.", page);
@@ -235,15 +235,15 @@ namespace LethalRPG.Tests
         [Fact]
         public void DebugCommandsGiveMoneyXpAndLevels()
         {
-            Join();
+            Game.HostReady();
             Plugin.Cfg.DebugCommands.Value = true;
             Assert.StartsWith("DEBUG: added $500 to your budget.\n\nUPGRADES - BODY", Lobby.Type("rpg debug budget 500"));
             Assert.Equal(500, Me.Budget);
             Assert.StartsWith("DEBUG: added 100 XP.\n\nUPGRADES - UNIQUE SKILLS", Lobby.Type("rpg debug xp 100"));
             Assert.Equal(100, Me.Xp);
-            Terminal.groupCredits = 1000;
+            Game.Terminal.groupCredits = 1000;
             Assert.StartsWith("DEBUG: sold $300 extra scrap. Surplus $300: $150 from the group credits", Lobby.Type("rpg debug payout 300"));
-            Assert.Equal(1000 + 300 - 150, Terminal.groupCredits);
+            Assert.Equal(1000 + 300 - 150, Game.Terminal.groupCredits);
             Assert.Equal(650, Me.Budget);
             Assert.StartsWith("DEBUG as P1: Stamina upgraded from level 0 to 2.", Lobby.Type("rpg debug as 1 buy stamina 2"));
             Assert.Equal(2, Me.GetLevel(UpgradeType.Stamina));
@@ -259,7 +259,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void DebugResetWipeAndRestoreWorkOnTheSave()
         {
-            Join();
+            Game.HostReady();
             Plugin.Cfg.DebugCommands.Value = true;
             Lobby.Type("rpg debug xp 100");
             Lobby.Type("rpg debug budget 500");
@@ -277,7 +277,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void DebugCommandsAreRefusedWithoutDebugCommands()
         {
-            Join();
+            Game.HostReady();
             Assert.Equal("Debug commands are disabled. Enable 'DebugCommands' in the LethalRPG config.\n\n", Lobby.Type("rpg debug budget 500"));
             Assert.StartsWith("!! 'rpg buy all' needs DebugCommands enabled in the host's config.", Lobby.Type("rpg buy all"));
             Assert.StartsWith("Debug commands are disabled.", Lobby.Type("rpg debug wipe"));
@@ -288,7 +288,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void TheGamesOtherPageListsRpg()
         {
-            Join();
+            Game.HostReady();
             var other = Lobby.Type("other");
             Assert.StartsWith("Other commands:\n\n>VIEW MONITOR", other);
             Assert.EndsWith("\n\n>RPG\nTo see and buy LethalRPG upgrades and skills.\n\n", other);
@@ -297,7 +297,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void AWordThatIsNotOursIsLeftToTheGame()
         {
-            Join();
+            Game.HostReady();
             Assert.StartsWith("Welcome to the Company store.", Lobby.Type("store"));
             Assert.StartsWith("[There was no action supplied with the word.]", Lobby.Type("rpgs"));
             Assert.StartsWith("UPGRADES - BODY", Lobby.Type("RPG"));
@@ -306,7 +306,7 @@ namespace LethalRPG.Tests
         [Fact]
         public void ACommandThatThrowsShowsTheErrorNodeAndCountsInTheCommandsGuard()
         {
-            Join();
+            Game.HostReady();
             var harmony = new Harmony("tests.terminal");
             harmony.Patch(AccessTools.Method(typeof(Reports), nameof(Reports.Stats)), prefix: new HarmonyMethod(typeof(TerminalTests), nameof(Throw)));
             try
@@ -325,26 +325,6 @@ namespace LethalRPG.Tests
 
         private static bool Throw() => throw new InvalidOperationException("broken page");
 
-        private static Terminal Terminal => UnityEngine.Object.FindObjectOfType<Terminal>();
-
-        private static PlayerProgress Me => RpgState.ProgressOf(RpgState.LocalPlayer);
-
-        // A lobby, and the frame in which the host's own profile is applied (the employee record is ready).
-        private static void Join(bool fresh = true)
-        {
-            Game.Host(fresh);
-            Engine.Frame();
-        }
-
-        // As the game: the crew sells scrap worth the quota and the surplus (credits and quota go up
-        // together), and at the deadline the met quota is followed by a new one.
-        private static void MeetQuota(int surplus)
-        {
-            var time = TimeOfDay.Instance;
-            int sold = time.profitQuota - time.quotaFulfilled + surplus;
-            Terminal.groupCredits += sold;
-            time.quotaFulfilled += sold;
-            time.SetNewProfitQuota();
-        }
+        private static PlayerProgress Me => Game.P(RpgState.LocalPlayer);
     }
 }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using GameNetcodeStuff;
 using HarmonyLib;
 using LethalRPG.Example;
 using UnityEngine;
@@ -19,19 +18,6 @@ namespace LethalRPG.Tests
     public class ToolSkillTests : IDisposable
     {
         private readonly List<GameObject> scene = new List<GameObject>();
-
-        private static PlayerControllerB Local => StartOfRound.Instance.localPlayerController;
-
-        /// <summary>Buys at the ship's terminal, as the host: money and XP from the debug commands, then each 'rpg buy'.</summary>
-        private static void Own(params string[] buys)
-        {
-            Plugin.Cfg.DebugCommands.Value = true;
-            Engine.Run(10, 0.05f); // the local profile loads
-            Lobby.Type("rpg debug budget 100000");
-            Lobby.Type("rpg debug xp 100000");
-            foreach (var buy in buys) Assert.StartsWith(">> ", Lobby.Type("rpg buy " + buy));
-            UnityEngine.Object.FindObjectOfType<Terminal>().QuitTerminal();
-        }
 
         private T Make<T>(string name, Vector3 at, Vector3? box = null, int layer = 0) where T : Component
         {
@@ -47,8 +33,8 @@ namespace LethalRPG.Tests
         {
             var item = Make<T>(props.itemName, Vector3.zero);
             item.itemProperties = props;
-            item.playerHeldBy = Local;
-            Local.SwitchToItemSlot(0, item);
+            item.playerHeldBy = Game.Local;
+            Game.Local.SwitchToItemSlot(0, item);
             item.GrabItemOnClient();
             return item;
         }
@@ -60,6 +46,16 @@ namespace LethalRPG.Tests
             props.isScrap = scrap;
             props.isConductiveMetal = metal;
             return props;
+        }
+
+        /// <summary>A monster with 100 HP a metre ahead, at eye height: in reach of a shovel or a knife.</summary>
+        private EnemyAI Monster()
+        {
+            var monster = Make<EnemyAI>("Monster", new Vector3(0f, 1.6f, 1f), new Vector3(0.5f, 0.5f, 0.5f));
+            monster.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+            monster.enemyHP = 100;
+            monster.gameObject.AddComponent<EnemyAICollisionDetect>().mainScript = monster;
+            return monster;
         }
 
         private static T Field<T>(object owner, string name) => Traverse.Create(owner).Field<T>(name).Value;
@@ -84,7 +80,7 @@ namespace LethalRPG.Tests
                 return hud.holdInteractionFillAmount.fillAmount;
             }
             Assert.Equal(0.05f, Fill(), 4);
-            Own("handyman 2");
+            Game.Own("handyman 2");
             Assert.Equal(0.075f, Fill(), 4);
         }
 
@@ -97,7 +93,7 @@ namespace LethalRPG.Tests
             node.requiresLineOfSight = false;
             HUDManager.Instance.PingScan_performed(default);
             Assert.False(node.scanned);
-            Own("analyst");
+            Game.Own("analyst");
             HUDManager.Instance.PingScan_performed(default);
             Assert.True(node.scanned);
         }
@@ -112,12 +108,12 @@ namespace LethalRPG.Tests
             var enemy = Make<ScanNodeProperties>("Enemy", new Vector3(0f, 1f, 10f));
             enemy.nodeType = 1;
             var hud = HUDManager.Instance;
-            Assert.False(hud.MeetsScanNodeRequirements(scrap, Local));
-            Own("analyst 3", "xray");
-            Assert.True(hud.MeetsScanNodeRequirements(scrap, Local));
-            Assert.False(hud.MeetsScanNodeRequirements(enemy, Local));
-            Own("analyst 4", "huntersense");
-            Assert.True(hud.MeetsScanNodeRequirements(enemy, Local));
+            Assert.False(hud.MeetsScanNodeRequirements(scrap, Game.Local));
+            Game.Own("analyst 3", "xray");
+            Assert.True(hud.MeetsScanNodeRequirements(scrap, Game.Local));
+            Assert.False(hud.MeetsScanNodeRequirements(enemy, Game.Local));
+            Game.Own("analyst 4", "huntersense");
+            Assert.True(hud.MeetsScanNodeRequirements(enemy, Game.Local));
         }
 
         [Fact]
@@ -135,7 +131,7 @@ namespace LethalRPG.Tests
                 return 1f - light.insertedBattery.charge;
             }
             Assert.Equal(1f / 60f, Drain(), 4);
-            Own("electrician 4");
+            Game.Own("electrician 4");
             Assert.Equal(0.5f / 60f, Drain(), 4);
         }
 
@@ -149,14 +145,14 @@ namespace LethalRPG.Tests
             item.NetworkObject.Spawn();
             void GrabAndDrop()
             {
-                Local.Interact_performed(default);
+                Game.Local.Interact_performed(default);
                 Engine.Run(12, 0.05f);
-                Assert.Same(Local, item.playerHeldBy);
-                Local.Discard_performed(default);
+                Assert.Same(Game.Local, item.playerHeldBy);
+                Game.Local.Discard_performed(default);
             }
             GrabAndDrop();
             Assert.Equal(100, item.scrapValue);
-            Own("strength 4", "packmule", "appraiser");
+            Game.Own("strength 4", "packmule", "appraiser");
             GrabAndDrop();
             Assert.Equal(115, item.scrapValue);
             GrabAndDrop();
@@ -167,10 +163,10 @@ namespace LethalRPG.Tests
         public void BargainHunterLowersStorePrices()
         {
             Game.Host();
-            var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+            var terminal = Game.Terminal;
             Lobby.Type("flashlight");
             Assert.Equal(45, terminal.groupCredits);
-            Own("bargainhunter 4");
+            Game.Own("bargainhunter 4");
             Lobby.Type("flashlight");
             Assert.Equal(33, terminal.groupCredits);
         }
@@ -180,11 +176,11 @@ namespace LethalRPG.Tests
         {
             Game.Host();
             var clock = HUDManager.Instance.Clock;
-            Local.isInsideFactory = true;
+            Game.Local.isInsideFactory = true;
             HUDManager.Instance.SetClockVisible(false);
             Engine.Frame(0.05f);
             Assert.Equal(0f, clock.targetAlpha);
-            Own("electrician", "wristwatch");
+            Game.Own("electrician", "wristwatch");
             HUDManager.Instance.SetClockVisible(false);
             Assert.Equal(1f, clock.targetAlpha);
         }
@@ -200,15 +196,15 @@ namespace LethalRPG.Tests
             Keyboard.current.Hold(Key.E);
             Engine.Run(240, 0.05f);
             Assert.True(door.isLocked);
-            Assert.Equal("", Local.cursorTip.text);
+            Assert.Equal("", Game.Local.cursorTip.text);
             Keyboard.current.Release(Key.E);
 
-            Own("handyman 2", "lockpicker");
+            Game.Own("handyman 2", "lockpicker");
             Engine.Frame(0.05f);
-            Assert.Equal("Pick lock : [Hold E]", Local.cursorTip.text);
+            Assert.Equal("Pick lock : [Hold E]", Game.Local.cursorTip.text);
             Keyboard.current.Hold(Key.E);
             Engine.Run(101, 0.05f);
-            Assert.Equal("Picking lock... 2s", Local.cursorTip.text);
+            Assert.Equal("Picking lock... 2s", Game.Local.cursorTip.text);
             Assert.True(door.isLocked);
             Engine.Run(40, 0.05f);
             Assert.False(door.isLocked);
@@ -227,35 +223,35 @@ namespace LethalRPG.Tests
             Assert.False(Field<bool>(turret, "inCooldown"));
             Keyboard.current.Release(Key.E);
 
-            Own("handyman 4", "lockpicker", "fieldhacker");
+            Game.Own("handyman 4", "lockpicker", "fieldhacker");
             Engine.Frame(0.05f);
-            Assert.Equal("Hack turret : [Hold E]", Local.cursorTip.text);
+            Assert.Equal("Hack turret : [Hold E]", Game.Local.cursorTip.text);
             Keyboard.current.Hold(Key.E);
             Engine.Run(11, 0.05f);
-            Assert.Equal("Hacking turret... 1s", Local.cursorTip.text);
+            Assert.Equal("Hacking turret... 1s", Game.Local.cursorTip.text);
             Assert.False(Field<bool>(turret, "inCooldown"));
             Engine.Run(21, 0.05f);
             Assert.True(Field<bool>(turret, "inCooldown"));
-            Assert.Equal("Hack turret : rebooting...", Local.cursorTip.text);
+            Assert.Equal("Hack turret : rebooting...", Game.Local.cursorTip.text);
         }
 
         [Fact]
         public void FieldHackerOffersOnlyDevicesInReachAndSightAndRefusesAnUnpoweredDoor()
         {
             Game.Host();
-            Own("handyman 4", "lockpicker", "fieldhacker");
+            Game.Own("handyman 4", "lockpicker", "fieldhacker");
             var turret = Make<TerminalAccessibleObject>("Turret", new Vector3(0f, 1.6f, 6f));
             turret.gameObject.AddComponent<Turret>();
             Engine.Run(41, 0.05f); // devices are looked for every 2 s
-            Assert.Equal("", Local.cursorTip.text);
+            Assert.Equal("", Game.Local.cursorTip.text);
             turret.transform.position = new Vector3(0f, 1.6f, 3f);
             var wall = Make<BoxCollider>("Wall", new Vector3(0f, 1.6f, 1.5f));
             wall.size = new Vector3(4f, 4f, 0.2f);
             Engine.Frame(0.05f);
-            Assert.Equal("", Local.cursorTip.text);
+            Assert.Equal("", Game.Local.cursorTip.text);
             UnityEngine.Object.Destroy(wall.gameObject);
             Engine.Run(2, 0.05f);
-            Assert.Equal("Hack turret : [Hold E]", Local.cursorTip.text);
+            Assert.Equal("Hack turret : [Hold E]", Game.Local.cursorTip.text);
 
             UnityEngine.Object.Destroy(turret.gameObject);
             // Unpowered, the door stands open: the view line meets its side, off the doorway.
@@ -263,7 +259,7 @@ namespace LethalRPG.Tests
             door.isBigDoor = true;
             Traverse.Create(door).Field("isPoweredOn").SetValue(false);
             Engine.Run(41, 0.05f);
-            Assert.Equal("Override door : no power", Local.cursorTip.text);
+            Assert.Equal("Override door : no power", Game.Local.cursorTip.text);
         }
 
         [Fact]
@@ -280,20 +276,20 @@ namespace LethalRPG.Tests
             Assert.False(CoilBreaker.IsPoweredDown(coil));
             Keyboard.current.Release(Key.E);
 
-            Own("brawler 3", "concussiveblows", "coilbreaker");
+            Game.Own("brawler 3", "concussiveblows", "coilbreaker");
             Engine.Frame(0.05f);
-            Assert.Equal("Shut down coil head : [Hold E]", Local.cursorTip.text);
+            Assert.Equal("Shut down coil head : [Hold E]", Game.Local.cursorTip.text);
             Keyboard.current.Hold(Key.E);
             Engine.Run(42, 0.05f);
             Assert.True(CoilBreaker.IsPoweredDown(coil));
             Assert.InRange(coil.onCooldownPhase, 29.8f, 30f);
-            Assert.Equal("Coil head is powered down", Local.cursorTip.text);
+            Assert.Equal("Coil head is powered down", Game.Local.cursorTip.text);
             Assert.Contains(") shut down a coil head for 30 s", Game.Console);
             Keyboard.current.Release(Key.E);
 
             Engine.Run(610, 0.05f);
             Assert.False(CoilBreaker.IsPoweredDown(coil));
-            Assert.StartsWith("Coil Breaker recharging 4:", Local.cursorTip.text);
+            Assert.StartsWith("Coil Breaker recharging 4:", Game.Local.cursorTip.text);
         }
 
         [Fact]
@@ -301,15 +297,12 @@ namespace LethalRPG.Tests
         {
             Game.Host();
             StartOfRound.Instance.StartGame();
-            var monster = Make<EnemyAI>("Monster", new Vector3(0f, 1.6f, 1f), new Vector3(0.5f, 0.5f, 0.5f));
-            monster.enemyType = ScriptableObject.CreateInstance<EnemyType>();
-            monster.enemyHP = 100;
-            monster.gameObject.AddComponent<EnemyAICollisionDetect>().mainScript = monster;
+            var monster = Monster();
             var shovel = Held<Shovel>(Props("Shovel"));
             shovel.HitShovel();
             Assert.Equal(99, monster.enemyHP);
 
-            Own("brawler 2");
+            Game.Own("brawler 2");
             shovel.HitShovel();
             Assert.Equal(96, monster.enemyHP);
             var knife = Held<KnifeItem>(Props("Kitchen knife"));
@@ -329,18 +322,15 @@ namespace LethalRPG.Tests
         public void ConcussiveBlowsStunAMonsterAtMostOncePerCooldown()
         {
             Game.Host();
-            var monster = Make<EnemyAI>("Monster", new Vector3(0f, 1.6f, 1f), new Vector3(0.5f, 0.5f, 0.5f));
-            monster.enemyType = ScriptableObject.CreateInstance<EnemyType>();
-            monster.enemyHP = 100;
-            monster.gameObject.AddComponent<EnemyAICollisionDetect>().mainScript = monster;
+            var monster = Monster();
             var shovel = Held<Shovel>(Props("Shovel"));
             shovel.HitShovel();
             Assert.Equal(0f, monster.stunNormalizedTimer);
 
-            Own("brawler 2", "concussiveblows");
+            Game.Own("brawler 2", "concussiveblows");
             shovel.HitShovel();
             Assert.Equal(0.75f, monster.stunNormalizedTimer);
-            Assert.Same(Local, monster.stunnedByPlayer);
+            Assert.Same(Game.Local, monster.stunnedByPlayer);
             Engine.Run(20, 0.05f);
             shovel.HitShovel();
             Assert.True(monster.stunNormalizedTimer <= 0f);
@@ -363,7 +353,7 @@ namespace LethalRPG.Tests
                 return Time.time - started;
             }
             Assert.InRange(Reload(), 2.0f, 2.2f);
-            Own("marksman");
+            Game.Own("marksman");
             Assert.InRange(Reload(), 1.7f, 1.9f);
         }
 
@@ -372,30 +362,30 @@ namespace LethalRPG.Tests
         {
             Game.Host();
             var lamp = Held<GrabbableObject>(Props("Flashlight"));
-            Make<CentipedeAI>("Snare flea", Vector3.zero).ClingToPlayer(Local);
-            Assert.Null(Local.ItemSlots[0]);
+            Make<CentipedeAI>("Snare flea", Vector3.zero).ClingToPlayer(Game.Local);
+            Assert.Null(Game.Local.ItemSlots[0]);
             lamp = Held<GrabbableObject>(Props("Flashlight"));
             var fox = Make<BushWolfEnemy>("Fox", Vector3.zero);
-            fox.targetPlayer = Local;
+            fox.targetPlayer = Game.Local;
             fox.draggingPlayer = true;
             Engine.Frame(0.05f);
-            Assert.Null(Local.ItemSlots[0]);
+            Assert.Null(Game.Local.ItemSlots[0]);
             fox.draggingPlayer = false;
             var snake = Make<FlowerSnakeEnemy>("Tulip snake", Vector3.zero);
-            snake.clingingToPlayer = Local;
+            snake.clingingToPlayer = Game.Local;
             snake.StartLiftingClungPlayer();
-            Assert.True(Local.jetpackControls);
-            Local.jetpackControls = snake.activatedFlight = false;
+            Assert.True(Game.Local.jetpackControls);
+            Game.Local.jetpackControls = snake.activatedFlight = false;
 
-            Own("strength 2", "irongrip");
+            Game.Own("strength 2", "irongrip");
             lamp = Held<GrabbableObject>(Props("Flashlight"));
-            Make<CentipedeAI>("Snare flea", Vector3.zero).ClingToPlayer(Local);
-            Assert.Same(lamp, Local.ItemSlots[0]);
+            Make<CentipedeAI>("Snare flea", Vector3.zero).ClingToPlayer(Game.Local);
+            Assert.Same(lamp, Game.Local.ItemSlots[0]);
             fox.draggingPlayer = true;
             Engine.Frame(0.05f);
-            Assert.Same(lamp, Local.ItemSlots[0]);
+            Assert.Same(lamp, Game.Local.ItemSlots[0]);
             snake.StartLiftingClungPlayer();
-            Assert.False(Local.jetpackControls);
+            Assert.False(Game.Local.jetpackControls);
             Assert.False(snake.activatedFlight);
         }
 
@@ -411,12 +401,12 @@ namespace LethalRPG.Tests
                 Engine.Run(100, 0.05f);
                 UnityEngine.Object.Destroy(item.gameObject);
                 UnityEngine.Object.Destroy(storm.gameObject);
-                return Local.health;
+                return Game.Local.health;
             }
             Game.Host();
             Assert.Equal(0, Storm());
             Game.Host();
-            Own("strength 2", "irongrip", "electrician 4", "lightningrod");
+            Game.Own("strength 2", "irongrip", "electrician 4", "lightningrod");
             Assert.Equal(100, Storm());
         }
 
@@ -434,7 +424,7 @@ namespace LethalRPG.Tests
                     return item;
                 }).ToList();
                 StartOfRound.Instance.StartGame();
-                Local.KillPlayer(Vector3.zero);
+                Game.Local.KillPlayer(Vector3.zero);
                 StartOfRound.Instance.EndOfGame();
                 Engine.Frame(0.05f);
                 return loot.Where(item => item != null).ToList();
@@ -443,7 +433,7 @@ namespace LethalRPG.Tests
             Assert.Empty(Wipe());
             Game.Host();
             Plugin.Cfg.RecordRunJournal.Value = true;
-            Own("strength 2", "irongrip", "inventory 3", "salvageinsurance");
+            Game.Own("strength 2", "irongrip", "inventory 3", "salvageinsurance");
             Assert.Equal(2, Wipe().Count);
             Assert.Contains("Salvage Insurance: kept 2 scrap items worth 100 after a crew wipe (0 lost)", Game.Console);
             Engine.Run(170, 0.05f);
@@ -461,15 +451,15 @@ namespace LethalRPG.Tests
             hud.spitOnCameraAlpha = 0f;
             Engine.Frame(0.05f);
             Assert.Equal(0.0025f, hud.spitOnCameraAlpha, 5);
-            stingray.MakePlayerSlipOnSlime(Local);
-            Assert.Equal(5f, Local.slipperyFloor);
+            stingray.MakePlayerSlipOnSlime(Game.Local);
+            Assert.Equal(5f, Game.Local.slipperyFloor);
 
-            Own("surefooted 2", "gunkproof");
+            Game.Own("surefooted 2", "gunkproof");
             hud.spitOnCameraAlpha = 0f;
             Engine.Frame(0.05f);
             Assert.Equal(0.005f, hud.spitOnCameraAlpha, 5);
-            stingray.MakePlayerSlipOnSlime(Local);
-            Assert.Equal(2.5f, Local.slipperyFloor);
+            stingray.MakePlayerSlipOnSlime(Game.Local);
+            Assert.Equal(2.5f, Game.Local.slipperyFloor);
         }
 
         [Fact]
@@ -504,7 +494,7 @@ namespace LethalRPG.Tests
             Assert.Equal(0.78f, without.plantSize, 3);
             Assert.Equal(1f / 15f, without.tank, 3);
             Assert.Equal(0.1f, without.infection, 3);
-            Own("medic 2", "pestcontrol");
+            Game.Own("medic 2", "pestcontrol");
             var with = Spray();
             Assert.Equal(0.56f, with.plantSize, 3);
             Assert.Equal(1f / 30f, with.tank, 3);
@@ -518,7 +508,7 @@ namespace LethalRPG.Tests
             var toy = Make<AnimatedItem>("Toy robot", Vector3.zero);
             toy.itemAnimator = toy.gameObject.AddComponent<Animator>();
             toy.itemProperties = Props("Toy robot", scrap: true);
-            toy.playerHeldBy = Local;
+            toy.playerHeldBy = Game.Local;
             int GoesOff(int chance, bool fromPocket)
             {
                 toy.chanceToTriggerAnimation = chance;
@@ -533,7 +523,7 @@ namespace LethalRPG.Tests
             }
             Assert.Equal(200, GoesOff(99, false));
             Assert.Equal(200, GoesOff(0, true));
-            Own("sneak 2", "gentlecollector");
+            Game.Own("sneak 2", "gentlecollector");
             Assert.InRange(GoesOff(99, false), 50, 150);
             Assert.Equal(0, GoesOff(0, true));
         }
@@ -556,7 +546,7 @@ namespace LethalRPG.Tests
             var without = Shock();
             Assert.Equal(0.5f * (1f / 14f + 1f / 20f), without.heat, 4);
             Assert.Equal(0.5f, without.pull, 4);
-            Own("electrician 2", "overcharge");
+            Game.Own("electrician 2", "overcharge");
             var with = Shock();
             Assert.Equal(0.25f * (1f / 14f + 1f / 20f), with.heat, 4);
             Assert.Equal(0.25f, with.pull, 4);
@@ -567,13 +557,13 @@ namespace LethalRPG.Tests
         {
             Game.Host();
             var cruiser = Make<VehicleController>("Cruiser", Vector3.zero);
-            cruiser.currentDriver = Local;
+            cruiser.currentDriver = Game.Local;
             cruiser.DealPermanentDamage(10);
             Assert.Equal(20, cruiser.carHP);
             cruiser.AddEngineOil();
             Assert.Equal(24, cruiser.carHP);
 
-            Own("handyman 2", "mechanic");
+            Game.Own("handyman 2", "mechanic");
             cruiser.DealPermanentDamage(10);
             Assert.Equal(19, cruiser.carHP);
             cruiser.AddEngineOil();
@@ -593,7 +583,7 @@ namespace LethalRPG.Tests
             {
                 Engine.Frame(0.05f);
                 Assert.Equal(10f, rendered);
-                Own("marksman 2", "trainedeyes");
+                Game.Own("marksman 2", "trainedeyes");
                 Engine.Frame(0.05f);
                 Assert.Equal(25f, rendered, 3);
                 Assert.Equal(10f, fog.parameters.meanFreePath);
