@@ -55,8 +55,9 @@ namespace LethalRPG.Example
                 End();
                 return false;
             }
-            // A LAN lobby (127.0.0.1): players are known by their names, the host keeps the save.
-            var game = Make<GameNetworkManager>("GameNetworkManager");
+            // The game's network manager lives as long as the game, across lobbies. A LAN lobby
+            // (127.0.0.1): players are known by their names, the host keeps the save.
+            var game = GameNetworkManager.Instance != null ? GameNetworkManager.Instance : new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             game.isHostingGame = host;
             game.disableSteam = true;
             Make<QuickMenuManager>("QuickMenu");

@@ -88,6 +88,21 @@ namespace LethalRPG.Tests
             Assert.DoesNotContain(log, line => line.EndsWith(" now 10"));
         }
 
+        [Fact]
+        public void AGameTooOldIsWarnedInTheLogAtTheLobbysStartAndLaterOnTheHud()
+        {
+            Game.Host();
+            GameNetworkManager.Instance.gameVersionNum = 79;
+            var mark = Game.Console.Length;
+            Game.Host(fresh: false);
+
+            Assert.Contains("[Warning:LethalRPG] LethalRPG needs Lethal Company v80 or newer, this game is v79: some skills may not work.", Game.Console.Substring(mark));
+            Engine.Run(290);
+            Assert.DoesNotContain("v79", Lobby.Tip());
+            Engine.Run(20);
+            Assert.Contains("this game is v79", Lobby.Tip());
+        }
+
         [Theory]
         [InlineData(79, "WARNING: LethalRPG needs Lethal Company v80 or newer, this game is v79: some skills may not work.")]
         [InlineData(82, "This game is v82, LethalRPG was tested on v81. If something does not work, 'rpg report' writes a bug report.")]

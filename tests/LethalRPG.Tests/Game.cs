@@ -52,6 +52,8 @@ namespace LethalRPG.Tests
                     if (!Equals(entry.Value.BoxedValue, entry.Value.DefaultValue)) entry.Value.BoxedValue = entry.Value.DefaultValue;
                 var saves = Path.Combine(data, "saves");
                 if (Directory.Exists(saves)) Directory.Delete(saves, true);
+                // A new game: its network manager starts with the game's own values.
+                if (GameNetworkManager.Instance != null) Object.DestroyImmediate(GameNetworkManager.Instance.gameObject);
             }
             Lobby.Host(0, "Captain");
             open = true;
