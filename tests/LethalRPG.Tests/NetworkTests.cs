@@ -3,17 +3,25 @@
 // that is handed the host's messages.
 using System.Collections.Generic;
 using System.Linq;
+using GameNetcodeStuff;
 using LethalRPG.Example;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace LethalRPG.Tests
 {
-    public class NetworkTests
+    public class NetworkTests : System.IDisposable
     {
         private const ulong Client = 1;
         private const string HelloWithGzip = Game.PlainHello + " gzip=1";
+        private readonly List<GameObject> made = new List<GameObject>();
+
+        public void Dispose()
+        {
+            foreach (var go in made) if (go != null) Object.Destroy(go);
+        }
 
         [Fact]
         public void HostAnswersAHelloWithItsVersionThenItsFullState()
@@ -260,6 +268,186 @@ namespace LethalRPG.Tests
             {
                 Game.Host();
             }
+        }
+
+        [Fact]
+        public void AClientsKillXpReachesItAndFlashesOnItsStatusLine()
+        {
+            Game.HostReady();
+            var mate = Game.Join(Client, hello: HelloWithGzip);
+            Game.Join(2, hello: HelloWithGzip);
+            StartOfRound.Instance.StartGame();
+            var bracken = Spawn<EnemyAI>("Bracken", Vector3.zero);
+            bracken.enemyType.enemyName = "Bracken";
+            bracken.HitEnemy(1, mate);
+            bracken.KillEnemy();
+            Engine.Run(25);
+
+            var gains = Game.TextsTo(Client, RpgNetwork.MsgGain);
+            Assert.Equal(["0|2|2|Bracken"], gains);
+            Assert.Empty(Game.TextsTo(2, RpgNetwork.MsgGain));
+            try
+            {
+                Game.JoinAsClient();
+                Game.Deliver(RpgNetwork.MsgGain, NetworkManager.ServerClientId, gains[0]);
+                Engine.Run(2);
+                Assert.Equal("+2 XP (Bracken)", Game.Line("LethalRPG Status"));
+            }
+            finally
+            {
+                Game.Host();
+            }
+        }
+
+        [Fact]
+        public void HostRaisesTheScrapAClientHoldsOnceAtItsHoldersRequestAndTellsEveryClient()
+        {
+            Game.HostReady();
+            var holder = Game.Join(Client, hello: HelloWithGzip);
+            Game.Join(2, hello: HelloWithGzip);
+            Game.OwnFor("2", "strength 4", "packmule", "appraiser");
+            Game.OwnFor("3", "strength 4", "packmule", "appraiser");
+            var bell = Bell(holder);
+            string id = bell.NetworkObjectId.ToString();
+            Game.Sent.Clear();
+
+            Game.Deliver(RpgNetwork.MsgAppraise, 2, id);
+            var stranger = Game.Connect(3, "0.9.0 protocol=3 build=abc1234");
+            RpgState.GetOrCreateProgress(stranger).SetLevel(UpgradeType.Appraiser, 1);
+            bell.playerHeldBy = stranger;
+            Game.Deliver(RpgNetwork.MsgAppraise, 3, id);
+            Assert.Equal(100, bell.scrapValue);
+            bell.playerHeldBy = holder;
+            Game.Deliver(RpgNetwork.MsgAppraise, Client, id);
+            Game.Deliver(RpgNetwork.MsgAppraise, Client, id);
+            Assert.Equal(115, bell.scrapValue);
+            Assert.Equal([id + ":115"], Game.TextsTo(Client, RpgNetwork.MsgScrapValue));
+            Assert.Equal([id + ":115"], Game.TextsTo(2, RpgNetwork.MsgScrapValue));
+        }
+
+        [Fact]
+        public void ClientAsksTheHostToAppraiseTheScrapItGrabsAndTakesTheHostsValue()
+        {
+            var answer = HostAnswerFor(UpgradeType.Appraiser);
+            try
+            {
+                Game.JoinAsClient();
+                foreach (var (name, text) in answer) Game.Deliver(name, NetworkManager.ServerClientId, text);
+                var bell = Bell(Game.Local);
+                bell.GrabItemOnClient();
+                string id = bell.NetworkObjectId.ToString();
+                Assert.Equal([id], Game.ToHost(RpgNetwork.MsgAppraise));
+
+                Game.Deliver(RpgNetwork.MsgScrapValue, NetworkManager.ServerClientId, id + ":115");
+                Assert.Equal(115, bell.scrapValue);
+            }
+            finally
+            {
+                Game.Host();
+            }
+        }
+
+        [Fact]
+        public void HostShutsDownACoilHeadForAClientInRangeThenRefusesItUntilRecharged()
+        {
+            Game.HostReady();
+            Game.Join(Client, hello: HelloWithGzip);
+            Game.Join(2, hello: HelloWithGzip);
+            Game.OwnFor("2", "brawler 3", "concussiveblows", "coilbreaker");
+            var at = StartOfRound.Instance.allPlayerScripts[1].transform.position;
+            var far = Coil(at + new Vector3(0f, 0f, 7.5f));
+            var near = Coil(at + new Vector3(0f, 0f, 6.5f));
+            var another = Coil(at + new Vector3(0f, 0f, -6.5f));
+            var stranger = Game.Connect(3, "0.9.0 protocol=3 build=abc1234");
+            RpgState.GetOrCreateProgress(stranger).SetLevel(UpgradeType.CoilBreaker, 1);
+            stranger.transform.position = at;
+            Game.Sent.Clear();
+
+            Game.Deliver(RpgNetwork.MsgCoilBreaker, 3, near.NetworkObjectId.ToString());
+            Game.Deliver(RpgNetwork.MsgCoilBreaker, 2, near.NetworkObjectId.ToString());
+            Game.Deliver(RpgNetwork.MsgCoilBreaker, Client, far.NetworkObjectId.ToString());
+            Game.Deliver(RpgNetwork.MsgCoilBreaker, Client, near.NetworkObjectId.ToString());
+            Game.Deliver(RpgNetwork.MsgCoilBreaker, Client, another.NetworkObjectId.ToString());
+
+            Assert.Empty(Game.TextsTo(3, RpgNetwork.MsgCoilBreakerResult));
+            Assert.Equal(["0|0|You do not have Coil Breaker."], Game.TextsTo(2, RpgNetwork.MsgCoilBreakerResult));
+            Assert.Equal(["0|0|You are too far away from the coil head.", "1|300|Coil head shut down for 30 s.",
+                "0|300|Coil Breaker is recharging (5:00)."], Game.TextsTo(Client, RpgNetwork.MsgCoilBreakerResult));
+            Assert.Equal((false, true, false), (CoilBreaker.IsPoweredDown(far), CoilBreaker.IsPoweredDown(near), CoilBreaker.IsPoweredDown(another)));
+            Assert.Equal(30f, near.onCooldownPhase);
+        }
+
+        [Fact]
+        public void ClientAsksTheHostToShutDownTheCoilHeadItHoldsEOnAndShowsTheAnswer()
+        {
+            var answer = HostAnswerFor(UpgradeType.CoilBreaker);
+            try
+            {
+                Game.JoinAsClient();
+                foreach (var (name, text) in answer) Game.Deliver(name, NetworkManager.ServerClientId, text);
+                var eye = Game.Local.gameplayCamera.transform;
+                var coil = Coil(eye.position + eye.forward * 2.5f);
+                Keyboard.current.Hold(Key.E);
+                Engine.Run(42);
+                Keyboard.current.Release(Key.E);
+                Assert.Equal([coil.NetworkObjectId.ToString()], Game.ToHost(RpgNetwork.MsgCoilBreaker));
+                Assert.Equal("Shutting down coil head...", Game.Local.cursorTip.text);
+
+                Game.Deliver(RpgNetwork.MsgCoilBreakerResult, NetworkManager.ServerClientId, "0|300|Coil Breaker is recharging (5:00).");
+                Engine.Frame();
+                Assert.Equal("Coil Breaker: Coil Breaker is recharging (5:00).", Lobby.Tip());
+                Assert.Equal("Coil Breaker recharging 5:00", Game.Local.cursorTip.text);
+            }
+            finally
+            {
+                Game.Host();
+            }
+        }
+
+        /// <summary>A network object of this kind spawned in the lobby at the point; an enemy is in the round's list.</summary>
+        private T Spawn<T>(string name, Vector3 at) where T : NetworkBehaviour
+        {
+            var go = new GameObject(name);
+            made.Add(go);
+            go.transform.position = at;
+            var spawned = go.AddComponent<T>();
+            spawned.NetworkObject.Spawn();
+            if (spawned is EnemyAI enemy)
+            {
+                enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+                RoundManager.Instance.SpawnedEnemies.Add(enemy);
+            }
+            return spawned;
+        }
+
+        /// <summary>A brass bell worth $100, scrap out in the level, in this player's hands.</summary>
+        private GrabbableObject Bell(PlayerControllerB holder)
+        {
+            var bell = Spawn<GrabbableObject>("Brass bell", Vector3.zero);
+            bell.itemProperties = ScriptableObject.CreateInstance<Item>();
+            bell.itemProperties.isScrap = true;
+            bell.scrapValue = 100;
+            bell.playerHeldBy = holder;
+            return bell;
+        }
+
+        /// <summary>A coil head with its body at the point.</summary>
+        private SpringManAI Coil(Vector3 at)
+        {
+            var coil = Spawn<SpringManAI>("Coil head", at);
+            coil.mainCollider = coil.gameObject.AddComponent<BoxCollider>();
+            ((BoxCollider)coil.mainCollider).size = new Vector3(1f, 2f, 1f);
+            return coil;
+        }
+
+        /// <summary>What a fresh host answers client 1's hello with when its player has this skill.</summary>
+        private static List<(string Name, string Text)> HostAnswerFor(UpgradeType skill)
+        {
+            Game.Host();
+            NetworkManager.Singleton.AddRemoteClient(Client);
+            RpgState.GetOrCreateProgress(RpgState.PlayerForClient(Client)).SetLevel(skill, 1);
+            Game.Deliver(RpgNetwork.MsgRequestSync, Client, HelloWithGzip);
+            return Game.SentTo(Client);
         }
 
         private static List<int> StateSeqs() => Game.SentTo(Client).Where(m => m.Name == RpgNetwork.MsgState).Select(m => State(m.Text).Seq).ToList();
