@@ -15,7 +15,7 @@ namespace LethalRPG.Example
             bool join = args.Length > 0 && args[0] == "join";
             int port = args.Length > (join ? 1 : 0) ? int.Parse(args[join ? 1 : 0]) : Lobby.DefaultPort;
             Lobby.LoadPlugin(Path.Combine(Environment.CurrentDirectory, "example-data", join ? "client" : "host"));
-            if (join ? !Lobby.Join(port) : !Lobby.Host(port, "Captain"))
+            if (join ? !Lobby.Join(port) : !Lobby.Host(port, null))
             {
                 Console.Error.WriteLine(join ? $"No lobby answered on 127.0.0.1:{port}." : $"Cannot host on 127.0.0.1:{port}.");
                 return 1;
@@ -56,6 +56,8 @@ namespace LethalRPG.Example
                 }
                 Thread.Sleep((int)(Lobby.FrameSeconds * 1000));
             }
+            // As the game when the host leaves its lobby: it saves first (the plugin saves with it).
+            if (!join) GameNetworkManager.Instance.SaveGame();
             Lobby.End();
             return 0;
         }
