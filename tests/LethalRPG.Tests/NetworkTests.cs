@@ -367,14 +367,19 @@ namespace LethalRPG.Tests
             Game.Deliver(RpgNetwork.MsgCoilBreaker, 2, near.NetworkObjectId.ToString());
             Game.Deliver(RpgNetwork.MsgCoilBreaker, Client, far.NetworkObjectId.ToString());
             Game.Deliver(RpgNetwork.MsgCoilBreaker, Client, near.NetworkObjectId.ToString());
-            Game.Deliver(RpgNetwork.MsgCoilBreaker, Client, another.NetworkObjectId.ToString());
 
             Assert.Empty(Game.TextsTo(3, RpgNetwork.MsgCoilBreakerResult));
             Assert.Equal(["0|0|You do not have Coil Breaker."], Game.TextsTo(2, RpgNetwork.MsgCoilBreakerResult));
-            Assert.Equal(["0|0|You are too far away from the coil head.", "1|300|Coil head shut down for 30 s.",
-                "0|300|Coil Breaker is recharging (5:00)."], Game.TextsTo(Client, RpgNetwork.MsgCoilBreakerResult));
-            Assert.Equal((false, true, false), (CoilBreaker.IsPoweredDown(far), CoilBreaker.IsPoweredDown(near), CoilBreaker.IsPoweredDown(another)));
+            Assert.Equal(["0|0|You are too far away from the coil head.", "1|300|Coil head shut down for 30 s."],
+                Game.TextsTo(Client, RpgNetwork.MsgCoilBreakerResult));
             Assert.Equal(30f, near.onCooldownPhase);
+
+            // One frame later, so the time left does not hang on the rounding of the clock's float.
+            Engine.Frame(Lobby.FrameSeconds);
+            Game.Sent.Clear();
+            Game.Deliver(RpgNetwork.MsgCoilBreaker, Client, another.NetworkObjectId.ToString());
+            Assert.Equal(["0|300|Coil Breaker is recharging (5:00)."], Game.TextsTo(Client, RpgNetwork.MsgCoilBreakerResult));
+            Assert.Equal((false, true, false), (CoilBreaker.IsPoweredDown(far), CoilBreaker.IsPoweredDown(near), CoilBreaker.IsPoweredDown(another)));
         }
 
         [Fact]
