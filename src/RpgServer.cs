@@ -1144,6 +1144,7 @@ namespace LethalRPG
         public static void OnRoundStatsReset()
         {
             CollectContributions();
+            countedProfit.Clear();
             RunJournal.Landed();
         }
 

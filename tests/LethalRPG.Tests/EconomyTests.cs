@@ -253,6 +253,21 @@ namespace LethalRPG.Tests
             Assert.Equal((0, 0), (Game.P(host).Contribution, Game.P(client).Contribution));
         }
 
+        [Fact]
+        public void EachRoundCountsTheProfitSinceTheGameResetItsStats()
+        {
+            var host = Game.HostReady();
+            StartOfRound.Instance.StartGame();
+            Sell(host, 300);
+            StartOfRound.Instance.EndOfGame();
+            StartOfRound.Instance.StartGame();
+            Sell(host, 100);
+
+            StartOfRound.Instance.EndOfGame();
+            // The game's stats start again at zero each round, so the $100 is new profit, not a $200 loss.
+            Assert.Equal(400, Game.P(host).Contribution);
+        }
+
         [Theory]
         [InlineData(ShareSplit.Even, UpgradeOwnership.Individual, true, 1000, 100, 100, 0, 800)]
         [InlineData(ShareSplit.FullShareEach, UpgradeOwnership.Individual, true, 1000, 200, 200, 0, 800)]
