@@ -1,4 +1,4 @@
-// Issue 11, skill effects part 1 (body and movement), and issue 3's Inventory job: each skill changes
+// Body and movement skills, and the Inventory skill: each skill changes
 // the player through the game's own methods, called as the game calls them or run by frames, when
 // the player owns it, and not when the player does not.
 using System;

@@ -1,4 +1,4 @@
-// Config file, presets (issue 13, jobs L2 and L3): the plugin's own BepInEx cfg, read and written by
+// Config file, presets: the plugin's own BepInEx cfg, read and written by
 // the BepInEx stand-in, and what the presets make of the settings.
 using System.IO;
 using System.Linq;

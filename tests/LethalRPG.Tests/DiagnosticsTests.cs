@@ -1,4 +1,4 @@
-// Diagnostics (issue 13, jobs D1-D6): the run journal, the session log, the self-test with a client,
+// Diagnostics: the run journal, the session log, the self-test with a client,
 // save protection on the game's error screen, the error guard and other plugins.
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Issue 8, jobs E1-E5: buying, refunds, builds, the quota payout and XP from play, on the host,
+// Buying, refunds, builds, the quota payout and XP from play, on the host,
 // driven through the terminal, the network messages and the game's own methods.
 using System.Linq;
 using GameNetcodeStuff;
@@ -10,7 +10,7 @@ namespace LethalRPG.Tests
 {
     public class EconomyTests
     {
-        // ---- E1: buying ----
+        // ---- buying ----
 
         [Fact]
         public void BuyingOneNOrMaxLevelsAtTheTerminalSpendsTheBudget()
@@ -130,7 +130,7 @@ namespace LethalRPG.Tests
             Assert.Equal((500, 0), (Game.Terminal.groupCredits, Game.P(host).GetLevel(UpgradeType.Compass)));
         }
 
-        // ---- E2: refunds ----
+        // ---- refunds ----
 
         [Fact]
         public void RefundGivesBackTheRefundPercentOfWhatWasPaid()
@@ -187,7 +187,7 @@ namespace LethalRPG.Tests
             Assert.Equal((0, 1, 12), (Game.P(client).GetLevel(UpgradeType.Wristwatch), Game.P(client).GetLevel(UpgradeType.HunterSense), Game.P(client).Xp));
         }
 
-        // ---- E3: builds ----
+        // ---- builds ----
 
         [Fact]
         public void RebuyStopsAtTheFirstStepItCannotPay()
@@ -232,7 +232,7 @@ namespace LethalRPG.Tests
             Assert.Contains("Rebuilt: Stamina +2.", Lobby.Tip());
         }
 
-        // ---- E4: the quota payout ----
+        // ---- the quota payout ----
 
         [Fact]
         public void TheQuotaSurplusIsSplitByContribution()
@@ -292,7 +292,7 @@ namespace LethalRPG.Tests
             Assert.Equal(creditsLeft, Game.Terminal.groupCredits);
         }
 
-        // ---- E5: XP from play ----
+        // ---- XP from play ----
 
         [Fact]
         public void AKillGivesXpToTheLastHitterOnly()

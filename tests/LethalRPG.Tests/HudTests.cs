@@ -1,4 +1,4 @@
-// Issue 10, HUD boxes and tips (jobs H1-H11), and issue 3's Prospector and Quartermaster rows: what the
+// HUD boxes and tips, and the Prospector and Quartermaster rows: what the
 // local player's HUD shows, driven by the PlayerControllerB.LateUpdate postfix and StatApplier, from
 // scenes the tests set up.
 using System;

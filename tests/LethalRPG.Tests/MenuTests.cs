@@ -1,4 +1,4 @@
-// Issue 9, jobs M1-M3, L4 and L5: the skill menu driven by its key and by clicks on the buttons
+// The skill menu driven by its key and by clicks on the buttons
 // it draws, and the two companion plugins registered the way Plugin.Awake registers them.
 using System;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace LethalRPG.Tests
         private const string LethalConfigGuid = "ainavt.lc.lethalconfig";
         private const string InputUtilsGuid = "com.rune580.LethalCompanyInputUtils";
 
-        // ---- M1: open and close ----
+        // ---- open and close ----
 
         [Fact]
         public void TheKeyOpensANewcomerOnTheGuideAndTheKeyEscOrTheTerminalCloseIt()
@@ -75,7 +75,7 @@ namespace LethalRPG.Tests
             Assert.Null(local.currentlyHeldObjectServer);
         }
 
-        // ---- M2: the upgrade pages and the tree ----
+        // ---- the upgrade pages and the tree ----
 
         [Fact]
         public void BuyAndMaxClicksBuyLevelsWithTheBudgetOnlyOnTheShip()
@@ -129,7 +129,7 @@ namespace LethalRPG.Tests
             Assert.True(Shown("CAN BUY NOW"));
         }
 
-        // ---- M3: stats, respec and the rules tab ----
+        // ---- stats, respec and the rules tab ----
 
         [Fact]
         public void RespecIsArmedByItsButtonAndRunsOnlyFromTheDelayedConfirm()
@@ -173,7 +173,7 @@ namespace LethalRPG.Tests
             Assert.Equal((100, 100), (Game.P(local).Xp, Game.P(client).Xp));
         }
 
-        // ---- L4: LethalConfig ----
+        // ---- LethalConfig ----
 
         [Fact]
         public void LethalConfigGetsEverySettingWithItsLockAndTheModDescription()
@@ -212,7 +212,7 @@ namespace LethalRPG.Tests
             Assert.Empty(LethalConfigManager.Items);
         }
 
-        // ---- L5: InputUtils ----
+        // ---- InputUtils ----
 
         [Fact]
         public void TheInputUtilsActionOpensTheMenuAndLocksTheMenuKeySetting()

@@ -1,4 +1,4 @@
-// Host and client in one lobby (issue 6, jobs N2-N5, and issue 3's state sending): the host's side
+// Host and client in one lobby, and the state sending: the host's side
 // with a simulated client (AddRemoteClient, Deliver), the client's side in a socketless client lobby
 // that is handed the host's messages.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Saves, profile, backups, ownership and scope, game over (issue 7, jobs N1 and N6-N9): the host's
+// Saves, profile, backups, ownership and scope, game over: the host's
 // save file and the machine's profile are real files of the ES3 stand-in, so what one lobby writes
 // the next one (Game.Host(fresh: false)) reads.
 using System.Collections.Generic;
@@ -15,7 +15,6 @@ namespace LethalRPG.Tests
     {
         private const string SaveFile = "LCSaveFile1";
 
-        // N1
         [Fact]
         public void HostingALobbyLoadsTheSaveAndAddsThePartsLeavingEndsIt()
         {
@@ -37,7 +36,6 @@ namespace LethalRPG.Tests
             Assert.Empty(RpgState.Data.Players);
         }
 
-        // N6
         [Fact]
         public void ProgressSavedByTheGameIsLoadedInTheNextLobby()
         {
@@ -56,7 +54,7 @@ namespace LethalRPG.Tests
             Assert.Contains("* Stamina      Lv 1/5", page);
         }
 
-        // N6: a save of a newer format, or one that does not read, stays as it is for the session.
+        // A save of a newer format, or one that does not read, stays as it is for the session.
         [Theory]
         [InlineData("{\"Schema\":3,\"Players\":{}}", "The upgrades in this save were saved by a newer LethalRPG version. They are left untouched")]
         [InlineData("{\"Schema\":1,\"Players\":", "The upgrades in this save could not be read. They are left untouched")]
@@ -83,7 +81,6 @@ namespace LethalRPG.Tests
             Assert.Contains("\"stamina\":1", Saved(RpgServer.SaveKey));
         }
 
-        // N6
         [Fact]
         public void DebugRestoreSwapsTheUpgradesWithTheirBackup()
         {
@@ -104,7 +101,7 @@ namespace LethalRPG.Tests
             Assert.Contains("* Stamina      Lv 0/5", page);
         }
 
-        // N6: where the backup is made, and when a restore is refused.
+        // Where the backup is made, and when a restore is refused.
         [Fact]
         public void AnOldFormatIsBackedUpBeforeItsUpdateAndRestoreWorksOnlyInOrbitWithABackup()
         {
@@ -123,7 +120,7 @@ namespace LethalRPG.Tests
             Assert.Equal(old, JsonConvert.DeserializeObject<Backup>(Saved(RpgServer.BackupKey)).Json);
         }
 
-        // N7: the profile follows the local player's progress, and is written only when it changes.
+        // The profile follows the local player's progress, and is written only when it changes.
         [Fact]
         public void TheProfileIsWrittenWhenProgressChangesAndOnlyThen()
         {
@@ -140,7 +137,7 @@ namespace LethalRPG.Tests
             Assert.Contains("\"Xp\":100", Saved(LocalProfile.Key, LocalProfile.DefaultFile));
         }
 
-        // N7: a write that loses progress keeps the profile it replaces (three places), and a
+        // A write that loses progress keeps the profile it replaces (three places), and a
         // restored backup is used from the next lobby.
         [Fact]
         public void AShrinkingProfileIsBackedUpAndARestoredBackupCountsFromTheNextLobby()
@@ -165,7 +162,7 @@ namespace LethalRPG.Tests
             Assert.Contains("XP 300 (spent 0)", Lobby.Type("rpg me"));
         }
 
-        // N7: a profile this version cannot use is left alone, with a tip.
+        // A profile this version cannot use is left alone, with a tip.
         [Theory]
         [InlineData("{\"Xp\":5000,", "Your profile could not be read. It is left untouched")]
         [InlineData("{\"Xp\":5000,\"Schema\":2}", "Your profile was saved by a newer LethalRPG version. This version leaves it untouched")]
@@ -182,7 +179,7 @@ namespace LethalRPG.Tests
             Assert.Equal("1  none", Lobby.Type("rpg profile").Split('\n').Select(l => l.Trim()).First(l => l.StartsWith("1 ")));
         }
 
-        // N7: a client sends its profile to the host until the host's state says it is loaded.
+        // A client sends its profile to the host until the host's state says it is loaded.
         [Fact]
         public void AClientSubmitsItsProfileUntilTheHostHasLoadedIt()
         {
@@ -220,7 +217,7 @@ namespace LethalRPG.Tests
             }
         }
 
-        // N7: '-lethalrpg-profile x' names the profile file. The start arguments are read once per
+        // '-lethalrpg-profile x' names the profile file. The start arguments are read once per
         // process, so the file is set here the way LocalProfile sets it from them.
         [Fact]
         public void AProfileNameGivenAtStartUsesItsOwnFile()
@@ -243,7 +240,6 @@ namespace LethalRPG.Tests
             }
         }
 
-        // N8
         [Fact]
         public void OwnershipSwitchesToTeamBackInOrbitAndToPersonalAtTheNextStart()
         {
@@ -312,7 +308,7 @@ namespace LethalRPG.Tests
             Assert.Contains("SKILLS: Wristwatch", Lobby.Type("rpg me"));
         }
 
-        // N9: fired on the game's own path (the deadline missed), the run starts again.
+        // Fired on the game's own path (the deadline missed), the run starts again.
         [Fact]
         public void AGameOverResetsTheRunAndKeepsProfileProgress()
         {
@@ -332,7 +328,7 @@ namespace LethalRPG.Tests
             Assert.Contains("\"Budget\":0", Saved(RpgServer.SaveKey));
         }
 
-        // N9: each reset takes what its kind says, in either scope; with ResetOnGameOver off a game
+        // Each reset takes what its kind says, in either scope; with ResetOnGameOver off a game
         // over takes nothing.
         [Theory]
         [InlineData("rpg debug reset", ProgressScope.Save, true, "XP 985 on this save (spent 15)", true, true)]

@@ -1,4 +1,4 @@
-// Issue 12: the tool, unique and ultimate skills change the game through their patched methods
+// The tool, unique and ultimate skills change the game through their patched methods
 // when the local player owns them, and not otherwise. Skills are bought at the ship's terminal.
 using System;
 using System.Collections.Generic;
