@@ -67,7 +67,7 @@ namespace LethalRPG
             return missing;
         }
 
-        public static long CostOf(RpgSettings settings, PlayerProgress progress, IEnumerable<UpgradeType> steps, int crew = 1)
+        public static long CostOf(RpgSettings settings, PlayerProgress progress, IEnumerable<UpgradeType> steps, int shares = 1)
         {
             Dictionary<UpgradeType, int> taken = new Dictionary<UpgradeType, int>();
             long total = 0;
@@ -77,7 +77,7 @@ namespace LethalRPG
                 // the level just bought.
                 if (!taken.TryGetValue(type, out int have))
                     have = progress.GetLevel(type);
-                total += settings.PriceFor(type, have, crew);
+                total += settings.PriceFor(type, have, shares);
                 taken[type] = have + 1;
             }
             return total;

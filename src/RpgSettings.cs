@@ -140,11 +140,11 @@ namespace LethalRPG
 
         // One player's part of a price, rounded up so the parts never cover less than
         // the price and a part is never 0 for a positive price.
-        public static int SplitCost(int cost, int crew) =>
-            crew > 1 && cost > 0 ? (int)(((long)cost + crew - 1) / crew) : cost;
+        public static int SplitCost(int cost, int shares) =>
+            shares > 1 && cost > 0 ? (int)(((long)cost + shares - 1) / shares) : cost;
 
-        public int PriceFor(UpgradeType type, int currentLevel, int crew) =>
-            SplitsPrice(type) ? SplitCost(CostForLevel(type, currentLevel), crew)
+        public int PriceFor(UpgradeType type, int currentLevel, int shares) =>
+            SplitsPrice(type) ? SplitCost(CostForLevel(type, currentLevel), shares)
                 : CostForLevel(type, currentLevel);
 
         public int XpPrice(UpgradeType type) =>
