@@ -22,7 +22,7 @@ internal static class AdrenalinePatch
     /// Priority 205 places this after Strength and Surefooted and before Stamina on the same Update
     /// body.
     /// </summary>
-    [HarmonyTranspiler, HarmonyPriority(205)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Adrenaline)]
     [HarmonyPatch("Update")]
     private static IEnumerable<CodeInstruction> UpdateCriticallyInjured(
         IEnumerable<CodeInstruction> instructions, MethodBase original)

@@ -12,7 +12,7 @@ internal static class AnalystPatch {
     private static readonly FieldInfo MaxRange = AccessTools.Field(typeof(ScanNodeProperties), "maxRange");
     private static readonly MethodInfo AdjustScanRange = AccessTools.Method(typeof(RpgState), "AdjustScanRange");
 
-    [HarmonyTranspiler, HarmonyPriority(208)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Analyst)]
     [HarmonyPatch("MeetsScanNodeRequirements")]
     private static IEnumerable<CodeInstruction> ScanNodeRange(IEnumerable<CodeInstruction> instructions, MethodBase original) {
         bool patched = false;

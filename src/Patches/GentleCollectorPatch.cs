@@ -18,7 +18,7 @@ internal static class GentleCollectorPatch {
 
     // `if (random.Next(0, 100) <= chanceToTriggerAnimation || wasInPocket)` on grab — two splices.
     [HarmonyPatch(typeof(AnimatedItem), "EquipItem")]
-    [HarmonyTranspiler, HarmonyPriority(212)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.GentleCollector)]
     internal static IEnumerable<CodeInstruction> QuietPickup(IEnumerable<CodeInstruction> instructions, MethodBase original) {
         List<CodeInstruction> code = instructions.ToList();
         int rolls = 0;

@@ -24,13 +24,13 @@ internal static class GhostStepPatch
     private static readonly System.Reflection.MethodInfo FootstepNoise =
         AccessTools.Method(typeof(GhostStep), nameof(GhostStep.FootstepNoise));
 
-    [HarmonyTranspiler, HarmonyPriority(215),
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.GhostStep),
      HarmonyPatch(typeof(PlayerControllerB), "PlayFootstepLocal")]
     internal static IEnumerable<CodeInstruction> QuietLocalStep(
         IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original) =>
         QuietSteps(instructions, original);
 
-    [HarmonyTranspiler, HarmonyPriority(215),
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.GhostStep),
      HarmonyPatch(typeof(PlayerControllerB), "PlayFootstepServer")]
     internal static IEnumerable<CodeInstruction> QuietServerStep(
         IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original) =>

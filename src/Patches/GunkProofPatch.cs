@@ -19,7 +19,7 @@ internal static class GunkProofPatch {
 
     // `spitOnCameraAlpha += deltaTime * 0.05f` — the rate passes through VisorRate.
     [HarmonyPatch(typeof(HUDManager), nameof(HUDManager.SetScreenFilters))]
-    [HarmonyTranspiler, HarmonyPriority(210)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.GunkProof)]
     internal static IEnumerable<CodeInstruction> VisorClearRate(IEnumerable<CodeInstruction> instructions, MethodBase original) {
         List<CodeInstruction> code = instructions.ToList();
         int patched = 0;
@@ -28,7 +28,7 @@ internal static class GunkProofPatch {
             if (code[i].opcode != OpCodes.Ldc_R4) { continue; }
             // Matches `deltaTime * 0.05f`; the float compare is exact, so a changed constant stops
             // the match.
-            if (code[i].operand is not float factor || factor != 0.05f || !code[i - 1].Calls(DeltaTime)) { continue; }
+            if (code[i].operand is not float factor || factor != GunkProof.GameVisorRate || !code[i - 1].Calls(DeltaTime)) { continue; }
             int after = i + 1;
             while (after < code.Count && code[after].IsFloatToFloatCall()) { after++; }
             // Requires the product to be added and stored into spitOnCameraAlpha, so other 0.05f
@@ -52,7 +52,7 @@ internal static class GunkProofPatch {
 
     // Every value stored to slipperyFloor passes through Slip first; exactly one store is expected.
     [HarmonyPatch(typeof(StingrayAI), "MakePlayerSlipOnSlime")]
-    [HarmonyTranspiler, HarmonyPriority(210)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.GunkProof)]
     internal static IEnumerable<CodeInstruction> SlimeSlip(IEnumerable<CodeInstruction> instructions, MethodBase original) {
         List<CodeInstruction> code = instructions.ToList();
         int patched = 0;

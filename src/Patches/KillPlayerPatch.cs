@@ -27,7 +27,7 @@ namespace LethalRPG.Patches
             if (!__runOriginal) return false;
             // Only the owning client redirects, and only for a living player while instant kills
             // are enabled.
-            if (redirecting || Guard.InstantKills.Disabled || !((NetworkBehaviour)__instance).IsOwner || __instance.isPlayerDead)
+            if (redirecting || Guard.InstantKills.Disabled || !__instance.IsOwner || __instance.isPlayerDead)
                 return true;
 
             redirecting = true;

@@ -18,7 +18,7 @@ internal static class LungsPatch
     /// <summary>
     /// Only the literal 12f is scaled; with multiplier 1.5, for example, it becomes 18.
     /// </summary>
-    [HarmonyTranspiler, HarmonyPriority(202)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Lungs)]
     [HarmonyPatch("SetFaceUnderwaterFilters")]
     private static IEnumerable<CodeInstruction> UnderwaterOxygen(
         IEnumerable<CodeInstruction> instructions, MethodBase original)

@@ -22,7 +22,7 @@ internal static class MarksmanPatch {
     }
 
     // Each wait constant is followed by `* ReloadTimeFactor(this shotgun)`.
-    [HarmonyPriority(209)]
+    [HarmonyPriority(TranspilerPriority.Marksman)]
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase original) {
         // The coroutine's state machine keeps the shotgun in `<>4__this`; without it no wait is
         // scaled and the shortfall is reported.

@@ -13,7 +13,7 @@ namespace LethalRPG.Patches;
 [HarmonyPatch]
 internal static class MechanicPatch
 {
-    [HarmonyTranspiler, HarmonyPriority(217),
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Mechanic),
      HarmonyPatch(typeof(VehicleController), nameof(VehicleController.DealPermanentDamage))]
     internal static IEnumerable<CodeInstruction> SofterCrash(
         IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original)
@@ -44,7 +44,7 @@ internal static class MechanicPatch
         return code;
     }
 
-    [HarmonyTranspiler, HarmonyPriority(217),
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Mechanic),
      HarmonyPatch(typeof(VehicleController), nameof(VehicleController.AddEngineOil))]
     internal static IEnumerable<CodeInstruction> MoreOil(
         IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original)
@@ -80,7 +80,7 @@ internal static class MechanicPatch
 
     internal static List<int> Pours(List<CodeInstruction> code) =>
         Enumerable.Range(1, System.Math.Max(0, code.Count - 2))
-            .Where(i => code[i].LoadsConstant(4) &&
+            .Where(i => code[i].LoadsConstant(Mechanic.GameOil) &&
                         code[i - 1].LoadsField(CarHp) &&
                         code[i + 1].opcode == OpCodes.Add)
             .ToList();

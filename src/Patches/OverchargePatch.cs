@@ -24,7 +24,7 @@ internal static class OverchargePatch
         AccessTools.Method(typeof(Overcharge), nameof(Overcharge.PullStep));
 
     // The count check degrades with an IlTools.Missing notice, never a crash.
-    [HarmonyTranspiler, HarmonyPriority(216),
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Overcharge),
      HarmonyPatch(typeof(PatcherTool), nameof(PatcherTool.LateUpdate))]
     internal static IEnumerable<CodeInstruction> StrongerZap(
         IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original)
@@ -47,13 +47,13 @@ internal static class OverchargePatch
                      .Concat(pullRises.Select(a => (a, PullStep))).OrderByDescending(a => a.Item1))
         {
             // The inserted load takes over the labels of the add it now precedes.
-            var call = new CodeInstruction(OpCodes.Ldarg_0);
+            var load = new CodeInstruction(OpCodes.Ldarg_0);
             // A branch that targeted the add must now land on the load so the step call is not
             // skipped.
-            call.MoveLabelsFrom(code[index]);
+            load.MoveLabelsFrom(code[index]);
             code.InsertRange(index, new[]
             {
-                call,
+                load,
                 new CodeInstruction(OpCodes.Call, step)
             });
         }

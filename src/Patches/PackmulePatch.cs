@@ -59,7 +59,7 @@ internal static class PackmulePatch
     /// <summary>
     /// One transpiler serves every found method; original.Name tells the sites apart in logs.
     /// </summary>
-    [HarmonyPriority(201)]
+    [HarmonyPriority(TranspilerPriority.Packmule)]
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase original)
         => IlTools.WrapFieldReads(instructions, TwoHanded, AdjustTwoHanded, null,
             UpgradeType.Packmule, original, $"Packmule ({original.Name})");

@@ -26,11 +26,11 @@ internal static class PestControlPatch {
 
     // The kill rates handed to ResizeMatrix and the 15s weed killer tank drain.
     [HarmonyPatch(typeof(SprayPaintItem), nameof(SprayPaintItem.LateUpdate))]
-    [HarmonyTranspiler, HarmonyPriority(211)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.PestControl)]
     internal static IEnumerable<CodeInstruction> WeedKiller(IEnumerable<CodeInstruction> instructions, MethodBase original) {
         List<CodeInstruction> code = instructions.ToList();
         int scaled = 0;      // kill rates before ResizeMatrix
-        int watered = 0;     // weed killer tank drain
+        int drained = 0;     // weed killer tank drain
 
         // Backwards so inserted instructions never shift an index yet to be checked; i stops at 1
         // because i - 1 is read.
@@ -43,18 +43,18 @@ internal static class PestControlPatch {
             if (after + 1 < code.Count && code[after].LoadsConstant(1L) && code[after + 1].Calls(ResizeMatrix)) {
                 code.InsertRange(i + 1, [new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Call, KillRate)]);
                 scaled++;
-            } else if (value == 15f && code[i - 1].Calls(DeltaTime) && after + 1 < code.Count
+            } else if (value == PestControl.GameTankSeconds && code[i - 1].Calls(DeltaTime) && after + 1 < code.Count
                 && code[after].opcode == OpCodes.Div && code[after + 1].opcode == OpCodes.Sub
                 && code.Skip(after + 2).Take(4).Any(c => c.StoresField(Tank))) {
                 code.InsertRange(i + 1, [new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Call, TankSeconds)]);
-                watered++;
+                drained++;
             }
         }
         // Two kill rates and one tank drain are expected; a mismatch is reported rather than
         // thrown.
-        if (scaled != 2 || watered != 1) {
-            IlTools.Missing(UpgradeType.PestControl, original, $"{scaled} kill rates instead of 2 and {watered} weed killer tanks instead of 1",
-                $"Pest Control: found {scaled} kill rates instead of 2 and {watered} weed killer tanks instead of 1; the game or another mod may have changed this code.");
+        if (scaled != 2 || drained != 1) {
+            IlTools.Missing(UpgradeType.PestControl, original, $"{scaled} kill rates instead of 2 and {drained} weed killer tanks instead of 1",
+                $"Pest Control: found {scaled} kill rates instead of 2 and {drained} weed killer tanks instead of 1; the game or another mod may have changed this code.");
         } else {
             IlTools.Found(UpgradeType.PestControl, original);
         }
@@ -63,7 +63,7 @@ internal static class PestControlPatch {
 
     // The amount handed to HealInfection.
     [HarmonyPatch(typeof(SprayPaintItem), nameof(SprayPaintItem.HealPlayerInfection))]
-    [HarmonyTranspiler, HarmonyPriority(211)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.PestControl)]
     internal static IEnumerable<CodeInstruction> InfectionHeal(IEnumerable<CodeInstruction> instructions, MethodBase original) {
         List<CodeInstruction> code = instructions.ToList();
         int healed = 0;

@@ -14,7 +14,7 @@ internal static class SlotSafetyPatch
     [HarmonyPrefix, HarmonyPatch("SwitchToItemSlot")]
     private static void SwitchToItemSlot(PlayerControllerB __instance, int slot)
     {
-        if (slot == 50 || slot < 0 || !Compat.InventoryUpgradeAllowed) return;
+        if (slot == StatApplier.UtilitySlot || slot < 0 || !Compat.InventoryUpgradeAllowed) return;
         // The value is slot + 1 because capacity is a count: slot 4 needs five slots.
         StatApplier.EnsureSlotCapacity(__instance, slot + 1);
         InventoryHud.EnsureCapacity(slot + 1);

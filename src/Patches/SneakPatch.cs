@@ -19,7 +19,7 @@ internal static class SneakPatch
     /// <summary>
     /// Only the literal 22 and 17 are scaled; other constants in the method keep their values.
     /// </summary>
-    [HarmonyTranspiler, HarmonyPriority(203)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Sneak)]
     [HarmonyPatch("PlayFootstepServer")]
     private static IEnumerable<CodeInstruction> FootstepServerNoise(
         IEnumerable<CodeInstruction> instructions, MethodBase original)
@@ -29,7 +29,7 @@ internal static class SneakPatch
     /// <summary>
     /// The same priority is used as for the server variant, since each patches a different method.
     /// </summary>
-    [HarmonyTranspiler, HarmonyPriority(203)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Sneak)]
     [HarmonyPatch("PlayFootstepLocal")]
     private static IEnumerable<CodeInstruction> FootstepLocalNoise(
         IEnumerable<CodeInstruction> instructions, MethodBase original)

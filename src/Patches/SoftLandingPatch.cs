@@ -30,7 +30,7 @@ internal static class SoftLandingPatch
         return parameters != null && parameters.Length == 1 && parameters[0].ParameterType == typeof(int);
     }
 
-    [HarmonyTranspiler, HarmonyPriority(214),
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.SoftLanding),
      HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.PlayerHitGroundEffects))]
     internal static IEnumerable<CodeInstruction> SofterLanding(
         IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original)
@@ -97,7 +97,7 @@ internal static class CadaverPlantKillGuardPatch
                method.GetParameters().Length == 2 && method.GetParameters()[0].ParameterType == typeof(bool);
     }
 
-    [HarmonyTranspiler, HarmonyPriority(213),
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.CadaverPlantKillGuard),
      HarmonyPatch(typeof(CadaverGrowthAI), nameof(CadaverGrowthAI.RemoveWeedFromTile))]
     internal static IEnumerable<CodeInstruction> PlantContainers(
         IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase original)

@@ -24,7 +24,7 @@ internal static class StaminaPatch
     private static readonly MethodInfo AdjustSprintMeter =
         AccessTools.Method(typeof(RpgState), nameof(RpgState.AdjustSprintMeter));
 
-    [HarmonyTranspiler, HarmonyPriority(204)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Stamina)]
     [HarmonyPatch("Update")]
     private static IEnumerable<CodeInstruction> UpdateSprintThresholds(
         IEnumerable<CodeInstruction> instructions, MethodBase original)
@@ -55,7 +55,7 @@ internal static class StaminaPatch
         {
             var factor = RpgState.StaminaRegenMultiplier(player);
             // When the meter started below 0.1, the floor refill factor is multiplied in as well.
-            if (meterBefore < 0.1f)
+            if (meterBefore < RpgState.SprintFloor)
                 factor *= RpgState.FloorRefillFactor(player.sprintTime,
                     RpgState.SprintTimeMultiplier(player), IsWalking(player));
             // Worked example: 0.50 to 0.51 with factor 1.5 adds 0.01 × 0.5, giving 0.515, clamped

@@ -104,7 +104,7 @@ internal static class StartOfRoundPatches {
             int playerId = playersHeldBy[i];
             int itemSlot = itemSlotNumbers[i];
             // Slot 50 and negative slots are skipped, as are player ids outside allPlayerScripts.
-            if (itemSlot == 50 || itemSlot < 0 || playerId < 0 || playerId >= __instance.allPlayerScripts.Length) { continue; }
+            if (itemSlot == StatApplier.UtilitySlot || itemSlot < 0 || playerId < 0 || playerId >= __instance.allPlayerScripts.Length) { continue; }
             // Capacity is slot + 1 so slot index 5 needs six slots.
             StatApplier.EnsureSlotCapacity(__instance.allPlayerScripts[playerId], itemSlot + 1);
         }

@@ -28,7 +28,7 @@ internal static class StrengthPatch
     /// Higher Harmony priority is applied first, so this wrap goes in before Surefooted (206),
     /// Adrenaline (205) and Stamina (204) on Update.
     /// </summary>
-    [HarmonyTranspiler, HarmonyPriority(207)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Strength)]
     [HarmonyPatch("Update")]
     private static IEnumerable<CodeInstruction> UpdateCarryWeight(
         IEnumerable<CodeInstruction> instructions, MethodBase original)
@@ -39,7 +39,7 @@ internal static class StrengthPatch
     /// LateUpdate reads carryWeight on its own, so it needs a separate wrap; the label tells the
     /// two apart in logs.
     /// </summary>
-    [HarmonyTranspiler, HarmonyPriority(207)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.Strength)]
     [HarmonyPatch("LateUpdate")]
     private static IEnumerable<CodeInstruction> LateUpdateCarryWeight(
         IEnumerable<CodeInstruction> instructions, MethodBase original)

@@ -21,7 +21,7 @@ internal static class SurefootedSinkingPatch
     private static readonly MethodInfo AdjustSinkingSpeed =
         AccessTools.Method(typeof(RpgState), nameof(RpgState.AdjustSinkingSpeed));
 
-    [HarmonyTranspiler, HarmonyPriority(206)]
+    [HarmonyTranspiler, HarmonyPriority(TranspilerPriority.SurefootedSinking)]
     [HarmonyPatch("Update")]
     internal static IEnumerable<CodeInstruction> UpdateSinkingSpeed(
         IEnumerable<CodeInstruction> instructions, MethodBase original)

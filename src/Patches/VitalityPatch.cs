@@ -22,9 +22,9 @@ internal static class VitalityPatch
         __state = -1;
         // If another prefix skipped the original, __state stays -1 and the postfix does nothing.
         if (!__runOriginal || Guard.Damage.Disabled) return;
-        var lethal = __instance.IsOwner && !__instance.isPlayerDead;
+        var livingOwner = __instance.IsOwner && !__instance.isPlayerDead;
         // Health is recorded only for a living owner; -1 means no raise afterwards.
-        __state = lethal ? __instance.health : -1;
+        __state = livingOwner ? __instance.health : -1;
         // Second Wind may change damageNumber before the game applies it.
         damageNumber = Guard.Run(Guard.Damage, LocalSkills.SecondWindDamage,
             __instance, damageNumber, causeOfDeath, damageNumber);

@@ -16,9 +16,9 @@ internal static class XRayPatch {
         // Passes that already succeeded, or nodes without a line-of-sight requirement, are left as
         // the game decided.
         if (__result || node == null || playerScript == null || !node.requiresLineOfSight) { return; }
-        bool relic = node.nodeType == ScrapNode && RpgState.Has(playerScript, UpgradeType.XRayScan);
-        bool hunted = node.nodeType == EnemyNode && RpgState.Has(playerScript, UpgradeType.HunterSense);
-        if (!relic && !hunted) { return; }
+        bool xRayScrap = node.nodeType == ScrapNode && RpgState.Has(playerScript, UpgradeType.XRayScan);
+        bool sensedEnemy = node.nodeType == EnemyNode && RpgState.Has(playerScript, UpgradeType.HunterSense);
+        if (!xRayScrap && !sensedEnemy) { return; }
 
         float distance = Vector3.Distance(playerScript.transform.position, node.transform.position);
         // Range uses the scan multiplier on maxRange: multiplier 1.5 with maxRange 20 accepts up
