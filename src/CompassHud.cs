@@ -8,7 +8,7 @@ using UnityEngine.AI;
 
 namespace LethalRPG
 {
-    // Compass (Tier 2): a route to the nearest way out, found along the navmesh. Where there is
+    // Compass: a route to the nearest way out, found along the navmesh. Where there is
     // no navmesh route, a straight line from where you stand to the way out stands in, and
     // `Roughly` marks its distance as a guess. Where a route ends at a shut door, which the
     // navmesh does not carve a hole for, the line is cut at the door. Where the way out is
@@ -186,7 +186,7 @@ namespace LethalRPG
             }
             int floor = way.Floor;
 
-            int meters32 = Mathf.RoundToInt(meters);
+            int shownMeters = Mathf.RoundToInt(meters);
             string doorWords = shown == CompassMark.Door ? way.Words : null;
 
             // While the skill box is up, it shows the reading in place of this line.
@@ -197,7 +197,7 @@ namespace LethalRPG
                 // comes back unchanged.
                 SkillBoxHud.Live.Exit = true;
                 SkillBoxHud.Live.ExitDirection = direction;
-                SkillBoxHud.Live.ExitMeters = meters32;
+                SkillBoxHud.Live.ExitMeters = shownMeters;
                 SkillBoxHud.Live.ExitFire = way.Fire;
                 SkillBoxHud.Live.ExitFloor = floor;
                 SkillBoxHud.Live.ExitMark = shown;
@@ -206,16 +206,16 @@ namespace LethalRPG
             }
 
             // A null `lastText` forces the text to be built on the first frame.
-            if (lastText == null || meters32 != lastMeters || direction != lastDirection
+            if (lastText == null || shownMeters != lastMeters || direction != lastDirection
                 || way.Fire != lastFire || floor != lastFloor || shown != lastMark || doorWords != lastDoor)
             {
-                lastMeters = meters32;
+                lastMeters = shownMeters;
                 lastDirection = direction;
                 lastFire = way.Fire;
                 lastFloor = floor;
                 lastMark = shown;
                 lastDoor = doorWords;
-                lastText = LineText(direction, meters32, way.Fire, floor, shown, doorWords);
+                lastText = LineText(direction, shownMeters, way.Fire, floor, shown, doorWords);
             }
             return Line.Show(lastText, line);
         }
@@ -313,9 +313,9 @@ namespace LethalRPG
             // Each way out is weighed by its route; one off the mesh or without a route is held
             // as a straight line from where you stand.
             EntranceTeleport prior = way.Count > 0 ? way.Exit : null;
-            CompassRoute.Candidate? beaten = null;
-            bool firstMeshed = false;
-            Vector3 firstStood = default;
+            CompassRoute.Candidate? best = null;
+            bool bestMeshed = false;
+            Vector3 bestStood = default;
             foreach (EntranceTeleport teleport in exits)
             {
                 if (teleport == null || teleport.isEntranceToBuilding
@@ -371,24 +371,24 @@ namespace LethalRPG
                     count = Straight(position, end);
                     candidate = new CompassRoute.Candidate(CompassMark.Roughly, Vector3.Distance(position, end), kept);
                 }
-                if (CompassRoute.Beats(candidate, beaten))
+                if (CompassRoute.Beats(candidate, best))
                 {
-                    beaten = candidate;
-                    firstMeshed = exitMeshed;
-                    firstStood = exitStood;
+                    best = candidate;
+                    bestMeshed = exitMeshed;
+                    bestStood = exitStood;
                     Keep(count, candidate.Mark, candidate.Length, ride);
                     way.Fire = CompassRoute.IsFire(teleport.entranceId);
                     way.Exit = teleport;
                     way.Door = end;
                 }
             }
-            if (!beaten.HasValue)
+            if (!best.HasValue)
             {
                 way.Count = 0;
             }
-            else if (beaten.Value.Mark == CompassMark.Roughly && onMesh && firstMeshed)
+            else if (best.Value.Mark == CompassMark.Roughly && onMesh && bestMeshed)
             {
-                ThroughDoor(start, firstStood, way.Door);
+                ThroughDoor(start, bestStood, way.Door);
             }
             // The corners may have been replaced, so following starts again from the first
             // segment.
@@ -419,17 +419,17 @@ namespace LethalRPG
             int shutDoor = -1;
             int beforeCount = 0;
             int afterCount = 0;
-            CompassRoute.DoorWay? watched = null;
+            CompassRoute.DoorWay? chosen = null;
             for (int i = 0; i < count; i++)
             {
                 CompassRoute.DoorWay way = Weigh(start, exitEnd, doorPoints[i], doorRoots[i],
                     shut[i] >= bigDoors.Length, out int before, out int after);
-                if (!CompassRoute.Takes(way, watched))
+                if (!CompassRoute.Takes(way, chosen))
                 {
                     continue;
                 }
                 shutDoor = i;
-                watched = way;
+                chosen = way;
                 beforeCount = before;
                 afterCount = after;
                 // The next door's Weigh will overwrite `scratch` and `leg`, so the legs of the
@@ -437,27 +437,27 @@ namespace LethalRPG
                 System.Array.Copy(scratch, toDoor, beforeCount);
                 System.Array.Copy(leg, fromDoor, afterCount);
             }
-            if (!watched.HasValue)
+            if (!chosen.HasValue)
             {
                 return;
             }
             System.Array.Copy(toDoor, scratch, beforeCount);
             Keep(CompassRoute.Through(scratch, beforeCount, fromDoor, afterCount),
-                CompassMark.Door, watched.Value.Length, -1);
+                CompassMark.Door, chosen.Value.Length, -1);
             // This uses the same index layout as `shut`: below `bigDoors.Length` it is a big door
             // with a code, and from there on it is a lock with no code.
-            int num = shut[shutDoor];
+            int doorIndex = shut[shutDoor];
             string code = null;
-            bool locked = num >= bigDoors.Length;
+            bool locked = doorIndex >= bigDoors.Length;
             UnityEngine.Component door;
             if (locked)
             {
-                door = locks[num - bigDoors.Length];
+                door = locks[doorIndex - bigDoors.Length];
             }
             else
             {
-                door = bigDoors[num];
-                code = bigDoors[num].objectCode;
+                door = bigDoors[doorIndex];
+                code = bigDoors[doorIndex].objectCode;
             }
             // The door words are rebuilt only when the door or its code changes, or when none have
             // been made yet.
@@ -480,7 +480,7 @@ namespace LethalRPG
             // door. An empty route or one cut off at `MaxCorners` gets an infinite gap, so this
             // door is never taken.
             float fromGap = first > 0 && first < MaxCorners ? Vector3.Distance(scratch[first - 1], point) : float.PositiveInfinity;
-            if (fromGap > 5.0f)
+            if (fromGap > CompassRoute.DoorReach)
             {
                 return new CompassRoute.DoorWay(fromGap, float.PositiveInfinity, float.PositiveInfinity, false);
             }
@@ -634,7 +634,7 @@ namespace LethalRPG
             {
                 return;
             }
-            int count32 = Calculate(to, end, leg, out bool complete, out float part);
+            int farCount = Calculate(to, end, leg, out bool complete, out float part);
             float through = first.Length + Vector3.Distance(from, to) + part;
             // A crossing is only taken where the walk from the far landing reaches the way out,
             // and only where it beats the crossing found before it.
@@ -645,7 +645,7 @@ namespace LethalRPG
             System.Array.Copy(first.Corners, scratch, first.Count);
             // The second leg is clipped so the whole route never holds more than `MaxCorners`
             // corners.
-            int take = System.Math.Min(count32, MaxCorners - first.Count);
+            int take = System.Math.Min(farCount, MaxCorners - first.Count);
             System.Array.Copy(leg, 0, scratch, first.Count, take);
             // The first leg's last corner is its landing, so that is where the route boards the
             // lift.

@@ -72,17 +72,17 @@ namespace LethalRPG
             {
                 return true;
             }
-            bool go = Walkable(challenger.Mark);
-            bool kept = Walkable(best.Value.Mark);
-            if (go != kept)
+            bool challengerWalkable = Walkable(challenger.Mark);
+            bool bestWalkable = Walkable(best.Value.Mark);
+            if (challengerWalkable != bestWalkable)
             {
-                return go;
+                return challengerWalkable;
             }
-            float rate = Weighed(challenger);
-            float kept2 = Weighed(best.Value);
+            float challengerWeight = Weighed(challenger);
+            float bestWeight = Weighed(best.Value);
             // A walkable mark always beats one that is not, whatever the lengths. On equal weighed
             // length a shown candidate wins, so ties keep the current choice.
-            return rate < kept2 || challenger.Shown && rate == kept2;
+            return challengerWeight < bestWeight || challenger.Shown && challengerWeight == bestWeight;
         }
 
         public static bool Walkable(CompassMark mark)
