@@ -256,8 +256,7 @@ internal static class SkillBoxRows
 
         if (s.Exit)
         {
-            string door = texts.Exit(s.ExitDirection, s.ExitMeters, s.ExitFire, s.ExitFloor, s.ExitMark, s.ExitDoor);
-            rows.Add(new SkillRow(ExitLabel, door, SkillTone.Neutral));
+            rows.Add(new SkillRow(ExitLabel, texts.Exit(s.ExitDirection, s.ExitMeters, s.ExitFire, s.ExitFloor, s.ExitMark, s.ExitDoor), SkillTone.Neutral));
         }
 
         if (s.Scrap)
@@ -450,8 +449,8 @@ internal static class SkillBoxRows
         }
 
         // A negative count is shown as 0.
-        string inside = Math.Max(0, inRange).ToString(CultureInfo.InvariantCulture) + " IN RANGE";
-        return rallied ? RalliedText + ", " + inside : inside;
+        string rangeText = Math.Max(0, inRange).ToString(CultureInfo.InvariantCulture) + " IN RANGE";
+        return rallied ? RalliedText + ", " + rangeText : rangeText;
     }
 
     public static string HuntedText(string huntedBy)

@@ -463,9 +463,9 @@ internal class SkillMenu : MonoBehaviour
             ShowResult(asOk, reply);
             return;
         }
-        var turned = RpgClient.Submit(local, request, false, out var submitted, out var error);
+        var sent = RpgClient.Submit(local, request, false, out var submitted, out var error);
         // The reply comes later through ShowResult; this only says whether the request went out.
-        ShowResult(submitted, turned ? "Request sent to the Company..." : error);
+        ShowResult(submitted, sent ? "Request sent to the Company..." : error);
     }
 
     // ----------------------------------------------------------------------
@@ -1016,7 +1016,7 @@ internal class SkillMenu : MonoBehaviour
 
         // The tree's nodes, drawn by GUI.Button as well so a click selects it; long names
         // are clipped at the box.
-        var node = new GUIStyle(skin.button) { fontSize = 14, fixedHeight = 0f, wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(4, 4, 2, 2), margin = new RectOffset(0, 0, 0, 0) };
+        var node = new GUIStyle(skin.button) { fontSize = SkillTreeLayout.NodeFont, fixedHeight = 0f, wordWrap = false, clipping = TextClipping.Clip, padding = new RectOffset(4, 4, 2, 2), margin = new RectOffset(0, 0, 0, 0) };
         GUIStyle TreeStyle(Texture2D background, Color textColor) => new(node)
             { normal = { background = background, textColor = textColor }, hover = { background = background, textColor = textColor } };
         treeOwned = TreeStyle(Solid(accent), Color.black);                          // solid
@@ -1024,7 +1024,7 @@ internal class SkillMenu : MonoBehaviour
         treeShort = TreeStyle(Framed(new Color(warn.r, warn.g, warn.b, 0.6f), clear, 2), text);
         treeDim = TreeStyle(Framed(new Color(muted.r, muted.g, muted.b, 0.7f), clear, 1), new Color(muted.r, muted.g, muted.b, 0.7f));
         treeRoot = TreeStyle(Framed(new Color(accent.r, accent.g, accent.b, 0.45f), new Color(accent.r, accent.g, accent.b, 0.05f), 1), accent);
-        treeBadge = Text(14, muted, TextAnchor.MiddleCenter);
+        treeBadge = Text(SkillTreeLayout.BadgeFont, muted, TextAnchor.MiddleCenter);
         treeLegend = Text(14, text);
 
         crewLine = new GUIStyle(skin.button)
@@ -1268,8 +1268,8 @@ internal class SkillMenu : MonoBehaviour
     private static string DetailLine(PlayerControllerB player, UpgradeDef def)
     {
         var settings = RpgState.Settings;
-        var playerUpgrade = settings.For(def.Type);
-        var level = Mathf.Clamp(settings.LevelOf(RpgState.ProgressOf(player), def.Type), 0, playerUpgrade.MaxLevel);
+        var upgrade = settings.For(def.Type);
+        var level = Mathf.Clamp(settings.LevelOf(RpgState.ProgressOf(player), def.Type), 0, upgrade.MaxLevel);
         // An upgrade switched off in the settings shows only why.
         var off = Reports.OffNote(def.Type);
         if (off != null) return off;
@@ -1280,8 +1280,8 @@ internal class SkillMenu : MonoBehaviour
             var per = settings.EffectPerLevel(def.Type);
             var pinned = Reports.CappedLevelNote(RpgState.ProgressOf(player), def.Type);
             parts.Add(pinned != null ? $"{pinned}: {def.FormatTotal(per, level)}"
-                : level >= playerUpgrade.MaxLevel ? $"Max level {level}: {def.FormatTotal(per, level)}"
-                : $"Level {level}/{playerUpgrade.MaxLevel}, next {def.FormatTotal(per, level + 1)} for {Reports.PriceDetail(def.Type, level)}");
+                : level >= upgrade.MaxLevel ? $"Max level {level}: {def.FormatTotal(per, level)}"
+                : $"Level {level}/{upgrade.MaxLevel}, next {def.FormatTotal(per, level + 1)} for {Reports.PriceDetail(def.Type, level)}");
         }
         else
         {
@@ -1366,9 +1366,9 @@ internal class SkillMenu : MonoBehaviour
         GUI.enabled = true;
         if (RpgState.IsServer)
         {
-            var on = DebugTargetWord;
-            DebugButton("+$500 BUDGET", 200f, "budget", "500", on);
-            DebugButton("+100 XP", 150f, "xp", "100", on);
+            var target = DebugTargetWord;
+            DebugButton("+$500 BUDGET", 200f, "budget", "500", target);
+            DebugButton("+100 XP", 150f, "xp", "100", target);
             DebugButton("PAYOUT $300", 190f, "payout", "300");
             DebugButton("END DAY", 160f, "endday");
             if (GUILayout.Button(showCrewState ? "HIDE CREW" : "CREW STATE", GUILayout.Width(200f)))
@@ -1404,8 +1404,8 @@ internal class SkillMenu : MonoBehaviour
 
     internal void RunSelfTest()
     {
-        var completed = RpgState.IsServer ? SelfTest.Start(SelfTestOrigin.Menu) : null;
-        selfTestText = Reports.SelfTestPage(completed).TrimEnd();
+        var run = RpgState.IsServer ? SelfTest.Start(SelfTestOrigin.Menu) : null;
+        selfTestText = Reports.SelfTestPage(run).TrimEnd();
         selfTestAt = Time.realtimeSinceStartup + SelfTestRefresh;
         showSelfTest = true;
         scrollToSelfTest = true;
@@ -1472,8 +1472,8 @@ internal class SkillMenu : MonoBehaviour
     {
         var reply = TerminalCommands.DebugCommand(args, out var ok).Replace("\r\n", "\n").Trim();
         // Only the reply's first paragraph, joined onto one line.
-        var declaration = reply.IndexOf("\n\n", StringComparison.Ordinal);
-        var firstLines = (declaration < 0 ? reply : reply[..declaration]).Split('\n');
+        var paragraphEnd = reply.IndexOf("\n\n", StringComparison.Ordinal);
+        var firstLines = (paragraphEnd < 0 ? reply : reply[..paragraphEnd]).Split('\n');
         ShowResult(ok, string.Join("  ", firstLines.Select(l => l.Trim())));
     }
 
@@ -1529,7 +1529,7 @@ internal class SkillMenu : MonoBehaviour
         if (scopeNote != null) WrapLabel(scopeNote, detailText, 1080f);
         WrapLabel("BACKUPS (made before your profile shrinks)", smallStyle, 1080f);
         GUILayout.Space(4f);
-        for (var index = 1; index <= 3; index++)
+        for (var index = 1; index <= LocalProfile.BackupCount; index++)
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label(Reports.BackupText(index).TrimEnd(), mono, GUILayout.Width(680f));
@@ -1567,7 +1567,7 @@ internal class SkillMenu : MonoBehaviour
         if (treeLayout != null && frame == treeFrame && player == treeActor) return treeLayout;
         treeFrame = frame;
         treeActor = player;
-        treeLayout = SkillTreeLayout.Compute(Reports.SkillTree(player), 1126f);
+        treeLayout = SkillTreeLayout.Compute(Reports.SkillTree(player), SkillTreeLayout.ContentWidth);
         // Legend texts are only added, never updated, so a legend entry keeps the text it first
         // had.
         for (var index = treeLegendTexts.Count; index < treeLayout.Legend.Count; index++)
@@ -1632,7 +1632,7 @@ internal class SkillMenu : MonoBehaviour
 
         scroll = GUILayout.BeginScrollView(scroll, false, false, GUIStyle.none, skin.verticalScrollbar,
             GUILayout.Height(listHeight));
-        var area = GUILayoutUtility.GetRect(1126f, tree.Height, GUILayout.Width(1126f),
+        var area = GUILayoutUtility.GetRect(SkillTreeLayout.ContentWidth, tree.Height, GUILayout.Width(SkillTreeLayout.ContentWidth),
             GUILayout.Height(tree.Height));
         // Hover counts only inside the visible part of the scroll view; mouse position is in
         // content units, so the scroll offset is added.
@@ -1666,7 +1666,7 @@ internal class SkillMenu : MonoBehaviour
             if (hovering)
             {
                 var mark = TreeFrameColor(treeHighlight, type);
-                if (mark != null) Outline(Grown(rect, 4f), mark.Value, 3f);
+                if (mark != null) Outline(Grown(rect, SkillTreeLayout.FrameOutset), mark.Value, SkillTreeLayout.FrameWidth);
                 if (pointed && rect.Contains(e.mousePosition)) treeHoverThisFrame = type;
             }
 
@@ -1707,8 +1707,8 @@ internal class SkillMenu : MonoBehaviour
         GUILayout.Space(8f);
         var crew = Reports.CrewPlayers();
         // From five players on, each member is one line instead of a full block.
-        var scorebar = crew.Count >= 5;
-        GUILayout.Label(scorebar
+        var oneLinePerMember = crew.Count >= 5;
+        GUILayout.Label(oneLinePerMember
             ? string.Format("CREW ({0} PLAYERS)", crew.Count)
             : "CREW", detailTitle);
 
@@ -1719,7 +1719,7 @@ internal class SkillMenu : MonoBehaviour
             WrapLabel(Reports.TeamUpgrades().TrimEnd(), monoWrap, 1070f);
             GUILayout.Space(8f);
         }
-        if (scorebar) DrawCrewLines(crew);
+        if (oneLinePerMember) DrawCrewLines(crew);
         else
         {
             // Two players per row, the same full block each.
@@ -1733,8 +1733,8 @@ internal class SkillMenu : MonoBehaviour
                 GUILayout.EndHorizontal();
                 GUILayout.Space(12f);
             }
-            var less = Reports.OutsideCrew(crew);
-            if (less != null) WrapLabel(less.TrimEnd(), monoWrap, 1070f);
+            var outside = Reports.OutsideCrew(crew);
+            if (outside != null) WrapLabel(outside.TrimEnd(), monoWrap, 1070f);
         }
         GUILayout.EndScrollView();
     }

@@ -259,7 +259,7 @@ namespace LethalRPG
                         taps.Add( ( tap, node.Level, cell ) );
                     }
 
-                    var left_from = band.Top + NodeHeight;
+                    var pieceTop = band.Top + NodeHeight;
                     var trunk_x = x + TrunkX + FrameGap;
                     for( var i = 0; i < taps.Count; i++ )
                     {
@@ -267,11 +267,11 @@ namespace LethalRPG
                         // among this and every later tap, so a lit piece never leads to an unlit
                         // stretch above it.
                         var trunk = new TreeEdge { Kind = TreeEdgeKind.Trunk, Met = column.Level >= taps.Skip( i ).Min( s => s.Level ), From = trunkNode, To = taps[ i ].Cell };
-                        trunk.Segments.Add( new TreeSegment( trunk_x, left_from, trunk_x, taps[ i ].Y ) );
+                        trunk.Segments.Add( new TreeSegment( trunk_x, pieceTop, trunk_x, taps[ i ].Y ) );
                         layout.Edges.Add( trunk );
                         // Each piece starts where the previous one ended, so the trunk forms a
                         // chain from below the root down to the last tap.
-                        left_from = taps[ i ].Y;
+                        pieceTop = taps[ i ].Y;
                     }
                 }
             }

@@ -29,7 +29,7 @@ internal class StatApplier : MonoBehaviour
     /// be removed.
     /// </summary>
     internal static readonly Dictionary<PlayerControllerB, SlotBook> slotBooks = new(new SamePlayer());
-    internal int lastLocalMaxHealth = 100;
+    internal int lastLocalMaxHealth = Upgrades.BaseHealth;
     /// <summary>
     /// -1 matches no health value, so the first live pass always reports.
     /// </summary>
@@ -93,7 +93,7 @@ internal class StatApplier : MonoBehaviour
     internal void ApplyStats(PlayerControllerB[] players)
     {
         // The HUD is sized for the widest inventory among all players, never fewer than 4.
-        int maxSlots = 4;
+        int maxSlots = Upgrades.BaseSlots;
         bool applySlots = Compat.InventoryApplies;
         // Destroyed players are pruned before any book is read or created this pass.
         PruneSlotBooks();
@@ -122,7 +122,7 @@ internal class StatApplier : MonoBehaviour
             RpgNetwork.ReportHealth(local.health);
         }
 
-        if (applySlots) InventoryHud.Refresh(maxSlots, local.ItemSlots?.Length ?? 4);
+        if (applySlots) InventoryHud.Refresh(maxSlots, local.ItemSlots?.Length ?? Upgrades.BaseSlots);
     }
 
     // The factor last applied is kept per player, so the next pass can
@@ -146,9 +146,9 @@ internal class StatApplier : MonoBehaviour
         if (Mathf.Approximately(appliedFactor, newFactor)) return current;
         // A factor of zero or below cannot be divided out, so the value is kept as it is and only
         // the new factor is recorded.
-        float currentBase = appliedFactor > 0f ? current / appliedFactor * newFactor : current;
+        float rescaled = appliedFactor > 0f ? current / appliedFactor * newFactor : current;
         appliedFactor = newFactor;
-        return currentBase;
+        return rescaled;
     }
 
     private void ApplyMovementStats(PlayerControllerB player)
@@ -229,7 +229,7 @@ internal class StatApplier : MonoBehaviour
     {
         if (!slotBooks.TryGetValue(player, out var book))
         {
-            book = new SlotBook(Mathf.Max(4, player.ItemSlots?.Length ?? 0), 0);
+            book = new SlotBook(Mathf.Max(Upgrades.BaseSlots, player.ItemSlots?.Length ?? 0), 0);
             slotBooks[player] = book;
         }
         return book;
@@ -365,7 +365,7 @@ internal class StatApplier : MonoBehaviour
         if (full == null) return;
         var book = BookOf(player);
 
-        bool hidden = !player.isPlayerControlled && !player.isPlayerDead;
+        bool vacant = !player.isPlayerControlled && !player.isPlayerDead;
         bool itemOnlyEmpty = player.ItemOnlySlot == null;
         int emptyAtEnd = 0;
         // Counts empty slots from the end; a count equal to the length means every slot is empty.
@@ -375,15 +375,15 @@ internal class StatApplier : MonoBehaviour
         // Without host data only a vacant, empty player is reset.
         bool hostHere = RpgState.IsServer || RpgNetwork.HasHostData;
         // Without host data the skill count is not known, so nothing else is resized.
-        if (!(hidden && itemOnlyEmpty) && !hostHere) return;
+        if (!(vacant && itemOnlyEmpty) && !hostHere) return;
 
         // Skills grant slots beyond 4, and a vacant player gets none.
-        int addedSlots = hidden ? 0 : RpgState.SlotCount(player) - 4;
+        int addedSlots = vacant ? 0 : RpgState.SlotCount(player) - Upgrades.BaseSlots;
 
         // The selection is only moved by its owner, while alive and not in the middle of a grab.
-        bool amObserved = player.IsOwner && !player.isPlayerDead && !player.isGrabbingObjectAnimation;
+        bool mayMoveSelection = player.IsOwner && !player.isPlayerDead && !player.isGrabbingObjectAnimation;
         var step = SlotPlan(full.Length, book, addedSlots, emptyAtEnd, itemOnlyEmpty,
-            hidden, player.currentItemSlot, amObserved);
+            vacant, player.currentItemSlot, mayMoveSelection);
 
         // The selector goes to slot 0 before the array shrinks, so it never points past the end.
         if (step.SwitchFirst)
@@ -391,7 +391,7 @@ internal class StatApplier : MonoBehaviour
             SwitchToItemSlot.Invoke(player, [0, null]);
             SwitchToSlotServerRpc.Invoke(player, [0]);
         }
-        if ((hidden && itemOnlyEmpty) &&
+        if ((vacant && itemOnlyEmpty) &&
             (step.Length != full.Length || step.ResetCurrent))
             Plugin.Log.LogDebug(
                 $"Slots of {RpgState.SlotName(player)}: the player slot is free, back to {step.Length} slots.");

@@ -78,9 +78,9 @@ namespace LethalRPG
             // Cleared each update, so that state from a dead player, or from a case with neither
             // consumer, does not linger.
             skills = default;
-            bool clock = Plugin.Cfg.ShowStatusHud.Value;
+            bool showLine = Plugin.Cfg.ShowStatusHud.Value;
             // player is dereferenced with no null check, so callers must pass a player.
-            if (!player.isPlayerDead && (box || clock))
+            if (!player.isPlayerDead && (box || showLine))
             {
                 if (RpgState.Has(player, UpgradeType.SecondWind))
                 {
@@ -102,7 +102,7 @@ namespace LethalRPG
 
             // Checked after the box has received its state, so the box keeps working with the line
             // turned off.
-            if (!clock)
+            if (!showLine)
             {
                 currentText = "";
                 Line.Clear();
@@ -114,7 +114,7 @@ namespace LethalRPG
             {
                 var max = RpgState.MaxHealth(player);
                 // Health only shows when the maximum is above 100.
-                if (max > 100) parts.Add($"HP {player.health}/{max}");
+                if (max > Upgrades.BaseHealth) parts.Add($"HP {player.health}/{max}");
                 if (!box)
                 {
                     // The box shows these when it is in use.
