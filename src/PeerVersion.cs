@@ -35,7 +35,7 @@ internal readonly struct PeerVersion(
 
     /// <summary>The same rule for a version other than this mod's own.</summary>
     public bool CompatibleWith(string version) =>
-        Protocol == 4 && RpgNetwork.SameMinorVersion(Version, version);
+        Protocol == RpgNetwork.Protocol && RpgNetwork.SameMinorVersion(Version, version);
 
     /// <summary>Whether the player runs this version but a different build.</summary>
     public bool OtherBuild =>

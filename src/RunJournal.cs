@@ -315,13 +315,13 @@ internal static class RunJournal
                 : null;
             // When left is null or empty, the field is left out rather than written as an empty
             // array.
-            var beamed = left is { Count: > 0 }
+            var leftOut = left is { Count: > 0 }
                 ? new JArray(left.Select(l => (object)LeftFields(RpgState.SlotName(l.who), l.why)))
                 : null;
             WriteNow("payout",
                 PayoutFields(
                     surplus, RpgState.Settings.SurplusSharePercent, pool, paid,
-                    fromCredits ? "credits" : "bonus", split, shares, beamed));
+                    fromCredits ? "credits" : "bonus", split, shares, leftOut));
         });
 
     internal static JObject PayoutFields(
@@ -809,7 +809,7 @@ internal static class RunJournal
             ["date"] = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["mod"] = "0.10.0",
             ["build"] = "9a70785",
-            ["proto"] = 4,
+            ["proto"] = RpgNetwork.Protocol,
             ["game"] = SessionLog.GameVersion(),
             ["save"] = manager != null ? manager.currentSaveFileName : null,
             ["newSave"] = newSave,

@@ -119,7 +119,7 @@ namespace LethalRPG
             var answer = new SelfTestAnswer
             {
                 Version = Plugin.Version,
-                Protocol = 4,
+                Protocol = RpgNetwork.Protocol,
                 Build = "9a70785"
             };
             // No local player yet: only the version fields and the error are set, and every other
@@ -213,7 +213,7 @@ namespace LethalRPG
 
             // The base inventory is taken as 4 slots. A slot count of 6 gives SlotsWant 2, and the
             // texts below add the 4 back.
-            answer.SlotsWant = RpgState.SlotCount(player) - 4;
+            answer.SlotsWant = RpgState.SlotCount(player) - Upgrades.BaseSlots;
             answer.MaxHealth = RpgState.MaxHealth(player);
             // The Night Owl factors only count while the skill is owned.
             bool owl = RpgState.Has(player, UpgradeType.NightOwl);
@@ -238,7 +238,7 @@ namespace LethalRPG
             {
                 facts.SlotsAdded = slotBook.Added;
                 // Only the slots beyond the wanted count: the others are legitimately in use.
-                var extra = System.Math.Max(0, slotBook.Added - (RpgState.SlotCount(local) - 4));
+                var extra = System.Math.Max(0, slotBook.Added - (RpgState.SlotCount(local) - Upgrades.BaseSlots));
                 // The start index is clamped, so an extra count larger than the array never reads
                 // before index 0.
                 for (int i = System.Math.Max(0, slots.Length - extra); i < slots.Length; i++)
@@ -293,7 +293,7 @@ namespace LethalRPG
             var values = new SelfTestAnswer
             {
                 Version = Plugin.Version,
-                Protocol = 4,
+                Protocol = RpgNetwork.Protocol,
                 Build = "9a70785"
             };
             var expectation = new SelfTestExpectation { Values = values };
@@ -389,13 +389,13 @@ namespace LethalRPG
             }
 
             // Whether a state or data row was added: then the host's reason for its last send is shown too.
-            bool resyncAnswered = false;
+            bool stateOrDataDiffers = false;
             if (remote)
             {
                 // A client without host data counts as having no state at all.
                 if (answer.Seq != values.Seq || answer.HasHostData != values.HasHostData)
                 {
-                    resyncAnswered = true;
+                    stateOrDataDiffers = true;
                     Add("state", SelfTestKind.Resync,
                         $"State: {who} has {SeqText(answer.HasHostData ? answer.Seq : 0)}, host sent {SeqText(values.Seq)}",
                         $"state {SeqText(answer.HasHostData ? answer.Seq : 0)} of {SeqText(values.Seq)}");
@@ -411,14 +411,14 @@ namespace LethalRPG
 
             if (answer.DataPrint != values.DataPrint)
             {
-                resyncAnswered = true;
+                stateOrDataDiffers = true;
                 Add("data", SelfTestKind.Resync, $"Data: differs (host {Short(values.DataPrint)}, {who} {Short(answer.DataPrint)})",
                     $"data {Short(answer.DataPrint)} vs {Short(values.DataPrint)}");
             }
 
             // The host's reason is shown only together with a state or data row, and as Info, so
             // it never changes the verdict.
-            if (resyncAnswered && !string.IsNullOrEmpty(expected.StateReason))
+            if (stateOrDataDiffers && !string.IsNullOrEmpty(expected.StateReason))
                 Add("state", SelfTestKind.Info, $"Host: {expected.StateReason}", $"host: {expected.StateReason}");
 
             AddNumber("Budget", "budget", values.Budget, answer.Budget);
@@ -481,8 +481,8 @@ namespace LethalRPG
             // manage the slots.
             string suffix = !values.InventoryApplies && expected.SlotsManagedBy != null ? $" (slots managed by {expected.SlotsManagedBy})" : "";
             if (answer.SlotsWant != values.SlotsWant)
-                Add("slots", SelfTestKind.Transient, $"Slots of {who}: host {4 + values.SlotsWant}, {who} {4 + answer.SlotsWant}",
-                    $"slots {4 + answer.SlotsWant} vs {4 + values.SlotsWant}");
+                Add("slots", SelfTestKind.Transient, $"Slots of {who}: host {Upgrades.BaseSlots + values.SlotsWant}, {who} {Upgrades.BaseSlots + answer.SlotsWant}",
+                    $"slots {Upgrades.BaseSlots + answer.SlotsWant} vs {Upgrades.BaseSlots + values.SlotsWant}");
             // A negative SlotsAdded means no slot counter was read on that PC, so nothing is
             // rated.
             if (answer.InventoryApplies && answer.SlotsAdded >= 0)
@@ -497,8 +497,8 @@ namespace LethalRPG
                         removable == 1 ? "1 extra slot still holds an item" : $"{removable} extra slots, {answer.SlotsHeld} still holding items",
                         $"slots {removable} extra held");
                 else if (removable != 0)
-                    Add("slots", SelfTestKind.Transient, $"Slots applied on {whose}: {4 + answer.SlotsAdded}, should be {4 + answer.SlotsWant}",
-                        $"slotsapplied {4 + answer.SlotsAdded} vs {4 + answer.SlotsWant}");
+                    Add("slots", SelfTestKind.Transient, $"Slots applied on {whose}: {Upgrades.BaseSlots + answer.SlotsAdded}, should be {Upgrades.BaseSlots + answer.SlotsWant}",
+                        $"slotsapplied {Upgrades.BaseSlots + answer.SlotsAdded} vs {Upgrades.BaseSlots + answer.SlotsWant}");
             }
             // Slot array lengths are only compared for another PC.
             if (remote && answer.SlotLengths != null && values.SlotLengths != null)
@@ -1018,7 +1018,7 @@ namespace LethalRPG
         static (string text, string log) FineAfterResync(SelfTestLine line)
         {
             string row = line.Diffs.First(diff => diff.Kind == SelfTestKind.Resync).Row;
-            string question = row switch
+            string headline = row switch
             {
                 "state" => "State: " + line.Slot + " had " + SeqText(line.Answer.HasHostData ? line.Answer.Seq : 0) + " of " + SeqText(line.Expected.Values.Seq),
                 "settings" => "Settings: differed",
@@ -1029,7 +1029,7 @@ namespace LethalRPG
                 _ => "Data: differed"
             };
             var rows = line.Diffs.Where(diff => diff.Kind != SelfTestKind.Info).Select(diff => diff.Log);
-            return (question + ", fine after a resync", string.Join("; ", rows) + "; fine after a resync");
+            return (headline + ", fine after a resync", string.Join("; ", rows) + "; fine after a resync");
         }
 
         /// <summary>An answer too large to read: shown on the line it belongs to, or ignored.</summary>

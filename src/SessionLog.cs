@@ -105,14 +105,14 @@ namespace LethalRPG
         public static List<string> PresetLines()
         {
             var matching = RulesPresets.Matching(RpgState.Settings);
-            var shared = Plugin.Cfg.RulesPreset.Value;
+            var configured = Plugin.Cfg.RulesPreset.Value;
             var lines = new List<string>
             {
-                $"Rules preset: {matching}" + (shared != matching ? $" (RulesPreset = {shared}, named from the values)" : "")
+                $"Rules preset: {matching}" + (configured != matching ? $" (RulesPreset = {configured}, named from the values)" : "")
             };
             var decided = Plugin.Cfg.PresetOverrides();
             if (decided.Count > 0)
-                lines.Add($"RulesPreset {shared} decides {string.Join(", ", decided)}; their own values in the cfg are kept for Custom.");
+                lines.Add($"RulesPreset {configured} decides {string.Join(", ", decided)}; their own values in the cfg are kept for Custom.");
             return lines;
         }
 
