@@ -191,14 +191,14 @@ namespace LethalRPG
         {
             // Candidates are tried longest first, and the first that fits one row wins. The last
             // fallback may wrap; Fit handles that.
-            var missing = Reports.Affordable(local, 2, true, true);
-            if (missing.Count == 0) return null;
+            var priced = Reports.Affordable(local, 2, true, true);
+            if (priced.Count == 0) return null;
             var plain = Reports.Affordable(local, 2, true, false);
             foreach (var candidate in new[]
             {
-                "Can buy: " + string.Join(", ", missing),
+                "Can buy: " + string.Join(", ", priced),
                 "Can buy: " + string.Join(", ", plain),
-                "Can buy: " + missing[0]
+                "Can buy: " + priced[0]
             })
                 if (Rows(candidate) == 1) return candidate;
             return "Can buy: " + plain[0];

@@ -18,7 +18,7 @@ namespace LethalRPG
         public static bool SaveOwns(RpgData data, UpgradeDef def)
         {
             // A null record counts as kind 0 and never as a profile game.
-            return !UsesProfiles(data) && Covers((SaveScopedSkills)(data?.ActiveSaveSkills ?? 0), def);
+            return !UsesProfiles(data) && Covers(data?.ActiveSaveSkills ?? 0, def);
         }
 
         // Whether a skill belongs to the unique skill kind a group setting names.

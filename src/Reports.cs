@@ -769,7 +769,7 @@ internal static class Reports
         if (note != null) Wrap(note, 0).ForEach(line => sb.AppendLine(line));
         sb.AppendLine();
         sb.AppendLine(BackupsTitle);
-        for (var i = 1; i <= 3; i++)
+        for (var i = 1; i <= LocalProfile.BackupCount; i++)
             sb.Append(BackupText(i));
         sb.AppendLine();
         sb.AppendLine("Restore one: rpg profile restore (n)");
@@ -838,7 +838,7 @@ internal static class Reports
         var baseWeight = Mathf.RoundToInt(Mathf.Clamp(player.carryWeight - 1f, 0f, 100f) * 105f);
         var effectiveWeight = Mathf.RoundToInt(Mathf.Clamp(RpgState.EffectiveCarryWeight(player) - 1f, 0f, 100f) * 105f);
         // A dead player reads 0 health; a player without slots reads the game's default of 4.
-        sb.AppendLine($"Health {(player.isPlayerDead ? 0 : player.health)}/{RpgState.MaxHealth(player)}   Slots {player.ItemSlots?.Length ?? 4}");
+        sb.AppendLine($"Health {(player.isPlayerDead ? 0 : player.health)}/{RpgState.MaxHealth(player)}   Slots {player.ItemSlots?.Length ?? Upgrades.BaseSlots}");
         sb.AppendLine(baseWeight > 0 && effectiveWeight != baseWeight
             ? $"Load {baseWeight} lb (feels like {effectiveWeight} lb)"
             : $"Load {baseWeight} lb");
@@ -978,7 +978,7 @@ internal static class Reports
         // a broken character; the cut moves one back instead.
         if (cut > 0 && char.IsHighSurrogate(name[cut - 1]))
             cut--; // never split a surrogate pair
-        return name.Substring(0, cut) + "~";
+        return name.Substring(0, cut) + Shortened;
     }
 
     /// <summary>'rpg crew (slot)': one player's block.</summary>
@@ -1071,10 +1071,10 @@ internal static class Reports
         if (player.ItemSlots == null) return new List<string>();
         var total = player.ItemSlots.Length;
         var inventory = StatApplier.slotBooks.TryGetValue(player, out var held) ? held.Added : 0;
-        var belts = 3 * Compat.UtilityBelts(player); // Utility Belt adds three slots per belt
+        var belts = Compat.UtilityBeltSlots * Compat.UtilityBelts(player); // Utility Belt adds three slots per belt
         // Example: 10 slots with 2 from Inventory and 1 belt give 10 - 4 - 2 - 3 = 1 slot from
         // other mods.
-        var others = total - 4 - inventory - belts; // the game's own four slots
+        var others = total - Upgrades.BaseSlots - inventory - belts; // the game's own four slots
         // Only the total is shown when every slot is accounted for by the game's own four.
         if (inventory == 0 && belts == 0 && others == 0)
             return new List<string> { $"Slots of {RpgState.SlotName(player)}: {total}" };
@@ -1157,7 +1157,7 @@ internal static class Reports
     }
 
     /// <summary>Terminal text is not a proportional font, so the columns are padded with spaces.</summary>
-    public static List<string> Table(string prefix, IList<string[]> rows, int width = 51)
+    public static List<string> Table(string prefix, IList<string[]> rows, int width = TerminalWidth)
     {
         var lines = new List<string>();
         if (rows.Count == 0)
@@ -1249,7 +1249,7 @@ internal static class Reports
     internal static string Kept(string group) => (group ?? "").Replace(' ', KeptSpace);
 
     /// <summary>Wraps on spaces; a no-break space keeps two words together, a word longer than the line is cut.</summary>
-    internal static List<string> Wrap(string text, int indent = 3, int width = 51)
+    internal static List<string> Wrap(string text, int indent = 3, int width = TerminalWidth)
     {
         var lines = new List<string>();
         // A width under 2 would leave no room after the one-column indent minimum and the cut loop
@@ -1669,13 +1669,13 @@ internal static class Reports
             .OrderBy(def => RpgState.Price(def.Type, settings.LevelOf(progress, def.Type))).FirstOrDefault();
         if (cheapest == null) return null;
         var money = Money(progress);
-        var progress2 = "";
+        var moneyNote = "";
         if (money > 0)
         {
             var level = settings.LevelOf(progress, cheapest.Type);
-            progress2 = $"{Capital(MoneyHolder(settings))} ${money}; {Kept(Upgrades.Describe(cheapest.Type, level + 1))} costs {PriceText(cheapest.Type, level)}. ";
+            moneyNote = $"{Capital(MoneyHolder(settings))} ${money}; {Kept(Upgrades.Describe(cheapest.Type, level + 1))} costs {PriceText(cheapest.Type, level)}. ";
         }
-        return new GuideStep("EARN", progress2 + EarnText(settings));
+        return new GuideStep("EARN", moneyNote + EarnText(settings));
     }
 
     private static string EarnText(RpgSettings settings)
@@ -2083,7 +2083,7 @@ internal static class Reports
             var asked = run.Lines.Count(line => line.PingId > 0);
             lines.Add("SELF-TEST (host)");
             lines.Add($"Asking {asked} player{(asked == 1 ? "" : "s")}, up to "
-                + 5f.ToString("0", CultureInfo.InvariantCulture) + " s...");
+                + SelfTest.TimeoutSeconds.ToString("0", CultureInfo.InvariantCulture) + " s...");
         }
         else
         {
@@ -2446,7 +2446,7 @@ internal static class Reports
     }
 
     /// <summary>'rpg tree' lines for one column: the root's level, then each required level with its skills, wrapped to the width.</summary>
-    internal static List<string> TreeBlock(TreeColumn column, int width = 51)
+    internal static List<string> TreeBlock(TreeColumn column, int width = TerminalWidth)
     {
         var lines = new List<string>();
         var line = new StringBuilder(Upgrades.Get(column.Root).DisplayName.ToUpperInvariant() + " "

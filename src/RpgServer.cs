@@ -1346,7 +1346,7 @@ namespace LethalRPG
                 var loaded = string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<RpgData>(json);
                 // A save with Schema above 2 comes from a newer format. It is not loaded, and
                 // unreadable stops Save from overwriting it for the whole session.
-                if (loaded != null && loaded.Schema > 2)
+                if (loaded != null && loaded.Schema > RpgData.CurrentSchema)
                 {
                     Plugin.Log.LogWarning($"The upgrades in {file} were saved by a newer LethalRPG (format {loaded.Schema}, this version " +
                         "reads up to 2); they will not be saved this session.");
@@ -1663,7 +1663,7 @@ namespace LethalRPG
                 return false;
             }
 
-            if (restored.Schema > 2)
+            if (restored.Schema > RpgData.CurrentSchema)
             {
                 message = "The backup was saved by a newer LethalRPG version.";
                 return false;

@@ -507,7 +507,7 @@ namespace LethalRPG
         // Extra maximum health from Vitality.
         public static int VitalityBonus(PlayerControllerB player)
             => Mathf.RoundToInt(Effect(player, UpgradeType.Vitality));
-        public static int MaxHealth(PlayerControllerB player) => 100 + VitalityBonus(player);
+        public static int MaxHealth(PlayerControllerB player) => Upgrades.BaseHealth + VitalityBonus(player);
 
         // Scan range scaled by Analyst.
         public static int AdjustScanRange(int maxRange, PlayerControllerB player)
@@ -521,7 +521,7 @@ namespace LethalRPG
                 Mathf.RoundToInt(Settings.For(UpgradeType.Inventory).EffectPerLevel));
             // For example, 2 per level at level 3 gives 4 + 6 = 10 slots. The total is clamped to
             // 4..20.
-            return Mathf.Clamp(4 + perLevel * Level(player, UpgradeType.Inventory), 4, 20);
+            return Mathf.Clamp(Upgrades.BaseSlots + perLevel * Level(player, UpgradeType.Inventory), Upgrades.BaseSlots, Upgrades.MaxTotalSlots);
         }
 
         public static float EffectiveCarryWeight(PlayerControllerB player) => AdjustCarryWeight(player.carryWeight, player);

@@ -95,7 +95,7 @@ namespace LethalRPG
             var quoted = words.Select(word => Reports.Kept(before + " " + word + Form(word, rest, after))).ToList();
             string names = quoted.Count == 1 ? quoted[0]
                 : string.Join(", ", quoted.Take(quoted.Count - 1)) + " or " + quoted[quoted.Count - 1];
-            return string.Join("\n", Reports.Wrap("Did you mean: " + names + "?", Indent, 51));
+            return string.Join("\n", Reports.Wrap("Did you mean: " + names + "?", Indent, Reports.TerminalWidth));
         }
 
         // The suggestion's own arguments: commands take rest; a skill's names take after.

@@ -438,11 +438,11 @@ namespace LethalRPG
                 if (Reports.PriceRule(settings) is { } priceRule) sb.AppendLine(priceRule);
                 if (Reports.SplitPrices(settings))
                 {
-                    int bigCrew = settings.PriceShareCap;
+                    int shareCap = settings.PriceShareCap;
                     // This works out the example prices with the live share rules. The line for 8
                     // employees is shown only when a share cap between 1 and 7 makes it differ.
                     sb.AppendLine($"Example: with 3 employees a $75 upgrade costs each of them ${RpgSettings.SplitCost(75, settings.PriceShareCount(3))}" +
-                        (bigCrew > 0 && bigCrew < 8 ? $", with 8 employees ${RpgSettings.SplitCost(75, settings.PriceShareCount(8))}" : "") +
+                        (shareCap > 0 && shareCap < 8 ? $", with 8 employees ${RpgSettings.SplitCost(75, settings.PriceShareCount(8))}" : "") +
                         $".{(settings.UniqueCurrency == UniqueSkillCurrency.Money ? " Skills cost the full price." : "")}");
                 }
             }
@@ -484,14 +484,14 @@ namespace LethalRPG
 
             // The known-issue lines below sit under a blank line, so the reader sees what they are about.
             var guardLines = Guard.Report();
-            string inherited = RpgNetwork.VersionNote();
-            string protocol = SessionLog.GameVersionNote();
+            string versionNote = RpgNetwork.VersionNote();
+            string gameVersionNote = SessionLog.GameVersionNote();
             var incompatTips = Compat.Report();
             // One blank line goes before the warnings, and only when at least one of them exists.
-            if (incompatTips.Count > 0 || guardLines.Count > 0 || inherited != null || protocol != null) sb.AppendLine();
+            if (incompatTips.Count > 0 || guardLines.Count > 0 || versionNote != null || gameVersionNote != null) sb.AppendLine();
             // The game version note comes first. Below version 80 it is marked as a warning.
-            if (protocol != null) sb.AppendLine((SessionLog.GameVersion() < 80 ? "WARNING: " : "") + protocol); // before any other inserted line
-            if (inherited != null) sb.AppendLine(inherited);
+            if (gameVersionNote != null) sb.AppendLine((SessionLog.GameVersion() < 80 ? "WARNING: " : "") + gameVersionNote); // before any other inserted line
+            if (versionNote != null) sb.AppendLine(versionNote);
             foreach (string line in incompatTips) sb.AppendLine(line);
             foreach (string line in guardLines) sb.AppendLine(line);
 
@@ -892,9 +892,9 @@ namespace LethalRPG
         // Adds ">RPG" to the terminal's built-in OTHER page.
         internal static void AddToOtherPage(Terminal terminal)
         {
-            var special = terminal != null ? terminal.terminalNodes : null;
-            TerminalKeyword other = special != null && special.allKeywords != null
-                ? special.allKeywords.FirstOrDefault(keyword => keyword != null && keyword.word == "other")
+            var nodes = terminal != null ? terminal.terminalNodes : null;
+            TerminalKeyword other = nodes != null && nodes.allKeywords != null
+                ? nodes.allKeywords.FirstOrDefault(keyword => keyword != null && keyword.word == "other")
                 : null;
             TerminalNode otherPage = other != null ? other.specialKeywordResult : null;
             if (otherPage == null) { Plugin.Log.LogInfo("The terminal has no OTHER page; '>RPG' is not listed there."); return; }

@@ -38,8 +38,7 @@ namespace LethalRPG
         /// </summary>
         public const int MaxTotalSlots = 20;
         /// <summary>
-        /// Base health that Vitality levels add on top of. The Vitality format repeats it as a
-        /// literal 100, so the two must change together.
+        /// Base health that Vitality levels add on top of.
         /// </summary>
         public const int BaseHealth = 100;
 
@@ -62,7 +61,7 @@ namespace LethalRPG
                 5, 60, 1.5f, 0.12f, 0.01f, 1.0f, Capped(UpgradeType.Strength, "weight")).With(Cap(1f)),
             Leveled(UpgradeType.Vitality, UpgradeCategory.Body, "Vitality", new[] { "vitality", "health", "hp", "life" },
                 "Raises your maximum health.", "Extra max health per level (vanilla max health is 100).",
-                5, 75, 1.5f, 20f, 1f, 100f, (e, l) => (100 + (int)System.Math.Round(e * l)) + " HP"),
+                5, 75, 1.5f, 20f, 1f, 100f, (e, l) => (BaseHealth + (int)System.Math.Round(e * l)) + " HP"),
             Leveled(UpgradeType.Inventory, UpgradeCategory.Tools, "Inventory", new[] { "inventory", "slots", "slot", "bag" },
                 "Additional item slots.", "Extra item slots per level (total is capped at 20; the HUD shows 8 per row).",
                 4, 150, 2f, 1f, 1f, BaseSlots, (e, l) => System.Math.Min(MaxTotalSlots, BaseSlots + (int)System.Math.Round(e) * l) + " slots"),
