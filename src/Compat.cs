@@ -260,7 +260,7 @@ namespace LethalRPG
                 // Starts true so an upgrade counts as on (LateGameUpgrades' default) when the
                 // config is null, lacks the entry or holds a non-bool; only a readable bool
                 // replaces it.
-                bool off = true;
+                bool enabled = true;
                 var definition = LguSwitch(LguOverlaps[type]);
                 if (config != null)
                 {
@@ -272,9 +272,9 @@ namespace LethalRPG
                     {
                         odd.Add(type);
                     }
-                    else off = value;
+                    else enabled = value;
                 }
-                on[type] = off;
+                on[type] = enabled;
             }
             // Cached even when unreadable: missing or odd entries count as on,
             // and the result is logged once per session.

@@ -22,7 +22,7 @@ namespace LethalRPG
         private readonly HashSet<string> logged = new HashSet<string>();
 
         /// <param name="limit">Failures before the area switches off until the next lobby; 0 for no limit.</param>
-        public GuardArea(string name, int limit = 10, System.Action switchedOff = null)
+        public GuardArea(string name, int limit = Guard.DefaultLimit, System.Action switchedOff = null)
         {
             Name = name;
             Limit = limit;

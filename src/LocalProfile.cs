@@ -341,14 +341,14 @@ namespace LethalRPG
             // When profiles are not read, an empty profile is sent, and OnDataChanged will then
             // not write to the file.
             sentNone = !profiles;
-            PlayerProfile local_ = profiles ? Loaded : null;
+            PlayerProfile outgoing = profiles ? Loaded : null;
             if (RpgState.IsServer)
             {
-                RpgServer.ApplyProfile(local, local_);
+                RpgServer.ApplyProfile(local, outgoing);
             }
             else
             {
-                RpgNetwork.SubmitProfile(local_);
+                RpgNetwork.SubmitProfile(outgoing);
             }
         }
 

@@ -127,7 +127,7 @@ namespace LethalRPG
             graceUntil = Time.time + SecondWindGrace;
             // The limit is read once so that the log line and the tip quote the same figure.
             int limit = SecondWindCharges;
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "Second Wind saved the local player from {0} ({1}/{2} today)", cause, secondWindUsed, limit));
             ReportSave(UpgradeType.SecondWind, cause, false);
 
@@ -158,7 +158,7 @@ namespace LethalRPG
             {
                 RunJournal.Saved(skill);
                 DayReport.AddSave(skill, cause);
-                StatusHud.Notice(SaveLine(skill, cause, alsoSecondWind), 6f);
+                StatusHud.Notice(SaveLine(skill, cause, alsoSecondWind), SaveLineSeconds);
             }
             catch (System.Exception e)
             {

@@ -71,11 +71,11 @@ namespace LethalRPG
             float owed = amount * Mathf.Clamp01(share) + Mathf.Clamp01(carried);
             // Flooring alone could turn a product meant to be whole, such as 10 * 0.3 = 2.9999998,
             // into 2; the small nudge keeps it at 3.
-            int said = Mathf.Min(amount, (int)System.Math.Floor(owed + 0.0001f)); // epsilon: exact dividends never float below the cut they mean
+            int lowered = Mathf.Min(amount, (int)System.Math.Floor(owed + 0.0001f)); // epsilon: exact dividends never float below the cut they mean
             // Only the lost fraction is kept, at most 1: 7 * 0.5 = 3.5 returns 3 and carries 0.5,
             // so the next 7 gives 4.0 and returns 4.
-            carried = Mathf.Clamp01(owed - said);
-            return said;
+            carried = Mathf.Clamp01(owed - lowered);
+            return lowered;
         }
 
         /// <summary>

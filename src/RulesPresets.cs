@@ -13,9 +13,9 @@ namespace LethalRPG;
 /// </summary>
 public static class RulesPresets
 {
-    /// <summary>The integrations-table key for <see cref="OverlapPolicy"/>, which is decided only
+    /// <summary>The config key for <see cref="OverlapPolicy"/>, which is decided only
     /// by presets that carry an overlap policy (<see cref="RulesPreset.LguCompanion"/>).
-    /// <see cref="RpgSettings.OverlapPolicy"/> is not setlist-backed; this is its canonical key string.</summary>
+    /// <see cref="RpgSettings.OverlapPolicy"/> is not among <see cref="DecidedKeys"/>; this is its canonical key string.</summary>
     public const string OverlapKey = "OverlapPolicy";
 
     /// <summary>One preset's slot assignments. An empty <see cref="OverlapPolicy"/> means the
@@ -69,7 +69,7 @@ public static class RulesPresets
                 overlap: LethalRPG.OverlapPolicy.PreferOtherMod),
         };
 
-    /// <summary>The six integrations keys every preset decides, in one place.</summary>
+    /// <summary>The six config keys every preset decides, in one place.</summary>
     public static readonly string[] DecidedKeys =
     {
         "Currency", "SurplusSharePercent", "TakeShareFromGroupCredits",
@@ -93,7 +93,7 @@ public static class RulesPresets
         if (r.OverlapPolicy is OverlapPolicy op) settings.OverlapPolicy = op;
     }
 
-    /// <summary>True when <paramref name="key"/> is one of the decided integrations and this
+    /// <summary>True when <paramref name="key"/> is one of the decided config keys and this
     /// preset sets it. OverlapPolicy counts as decided only by the presets that carry one in
     /// <see cref="Rules.OverlapPolicy"/>.</summary>
     public static bool Decides(RulesPreset preset, string key)
@@ -108,7 +108,7 @@ public static class RulesPresets
     }
 
     /// <summary>The assigned value for (<paramref name="preset"/>, <paramref name="key"/>), or
-    /// null when the preset does not decide that integration. Boxed as the setlist value would be.</summary>
+    /// null when the preset does not decide that config key. Boxed as the ConfigEntry value would be.</summary>
     public static object DecidedValue(RulesPreset preset, string key)
     {
         // Decides has already rejected keys that are unknown or undecided, so the indexer cannot

@@ -360,13 +360,13 @@ namespace LethalRPG {
                     leaving.Add((valve, particles));
             }
 
-            int volumeFogs = 0;
-            foreach (Fog fog in volumes) if (Applies(fog)) volumeFogs++;
+            int volumeFogCount = 0;
+            foreach (Fog fog in volumes) if (Applies(fog)) volumeFogCount++;
 
             int moonFogs = 0;
             foreach (LocalVolumetricFog fog in moon) if (fog != null) moonFogs++;
 
-            Plugin.Log.LogInfo(LevelLine(volumeFogs, moonFogs, valves.Length, bare, steam.Count));
+            Plugin.Log.LogInfo(LevelLine(volumeFogCount, moonFogs, valves.Length, bare, steam.Count));
         }
 
         /// <summary>

@@ -29,11 +29,11 @@ namespace Unity.Netcode
 
         public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false)
         {
-            var spawned = NetworkManager.SpawnManager;
-            NetworkObjectId = spawned.NextObjectId++;
+            var spawnManager = NetworkManager.SpawnManager;
+            NetworkObjectId = spawnManager.NextObjectId++;
             OwnerClientId = clientId;
             IsSpawned = true;
-            spawned.SpawnedObjects[NetworkObjectId] = this;
+            spawnManager.SpawnedObjects[NetworkObjectId] = this;
         }
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
