@@ -36,7 +36,7 @@ namespace LethalRPG.Patches
                 // A blast turns into fixed damage only while health is still above zero.
                 if (causeOfDeath == CauseOfDeath.Blast && __instance.health > 0 && RpgState.Has(__instance, UpgradeType.BlastShield))
                 {
-                    int damage = Mathf.RoundToInt(RpgState.Param(UpgradeType.BlastShield, P.Damage));
+                    int damage = Mathf.RoundToInt(RpgState.Param(UpgradeType.BlastShield, SkillParamKeys.Damage));
                     // Read before the damage so the report can tell whether Second Wind fired
                     // during this hit.
                     int secondWindsBefore = LocalSkills.secondWindUsed;

@@ -4,7 +4,7 @@ namespace LethalRPG
     /// Names of skill parameters passed to RpgState.Param; a value here has to match its stored key
     /// exactly, and several differ from the constant's name.
     /// </summary>
-    public static class P
+    public static class SkillParamKeys
     {
         public const string MaxReduction = "MaxReduction";
         /// <summary>
