@@ -42,7 +42,7 @@ namespace LethalRPG
         /// </summary>
         private static View view;
 
-        /// <summary>The box is in use: the configured position, and no Compatibility blocking it.</summary>
+        /// <summary>The box is in use: the configured position, and no error guard blocking it.</summary>
         public static bool InUse => Plugin.Cfg.SkillBoxPosition.Value == SkillBoxPosition.TopRight && !Guard.SkillBox.Disabled;
 
         /// <summary>Clears the state gathered for the frame.</summary>
@@ -119,7 +119,7 @@ namespace LethalRPG
         /// <summary>Shows the box with the given rows. False when it cannot be drawn.</summary>
         internal static bool Render(IReadOnlyList<SkillRow> list)
         {
-            // Unlike Tick this does not check the configured position, only the Compatibility
+            // Unlike Tick this does not check the configured position, only the error
             // guard. A caller can therefore draw rows while the box is otherwise off.
             if (list == null || Guard.SkillBox.Disabled || !Ensure()) return false;
 

@@ -34,10 +34,10 @@ internal static class SurefootedSinkingPatch
         {
             // The load must follow ldarg.0, so only reads from this instance count.
             if (!codes[i].LoadsField(SinkingSpeed) || codes[i - 1].opcode != OpCodes.Ldarg_0) continue;
-            var operand = i + 1;
-            while (operand < codes.Count && IlTools.IsFloatToFloatCall(codes[operand])) operand++;
+            var consumer = i + 1;
+            while (consumer < codes.Count && IlTools.IsFloatToFloatCall(codes[consumer])) consumer++;
             // Wrap only reads that feed a multiplication.
-            if (operand >= codes.Count || codes[operand].opcode != OpCodes.Mul) continue;
+            if (consumer >= codes.Count || codes[consumer].opcode != OpCodes.Mul) continue;
             // Both inserts go at i + 1, so the result is ldfld, ldarg.0, call: the adjuster gets
             // the value, then the player.
             codes.Insert(i + 1, new CodeInstruction(OpCodes.Call, AdjustSinkingSpeed));
