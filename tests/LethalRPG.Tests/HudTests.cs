@@ -139,7 +139,8 @@ namespace LethalRPG.Tests
                 foreach (var (name, text) in sent) Game.Deliver(name, NetworkManager.ServerClientId, text);
                 Engine.Run(2);
                 Assert.Equal(new[] { "DANGER: HUNTED BY BRACKEN" }, Box());
-                Engine.Run(24);
+                // The report lapses after 1.2 s; the next check (every 0.25 s) clears it.
+                Engine.Run(28);
                 Assert.Equal(new[] { "DANGER: WATCHING" }, Box());
             }
             finally
